@@ -1,4 +1,4 @@
-namespace LordeVan.SyreZa.Library
+namespace LordeVan.XStream.Library
 {
     using System;
     using System.Linq;

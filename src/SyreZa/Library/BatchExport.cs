@@ -1,7 +1,7 @@
 using System.Data;
-using LordeVan.SyreZa.Interfaces;
+using LordeVan.XStream.Interfaces;
 
-namespace LordeVan.SyreZa.Library
+namespace LordeVan.XStream.Library
 {
     public class BatchExport
     {

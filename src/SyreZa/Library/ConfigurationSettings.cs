@@ -1,14 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using LordeVan.SyreZa.Interfaces;
+using LordeVan.XStream.Interfaces;
 
-namespace LordeVan.SyreZa.Library
+namespace LordeVan.XStream.Library
 {
     /// <summary>
     /// Key lookups ignore case, and keys loaded from XML are trimmed.
     /// </summary>
-    public class ConfigurationSettings : ISyreZaPluginConfiguration
+    public class ConfigurationSettings : IXStreamPluginConfiguration
     {
         private Dictionary<string, string> dSettings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 

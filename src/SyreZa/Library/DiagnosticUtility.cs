@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 
-namespace LordeVan.SyreZa.Library
+namespace LordeVan.XStream.Library
 {
     public static class DiagnosticUtility
     {

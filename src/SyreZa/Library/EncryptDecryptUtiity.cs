@@ -7,7 +7,7 @@
 
 using LordeVan.Utilities.General;
 
-namespace LordeVan.SyreZa.Library
+namespace LordeVan.XStream.Library
 {
     using System.IO;
 

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using LordeVan.Utilities.General;
-using LordeVan.SyreZa.Interfaces;
+using LordeVan.XStream.Interfaces;
 
-namespace LordeVan.SyreZa.Library
+namespace LordeVan.XStream.Library
 {
     public class HostBatchProvider
     {
@@ -209,12 +209,12 @@ namespace LordeVan.SyreZa.Library
                                                 else
                                                 {
                                                     // The factory's declared interface chooses the host:
-                                                    // ISyreZaBatchPlugin runs per row through
+                                                    // IXStreamBatchPlugin runs per row through
                                                     // BatchHost, others run as a whole export through
                                                     // BatchContactHost.
-                                                    if (manuallyLoadedFactory.Interface == typeof(ISyreZaBatchPlugin))
+                                                    if (manuallyLoadedFactory.Interface == typeof(IXStreamBatchPlugin))
                                                     {
-                                                        newBatch = new SyreZaBatchPluginHost(manuallyLoadedFactory.GetNewBatchPlugin());
+                                                        newBatch = new XStreamBatchPluginHost(manuallyLoadedFactory.GetNewBatchPlugin());
                                                     }
                                                     else
                                                     {
@@ -225,9 +225,9 @@ namespace LordeVan.SyreZa.Library
                                         }
                                         else
                                         {
-                                            if (factory.Interface == typeof(ISyreZaBatchPlugin))
+                                            if (factory.Interface == typeof(IXStreamBatchPlugin))
                                             {
-                                                newBatch = new SyreZaBatchPluginHost(factory.GetNewBatchPlugin());
+                                                newBatch = new XStreamBatchPluginHost(factory.GetNewBatchPlugin());
                                             }
                                             else
                                             {

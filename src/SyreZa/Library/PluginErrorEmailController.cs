@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using LordeVan.SyreZa.Interfaces;
+using LordeVan.XStream.Interfaces;
 
-namespace LordeVan.SyreZa.Library
+namespace LordeVan.XStream.Library
 {
     /// <summary>
     /// Plugin error email handler - used to handle all managed error email requests.
@@ -51,7 +51,7 @@ namespace LordeVan.SyreZa.Library
         /// </summary>
         /// <param name="pluginId">The pluginId that the email manger is registered to.</param>
         /// <param name="config">The config containing the plugin settings.</param>
-        public void updateConfig(string pluginId, ISyreZaPluginConfiguration config)
+        public void updateConfig(string pluginId, IXStreamPluginConfiguration config)
         {
             // Configuration may arrive before registration, so the manager is created here too.
             if (!_PluginEmailHandlers.ContainsKey(pluginId))

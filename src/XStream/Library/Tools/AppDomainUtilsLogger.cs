@@ -1,4 +1,3 @@
-using LordeVan.XStream.Engine.Models;
 
 namespace LordeVan.XStream.Library.Tools {
 	/// <summary>

@@ -1,4 +1,3 @@
-using LordeVan.XStream.Engine.Models;
 using System;
 
 namespace LordeVan.XStream.Library.Tools {

@@ -1,5 +1,3 @@
-using LordeVan.Library.Tools;
-using LordeVan.XStream.Engine.Models;
 using System;
 
 namespace LordeVan.XStream.Library.Tools {

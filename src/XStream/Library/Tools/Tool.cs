@@ -1,8 +1,6 @@
 using System;
-using SyradexGeneral;
 using System.Configuration;
 using System.Diagnostics;
-using SyradexUtilities;
 using System.IO;
 using Ionic.Zip;
 using System.IO.Compression;

@@ -1,4 +1,3 @@
-using LordeVan.XStream.Common;
 using System;
 using System.Configuration;
 using System.IO;

@@ -1,0 +1,14 @@
+#!/usr/bin/env bash
+# Builds the solution and runs the xunit tests under Mono; prints "P passed, F failed".
+set -uo pipefail
+cd "$(dirname "$0")/.."
+dotnet build XStream.slnx -nologo -v q || { echo "0 passed, 1 failed"; exit 1; }
+runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+out=$(cd tests/bin/Debug/net48 && MONO_IOMAP=all mono "$runner" Tests.dll -noappdomain 2>&1)
+rc=$?
+echo "$out"
+line=$(echo "$out" | grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' | tail -1)
+read -r total errors failed skipped <<<"$(echo "$line" | grep -oE '[0-9]+' | tr '\n' ' ')"
+if [ -z "${total:-}" ]; then echo "0 passed, 1 failed"; exit 1; fi
+echo "$((total - errors - failed - skipped)) passed, $((errors + failed)) failed"
+[ "$rc" -eq 0 ] && [ "$((errors + failed))" -eq 0 ]
