@@ -13,7 +13,6 @@ namespace LordeVan.XStream.Library
 	using Utilities;
 	using Utilities.CloudUtils;
 	using Utilities.Database;
-	using LordeVan.XStream.Resources.Resources;
 	using Microsoft.Win32;
 	using System.IO;
 
