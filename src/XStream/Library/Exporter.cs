@@ -4,8 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
 
-using LordeVan.Library;
-using LordeVan.Library.Credentials.Impl;
 using LordeVan.Utilities.General;
 using LordeVan.XStream.Interfaces;
 
@@ -221,7 +219,7 @@ namespace LordeVan.XStream.Library
             {
                 _log.Info($"{Thread.CurrentThread.Name} {nameof(PluginExportQueue)} - Enter");
 
-                QueuePluginFactories testExportConfigFactories = PluginHostProvider.QueuePluginFactories;
+                var testExportConfigFactories = PluginHostProvider.QueuePluginFactories;
                 // Without loaded plugin factories the entry is completed with an error message
                 // instead of being left pending.
                 if (PluginHostProvider.QueuePluginFactories == null)

@@ -21,6 +21,44 @@ namespace LordeVan.XStream.Library
         private static readonly notLog4Net _log = new notLog4Net(typeof (GeneralUtility));
 
         /// <summary>
+        /// The ActionType of queue entries and the ExportType of recurring exports. The values
+        /// the code names are 7, 8, 11-14, 16 and 17; the others are numbered after them.
+        /// </summary>
+        public enum ActionTypes
+        {
+            CardinalASNUpdate = 5,
+            CardinalLoadedUpdate = 6,
+            CardinalServiceOrdersUpdate = 7,
+            RRDonnellyUpdate = 8,
+            RRDonnelly_POA_Update = 9,
+            RRDonnelly_Delivery_POD_Update = 10,
+            CheckCodeVersion = 11,
+            Plugin = 12,
+            PluginExport = 12,
+            SynoLin = 13,
+            GenericBatchDelimited = 14,
+            EDIUpdate = 15,
+            StoredProcedureXSBT = 16,
+            RunCommand = 17,
+            FileMover = 18,
+            PostingTool = 19,
+            QueuePostProcesor = 20,
+            HttpPost = 21,
+            PluginUpdate = 22,
+            WebPushNotification = 23,
+            ExportToQuickBooks = 24
+        }
+
+        /// <summary>
+        /// Status values stored with a queue entry's result.
+        /// </summary>
+        public enum Status
+        {
+            SettingTest = 1,
+            QueueWarning = 2
+        }
+
+        /// <summary>
         /// Takes a config element, saves it as CustomSettings.config and reloads custom appsettings
         /// into the application.
         /// </summary>
@@ -57,10 +95,18 @@ namespace LordeVan.XStream.Library
         }
 
         /// <summary>
+        /// A blank value gives defaultValue.
+        /// </summary>
+        public static bool ParseStringToBool(String value, bool defaultValue, bool blnThrowErrors)
+        {
+            return String.IsNullOrWhiteSpace(value) ? defaultValue : LordeVan.Utilities.General.GeneralUtility.ParseStringToBool(value, blnThrowErrors);
+        }
+
+        /// <summary>
         /// Returns local time shifted by the database server's offset; on any failure the plain
         /// local time is returned instead.
         /// </summary>
-        public static DateTime CxtNow()
+        public static DateTime SyradexNow()
         {
             DateTime dtVal = DateTime.Now;
             try

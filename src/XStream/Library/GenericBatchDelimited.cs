@@ -1,14 +1,7 @@
 using CsvHelper;
 using CsvHelper.Configuration;
-using CXtractorLogger.Filters;
-using LordeVan.BLL;
-using LordeVan.DataAccess;
-using LordeVan.DataAccess.Utilities;
-using LordeVan.ServicesCore.Interfaces;
-using LordeVan.Utilities.ConfigUtility;
-using LordeVan.Utilities.CsvUtility;
+using CsvConfiguration = CsvHelper.Configuration.Configuration;
 using LordeVan.Utilities.General;
-using LordeVan.XStream.InformationServices;
 using LordeVan.XStream.Interfaces;
 using LordeVan.XStream.Library.Tools.FileMoverUtility;
 using Ionic.Zip;

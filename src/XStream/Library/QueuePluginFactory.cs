@@ -1,5 +1,3 @@
-using LordeVan.DataAccess;
-using LordeVan.XStream.InformationServices;
 using LordeVan.XStream.Interfaces;
 using System;
 using System.Collections.Generic;

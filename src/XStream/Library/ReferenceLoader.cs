@@ -16,13 +16,9 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using LordeVan.XStream.Library.External.Processors;
 using System.Net.Security;
 using HttpUtility = LordeVan.Utilities.General.HttpUtility;
-using LordeVan.Utilities.Email;
-using WebPush;
 using System.Web;
-using LordeVan.XStream.Library.External;
 
 namespace LordeVan.XStream.Library
 {

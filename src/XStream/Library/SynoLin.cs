@@ -1,12 +1,5 @@
 using CsvHelper;
 using CsvHelper.Configuration;
-using CXtractorLogger.Filters;
-using LordeVan.BLL;
-using LordeVan.DataAccess;
-using LordeVan.DataAccess.Utilities;
-using LordeVan.ServicesCore.Interfaces;
-using LordeVan.Utilities.ConfigUtility;
-using LordeVan.Utilities.CsvUtility;
 using LordeVan.Utilities.General;
 using Ionic.Zip;
 using log4net;

@@ -1,8 +1,4 @@
-using LordeVan.CommonLibrary;
-using LordeVan.CommonLibrary.ExtensionMethods;
-using LordeVan.DesktopWeb.Models;
 using LordeVan.XStream.Library.Internal;
-using LordeVan.XStream.Models.AssistedDispatch;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -354,7 +350,7 @@ namespace LordeVan.XStream.Library.Internal {
                 var paraList = new List<Parameter>();
                 paraList.Add(new Parameter("@IsActive", System.Data.SqlDbType.VarChar, "1"));
 
-                var dbAccess = new LordeVan.XStream.Library.Internal.CxtbllAccess();
+                var dbAccess = new LordeVan.XStream.Library.CxtbllAccess();
                 // Only the first result table of the procedure is read.
                 using (var rd = dbAccess.FetchSP(spProc, paraList).Tables[0])
                 {
@@ -411,7 +407,7 @@ namespace LordeVan.XStream.Library.Internal {
                 paraList.Add(new Parameter("@SoapAction", System.Data.SqlDbType.VarChar, tableName, 50));
                 paraList.Add(new Parameter("@URL", System.Data.SqlDbType.VarChar, URL, 1000));
                 paraList.Add(new Parameter("@ConfigType", System.Data.SqlDbType.VarChar, "AD", 15));
-                var dbAccess = new LordeVan.XStream.Library.Internal.CxtbllAccess();
+                var dbAccess = new LordeVan.XStream.Library.CxtbllAccess();
                 dbAccess.FetchSP(spProc, paraList);
             }
             catch (Exception ex)

@@ -1,7 +1,5 @@
-using LordeVan.XStream.Library.Internal.Tools;
 using LordeVan.XStream.Library.Tools;
 using Microsoft.Practices.EnterpriseLibrary.TransientFaultHandling;
-using PushSharp.Core;
 using System;
 using System.Collections.Concurrent;
 using System.Configuration;

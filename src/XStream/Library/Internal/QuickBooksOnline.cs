@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using LordeVan.Utilities.DatabaseUtility;
 using LordeVan.XStream.Library.Tools;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using LordeVan.Utilities.General;
-using static LordeVan.Utilities.General.GeneralUtility;
+using static LordeVan.XStream.Library.GeneralUtility;
 
 namespace LordeVan.XStream.Library.Internal
 {

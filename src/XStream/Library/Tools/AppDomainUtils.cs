@@ -1,4 +1,3 @@
-using LordeVan.XStream.Library.Executers;
 using LordeVan.XStream.Library.Internal;
 using log4net.Appender;
 using System;

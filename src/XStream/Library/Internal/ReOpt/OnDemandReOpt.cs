@@ -1,4 +1,3 @@
-using LordeVan.DBAccess;
 using LordeVan.Utilities.Database;
 using LordeVan.XStream.Library.Internal.SMSNotifications;
 using System;

@@ -114,7 +114,7 @@ namespace LordeVan.XStream.Library.Internal.SMSNotifications
                 {
                     // The token is computed once for all recipients and URL-encoded because Base64
                     // output can contain '+', '/' and '='.
-                    string ciphertextPassword = HttpUtility.UrlEncode(CalculateHash(syradexID, SALT));
+                    string ciphertextPassword = System.Web.HttpUtility.UrlEncode(CalculateHash(syradexID, SALT));
 
                     //Multiple recipients are separated by a semicolon.
                     string[] recipients = smsTo.Split(';');

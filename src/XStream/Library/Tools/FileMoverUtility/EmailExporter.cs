@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using SyradexGeneral;
-using SyradexUtilities;
 
 namespace LordeVan.XStream.Library.Tools.FileMoverUtility
 {

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using LordeVan.Library.Log;
 
 namespace LordeVan.XStream.Library.Tools.FileMoverUtility
 {

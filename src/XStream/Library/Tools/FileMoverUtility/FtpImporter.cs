@@ -1,4 +1,3 @@
-using Chilkat;
 using log4net;
 using System;
 using System.Collections.Generic;

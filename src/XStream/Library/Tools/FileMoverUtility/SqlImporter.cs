@@ -8,9 +8,6 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using CsvHelper;
 using CsvHelper.Configuration;
-using LordeVan.CXTDBAccess;
-using LordeVan.Utilities.Config;
-using LordeVan.XStream.Library.OnBoard;
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -345,8 +342,7 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
             using (var csvWriter = new CsvWriter(writer))
             {
                 csvWriter.Configuration.Delimiter = _csvDelimiter;
-                csvWriter.Configuration.TrimHeaders = _csvTrimHeaders;
-                csvWriter.Configuration.TrimFields = _csvTrimFields;
+                csvWriter.Configuration.TrimOptions = _csvTrimHeaders || _csvTrimFields ? TrimOptions.Trim : TrimOptions.None;
                 csvWriter.Configuration.HasHeaderRecord = _csvIncludeHeader;
 
                 // The header is written by hand from column names, because no record type is

@@ -1,0 +1,112 @@
+using System;
+
+namespace LordeVan.XStream.Library.Internal
+{
+    // The processors the internal providers hand their work to. Their jobs come with the issues
+    // named below.
+
+    public class AuditTrail
+    {
+        public void Process(int maxParallelism)
+        {
+            throw new NotImplementedException("AuditTrail comes with issue #9.");
+        }
+    }
+
+    public class StoredProcedure
+    {
+        public void Process()
+        {
+            throw new NotImplementedException("StoredProcedure comes with issue #9.");
+        }
+    }
+
+    public class DatabaseExecution
+    {
+        public void Process(string sql)
+        {
+            throw new NotImplementedException("DatabaseExecution comes with issue #9.");
+        }
+    }
+
+    public class SubscriptionsProcessor
+    {
+        public void Process()
+        {
+            throw new NotImplementedException("SubscriptionsProcessor comes with issue #9.");
+        }
+    }
+
+    public class StatusAlertProcessor
+    {
+        public StatusAlertProcessor(string profileSettings, string smsNotificationsUrl, int smsNotificationsUrlTimeout)
+        {
+        }
+
+        public void Process()
+        {
+            throw new NotImplementedException("StatusAlertProcessor comes with issue #9.");
+        }
+    }
+
+    public class PushNotificationsProcessor : IDisposable
+    {
+        public PushNoficationsCerts pncs;
+
+        public void Process()
+        {
+            throw new NotImplementedException("PushNotificationsProcessor comes with issue #10.");
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    internal static class PushNotificationSettings
+    {
+        public static string PushNotificationsCertExpires => throw new NotImplementedException("PushNotificationSettings comes with issue #10.");
+        public static string PushNotificationsAppleCertPath => throw new NotImplementedException("PushNotificationSettings comes with issue #10.");
+        public static string PushNotificationsAppleCert => throw new NotImplementedException("PushNotificationSettings comes with issue #10.");
+        public static string PushNotificationsAppleCertNsm3 => throw new NotImplementedException("PushNotificationSettings comes with issue #10.");
+    }
+
+    public class ReoptimizationProcessor
+    {
+        public ReoptimizationProcessor(int maxParallelism, string profileSettings)
+        {
+        }
+
+        public void Process()
+        {
+            throw new NotImplementedException("ReoptimizationProcessor comes with issue #11.");
+        }
+    }
+
+    public class PostProcess
+    {
+        /// <summary>What changed a table row; TableUpdate is a change seen by comparing rows.</summary>
+        public enum TriggerType
+        {
+            INSERT,
+            UPDATE,
+            DELETE,
+            TableUpdate
+        }
+
+        public PostProcess(string profileSettings)
+        {
+        }
+
+        public void Process(int maxParallelism)
+        {
+            throw new NotImplementedException("PostProcess comes with issue #11.");
+        }
+    }
+
+    /// <summary>The instance profile as spXS_GetProfile returns it.</summary>
+    public class ProfileSettings
+    {
+        public bool IsQboEnabled { get; set; }
+    }
+}
