@@ -37,7 +37,11 @@ CREATE TABLE tblRecurringExports (
     PluginExportPKID int,
     NextRun timestamp NOT NULL DEFAULT localtimestamp,
     RecurrenceMinutes int NOT NULL DEFAULT 1440,
-    Active boolean NOT NULL DEFAULT true
+    Active boolean NOT NULL DEFAULT true,
+    LastRun timestamp,
+    LastAttempted timestamp,
+    FailedAttempts int NOT NULL DEFAULT 0,
+    LastResult text
 );
 
 CREATE TABLE tblQueue (
@@ -57,6 +61,10 @@ CREATE TABLE tblQueue (
     LastAttempted timestamp,
     LockTime timestamp,
     LastResult text,
+    FirstAttempted timestamp,
+    Status int,
+    StatusLevel int,
+    StatusCode int,
     CompletedTime timestamp
 );
 

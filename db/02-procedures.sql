@@ -50,7 +50,7 @@ AS $$
 $$ LANGUAGE sql;
 
 -- Every parameter is optional: callers filter by ConfigType, or by ActionTypes with a limit.
-CREATE FUNCTION spGetPendingQueueEntries(ConfigType text DEFAULT NULL, ActionTypes int DEFAULT NULL, LimitByBeginProcessingTime boolean DEFAULT false, "Limit" int DEFAULT NULL)
+CREATE FUNCTION spGetPendingQueueEntries(ConfigType text DEFAULT NULL, ActionTypes int DEFAULT NULL, LimitByBeginProcessingTime boolean DEFAULT false, "limit" int DEFAULT NULL)
 RETURNS TABLE ("QueueID" int, "OrderID" numeric, "ActionType" int, "ConfigType" text, "ContentType" text, "Data" text, "URL" text,
                "SoapAction" text, "RemoteUsername" text, "RemotePassword" text, "AddedToQueueTime" timestamp,
                "BeginProcessingTime" timestamp, "NumAttempts" int, "LastAttempted" timestamp, "LastResult" text, "CurrentTime" timestamp)

@@ -140,7 +140,7 @@ namespace SqlServerStandIn
             for (int i = 0; i < values.Count; i++)
             {
                 string pname = "p" + i;
-                args.Add(values[i].Name.Length > 0 ? values[i].Name.TrimStart('@').ToLowerInvariant() + " => @" + pname : "@" + pname);
+                args.Add(values[i].Name.Length > 0 ? "\"" + values[i].Name.TrimStart('@').ToLowerInvariant() + "\" => @" + pname : "@" + pname);
                 pars.Add(values[i].ToNpgsql(pname));
             }
             string call = "SELECT * FROM " + SqlRewriter.ProcName(proc) + "(" + string.Join(", ", args) + ")";
@@ -312,7 +312,7 @@ namespace SqlServerStandIn
                     .Select(a =>
                     {
                         Match named = Regex.Match(a, @"^@(\w+)\s*=\s*(.*)$", RegexOptions.Singleline);
-                        return named.Success ? named.Groups[1].Value.ToLowerInvariant() + " => " + Literal(named.Groups[2].Value) : Literal(a);
+                        return named.Success ? "\"" + named.Groups[1].Value.ToLowerInvariant() + "\" => " + Literal(named.Groups[2].Value) : Literal(a);
                     });
                 return "SELECT * FROM " + ProcName(m.Groups["name"].Value) + "(" + string.Join(", ", args) + ")";
             }

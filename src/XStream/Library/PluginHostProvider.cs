@@ -522,6 +522,7 @@ namespace LordeVan.XStream.Library
 								if (loadedAssemb == null)
 								{
 									loadedAssemb = Assembly.Load(image);
+									AppDomain.CurrentDomain.SetData("rawbytes:" + loadedAssemb.FullName, image);
 								}
 
 								plugin = new PluginAssemblyHost(loadedAssemb, updated);

@@ -596,7 +596,10 @@ namespace LordeVan.XStream.Library
                         // Reads the loaded image through the non-public GetRawBytes method by
                         // reflection. If the method is missing, Invoke throws and the catch leaves
                         // the flag false.
-                        byte[] bytes = (byte[])pluginAssembly.GetType().GetMethod("GetRawBytes", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(pluginAssembly, null);
+                        MethodInfo getRawBytes = pluginAssembly.GetType().GetMethod("GetRawBytes", BindingFlags.Instance | BindingFlags.NonPublic);
+                        // Mono has no GetRawBytes; there the image kept when the plugin was loaded
+                        // is hashed.
+                        byte[] bytes = getRawBytes != null ? (byte[])getRawBytes.Invoke(pluginAssembly, null) : (byte[])domain.GetData("rawbytes:" + pluginAssembly.FullName);
                         string hashKey = getHash256(bytes);
 
                         // The comparison is ordinal and case-sensitive, so the stored hash must

@@ -58,7 +58,12 @@ namespace LordeVan.XStream.Library.Tools
         {
             // Per-domain processor time and survived memory are only readable after monitoring is
             // switched on, and once on it cannot be switched off for the process.
-            System.AppDomain.MonitoringIsEnabled = true;
+            // Mono does not implement domain monitoring; its samples then read zero.
+            try
+            {
+                System.AppDomain.MonitoringIsEnabled = true;
+            }
+            catch (NotImplementedException) { }
 
             // Sampling must be strictly shorter than logging so that at least one sample is
             // collected per report window; for example, a 30 second sampling interval with a 300
@@ -894,7 +899,7 @@ namespace LordeVan.XStream.Library.Tools
                 childDomain.SetData("pluginId", pluginId);
                 childDomain.SetData("domainName", domainName);
                 childDomain.SetData("pluginPKID", pluginPKID);
-                childDomain.SetData("cxtID", cxtID);
+                childDomain.SetData("syradexID", cxtID);
                 childDomain.SetData("serviceDBs", serviceDBs);
                 childDomain.SetData("isHosted", isHosted);
 
@@ -1000,7 +1005,7 @@ namespace LordeVan.XStream.Library.Tools
                 childDomain.SetData("connectionstring", connectionString);
                 childDomain.SetData("instance", instance);
                 childDomain.SetData("pluginPKID", pluginPKID);
-                childDomain.SetData("cxtID", cxtID);
+                childDomain.SetData("syradexID", cxtID);
                 childDomain.SetData("serviceDBs", serviceDBs);
 
                 PluginUpdateProvider pluginUpdate = new PluginUpdateProvider();
@@ -1180,7 +1185,7 @@ namespace LordeVan.XStream.Library.Tools
                 childDomain.SetData("threadName", threadName);
                 childDomain.SetData("internalProvider", internalProvider);
                 childDomain.SetData("connectionString", connectionString);
-                childDomain.SetData("cxtID", cxtID);
+                childDomain.SetData("syradexID", cxtID);
                 childDomain.SetData("serviceDBs", serviceDBs);
                 childDomain.SetData("isHosted", isHosted);
                 childDomain.SetData("MaxParallelism_PostProcess", MaxParallelism_PostProcess);
