@@ -3,8 +3,10 @@
 set -uo pipefail
 cd "$(dirname "$0")/.."
 dotnet build XStream.slnx -nologo -v q || { echo "0 passed, 1 failed"; exit 1; }
-runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-out=$(cd tests/bin/Debug/net48 && MONO_IOMAP=all mono "$runner" Tests.dll -noappdomain 2>&1)
+# The runner sits beside the tests, so the AppDomains the engine creates (based on the runner's
+# folder) find the tests' assemblies.
+cp "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/* tests/bin/Debug/net48/
+out=$(cd tests/bin/Debug/net48 && MONO_IOMAP=all mono xunit.console.exe Tests.dll -noappdomain 2>&1)
 rc=$?
 echo "$out"
 line=$(echo "$out" | grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' | tail -1)

@@ -120,6 +120,13 @@ namespace LordeVan.XStream.Engine
                 }
             }
             _log.Info("XStream stopping.");
+            DateTime deadline = DateTime.UtcNow.AddSeconds(30);
+            var running = new List<Thread>(workThreads.GetAllItemsFromInstanceList());
+            running.AddRange(iu.instanceThreads.GetAllItemsFromInstanceList());
+            foreach (Thread thread in running)
+            {
+                if (thread.IsAlive) thread.Join(TimeSpan.FromTicks(Math.Max(0, (deadline - DateTime.UtcNow).Ticks)));
+            }
             au.Close();
         }
 
