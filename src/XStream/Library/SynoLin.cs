@@ -88,9 +88,9 @@ namespace LordeVan.XStream.Library
                 string strTempPath = Path.GetTempPath();
                 // File paths below are built by concatenation, so the temp path must end in a
                 // separator.
-                if (!strTempPath.EndsWith(@"\"))
+                if (!strTempPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    strTempPath += @"\";
+                    strTempPath += Path.DirectorySeparatorChar;
                 }
 
                 Random objRandom = new Random();
@@ -302,8 +302,8 @@ namespace LordeVan.XStream.Library
             strEncryptKeyFileName = Configuration.GetSetting("KeyFileName");
             if (!string.IsNullOrEmpty(strEncryptKeyFileName))
             {
-                // The key file name is prefixed with a backslash when set.
-                strEncryptKeyFileName = @"\" + strEncryptKeyFileName;
+                // The key file name is prefixed with a directory separator when set.
+                strEncryptKeyFileName = Path.DirectorySeparatorChar + strEncryptKeyFileName;
             }
             RequireSigs = GeneralUtility.ParseStringToBool(Configuration.GetSetting("RequireSigs") ?? "1") ? "1" : "0";
             // PGP is off unless the setting says otherwise.
