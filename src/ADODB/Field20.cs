@@ -7,10 +7,9 @@ using System.Runtime.InteropServices.ComTypes;
 namespace ADODB
 {
    /// <summary>
-   /// Embedded COM interop type matched to the ADO interface by this GUID, so the GUID, DispIds and
+   /// COM interop type of the ADO interface, matched by this GUID, so the GUID, DispIds and
    /// marshaling must stay unchanged.
    /// </summary>
-   [TypeIdentifier]
    [Guid("0000054c-0000-0010-8000-00aa006d2ea4")]
    [ComImport]
    [DefaultMember("Value")]

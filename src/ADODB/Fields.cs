@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 
 namespace ADODB
 {
-   [TypeIdentifier]
    [Guid("00000564-0000-0010-8000-00aa006d2ea4")]
    [ComImport]
    public interface Fields : Fields20

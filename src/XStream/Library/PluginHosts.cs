@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using LordeVan.XStream.Interfaces;
 
@@ -43,6 +44,12 @@ namespace LordeVan.XStream.Library
         IXStreamPluginConfiguration IManagedErrorEmailPlugin.Configuration
         {
             get { return (plugin as IManagedErrorEmailPlugin)?.Configuration ?? configuration; }
+        }
+
+        event EventHandler<string> IManagedErrorEmailPlugin.ErrorEmail
+        {
+            add { if (plugin is IManagedErrorEmailPlugin managed) managed.ErrorEmail += value; }
+            remove { if (plugin is IManagedErrorEmailPlugin managed) managed.ErrorEmail -= value; }
         }
 
         public void UpdateSettings()

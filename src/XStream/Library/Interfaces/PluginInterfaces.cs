@@ -67,6 +67,9 @@ namespace LordeVan.XStream.Interfaces
     public interface IManagedErrorEmailPlugin
     {
         IXStreamPluginConfiguration Configuration { get; }
+
+        /// <summary>Raised with the text of an error to e-mail.</summary>
+        event EventHandler<string> ErrorEmail;
     }
 
     public interface IErrorEmailManager

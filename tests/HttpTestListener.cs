@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace LordeVan.XStream.Tests
+{
+    /// <summary>
+    /// An HTTP listener on 127.0.0.1 that records every request and answers with the status and body
+    /// that Respond gives (200 and an empty body by default).
+    /// </summary>
+    public sealed class HttpTestListener : IDisposable
+    {
+        public class Request
+        {
+            public string Method, Path, Body;
+            public NameValueCollectionCopy Headers;
+        }
+
+        public class NameValueCollectionCopy : Dictionary<string, string>
+        {
+            public NameValueCollectionCopy() : base(StringComparer.OrdinalIgnoreCase) { }
+        }
+
+        private readonly HttpListener listener = new HttpListener();
+        public readonly List<Request> Requests = new List<Request>();
+        public Func<Request, Tuple<int, string>> Respond = r => Tuple.Create(200, "");
+        public readonly string Url;
+
+        public HttpTestListener()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Url = "http://127.0.0.1:" + port + "/";
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        private void Serve()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = listener.GetContext(); } catch { return; }
+                var request = new Request { Method = context.Request.HttpMethod, Path = context.Request.Url.PathAndQuery, Headers = new NameValueCollectionCopy() };
+                foreach (string key in context.Request.Headers.AllKeys) request.Headers[key] = context.Request.Headers[key];
+                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) request.Body = reader.ReadToEnd();
+                lock (Requests) Requests.Add(request);
+                Tuple<int, string> answer = Respond(request);
+                byte[] body = Encoding.UTF8.GetBytes(answer.Item2 ?? "");
+                context.Response.StatusCode = answer.Item1;
+                context.Response.ContentLength64 = body.Length;
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+        }
+    }
+}
