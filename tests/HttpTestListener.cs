@@ -55,6 +55,7 @@ namespace LordeVan.XStream.Tests
                 Tuple<int, string> answer = Respond(request);
                 byte[] body = Encoding.UTF8.GetBytes(answer.Item2 ?? "");
                 context.Response.StatusCode = answer.Item1;
+                if (answer.Item2 != null && answer.Item2.StartsWith("<")) context.Response.ContentType = "text/xml; charset=utf-8";
                 context.Response.ContentLength64 = body.Length;
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();

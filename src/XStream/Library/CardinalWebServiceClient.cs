@@ -600,7 +600,7 @@ namespace LordeVan.XStream.Library
                     int minuteDriftOffset = Math.Abs(offsetMinute % 60);
                     int hourDriftOffset = offsetMinute / 60;
 
-                    string offsetMinuteAsStr = string.Format("{0}:{1}", hourDriftOffset.ToString(), minuteDriftOffset.ToString().PadLeft(2, '0'));
+                    string offsetMinuteAsStr = string.Format("{0}{1}:{2}", offsetMinute < 0 ? "-" : "+", Math.Abs(hourDriftOffset).ToString().PadLeft(2, '0'), minuteDriftOffset.ToString().PadLeft(2, '0'));
                     stringDateToParse += offsetMinuteAsStr;
 
                    
