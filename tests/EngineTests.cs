@@ -288,10 +288,10 @@ namespace LordeVan.XStream.Tests
         }
 
         [Fact]
-        public void XStream_exe_imports_plugins_runs_queue_exports_reports_usage_and_stops_cleanly()
+        public void XStream_exe_imports_plugins_runs_queue_exports_and_providers_reports_usage_and_stops_cleanly()
         {
             string dir = NewDirectory();
-            string engine = EngineCopy(dir, "DoWorkInterval_MS", "300", "AppDomainsSamplingInterval_SEC", "1", "AppDomainsLoggingInterval_SEC", "2", "InternalProviders", "");
+            string engine = EngineCopy(dir, "DoWorkInterval_MS", "300", "AppDomainsSamplingInterval_SEC", "1", "AppDomainsLoggingInterval_SEC", "2", "InternalProviders", "AuditTrailProvider=500");
             string plugin = TestPlugins.Build(Path.Combine(engine, "Plugins"), out string version);
             string outFile = Path.Combine(dir, "out.txt");
             var output = new System.Text.StringBuilder();
@@ -302,9 +302,11 @@ namespace LordeVan.XStream.Tests
             string configType = "E" + Guid.NewGuid().ToString("N").Substring(0, 8);
             Db().FetchNonSP(string.Format("INSERT INTO tblImportExportConfig (ConfigType, ConfigXML, PluginExportType, PluginExportPKID) VALUES ('{0}', '{1}', 'TESTQUEUE', {2})", configType, Settings(outFile), pkid));
             int entry = AddQueueEntry(configType);
+            int change = Convert.ToInt32(Scalar("INSERT INTO tblAuditPending (OrderID, TableName, FieldName) VALUES (1, 'tblOrder', 'Status') RETURNING PKID"));
 
             Assert.True(WaitFor(() => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = " + entry)), output.ToString());
             Assert.StartsWith("queue " + entry + " " + version, File.ReadAllLines(outFile).Single());
+            Assert.True(WaitFor(() => (long)Scalar("SELECT count(*) FROM tblAuditTrail WHERE PendingPKID = " + change) == 1), output.ToString());
             string usageLog = Path.Combine(engine, "logs", "AppDomainUtils.log");
             Assert.True(WaitFor(() => File.Exists(usageLog) && File.ReadAllText(usageLog).Contains("LogData - start")), output.ToString());
             StopEngine(process);

@@ -5,50 +5,6 @@ namespace LordeVan.XStream.Library.Internal
     // The processors the internal providers hand their work to. Their jobs come with the issues
     // named below.
 
-    public class AuditTrail
-    {
-        public void Process(int maxParallelism)
-        {
-            throw new NotImplementedException("AuditTrail comes with issue #9.");
-        }
-    }
-
-    public class StoredProcedure
-    {
-        public void Process()
-        {
-            throw new NotImplementedException("StoredProcedure comes with issue #9.");
-        }
-    }
-
-    public class DatabaseExecution
-    {
-        public void Process(string sql)
-        {
-            throw new NotImplementedException("DatabaseExecution comes with issue #9.");
-        }
-    }
-
-    public class SubscriptionsProcessor
-    {
-        public void Process()
-        {
-            throw new NotImplementedException("SubscriptionsProcessor comes with issue #9.");
-        }
-    }
-
-    public class StatusAlertProcessor
-    {
-        public StatusAlertProcessor(string profileSettings, string smsNotificationsUrl, int smsNotificationsUrlTimeout)
-        {
-        }
-
-        public void Process()
-        {
-            throw new NotImplementedException("StatusAlertProcessor comes with issue #9.");
-        }
-    }
-
     public class PushNotificationsProcessor : IDisposable
     {
         public PushNoficationsCerts pncs;
