@@ -65,7 +65,8 @@ CREATE TABLE tblQueue (
     Status int,
     StatusLevel int,
     StatusCode int,
-    CompletedTime timestamp
+    CompletedTime timestamp,
+    PostProcessed timestamp
 );
 
 CREATE TABLE tblMailOutbox (

@@ -50,3 +50,16 @@ AS $$
     SELECT p.PKID, p.Signature FROM tblPOD p JOIN tblXSExportAuditPOD a ON a.PODPKID = p.PKID
     WHERE a.AuditID = $1 AND p.Signature IS NOT NULL ORDER BY p.PKID
 $$ LANGUAGE sql;
+
+-- QueuePostProcessorTool: the completed entries (of a ConfigType, or all) not yet post-processed.
+CREATE FUNCTION spXS_GetCompletedQueueEntries(ConfigType text DEFAULT NULL)
+RETURNS TABLE ("QueueID" int, "OrderID" numeric, "ActionType" int, "ConfigType" text, "CompletedTime" timestamp)
+AS $$
+    SELECT q.QueueID, q.OrderID, q.ActionType, q.ConfigType, q.CompletedTime FROM tblQueue q
+    WHERE q.CompletedTime IS NOT NULL AND q.PostProcessed IS NULL AND ($1 IS NULL OR q.ConfigType = $1)
+    ORDER BY q.QueueID
+$$ LANGUAGE sql;
+
+CREATE FUNCTION spXS_MarkQueueEntryPostProcessed(QueueID int)
+RETURNS void
+AS $$ UPDATE tblQueue q SET PostProcessed = localtimestamp WHERE q.QueueID = $1 $$ LANGUAGE sql;

@@ -33,7 +33,7 @@ namespace LordeVan.XStream.Tests
 
         internal static string Setting(string key, string value)
         {
-            return "<add key=\"" + key + "\" value=\"" + value + "\"/>";
+            return "<add key=\"" + key + "\" value=\"" + System.Security.SecurityElement.Escape(value) + "\"/>";
         }
 
         private static string AddPods(params string[] signatures)

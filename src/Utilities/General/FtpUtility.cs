@@ -145,7 +145,7 @@ namespace LordeVan.Utilities.General
         /// </summary>
         public IEnumerable<string> GetFiles(string pattern, string remoteDir)
         {
-            var regex = new Regex("^" + Regex.Escape(string.IsNullOrEmpty(pattern) ? "*" : pattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase);
+            Regex regex = Wildcard(pattern);
             using (FtpClient client = Connect(out string basePath))
             {
                 return client.GetListing(Combine(basePath, remoteDir, null))
@@ -153,6 +153,12 @@ namespace LordeVan.Utilities.General
                     .Select(i => i.Name)
                     .ToList();
             }
+        }
+
+        /// <summary>A file name pattern with * and ? wildcards, matched in any case.</summary>
+        internal static Regex Wildcard(string pattern)
+        {
+            return new Regex("^" + Regex.Escape(string.IsNullOrEmpty(pattern) ? "*" : pattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase);
         }
 
         /// <summary>

@@ -28,7 +28,8 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
 
     /// <summary>
     /// Builds the destinations that the settings name, filemover_&lt;entry&gt;_type with the entry's
-    /// other keys (filemover_&lt;entry&gt;_&lt;key&gt;), and sends each file to every one of them.
+    /// other keys (filemover_&lt;entry&gt;_&lt;key&gt;), and sends each file to every one of them. An
+    /// entry with direction "import" is a source (FileMoverTool reads it), not a destination.
     /// </summary>
     public class FileMover
     {
@@ -39,6 +40,7 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
         {
             foreach (KeyValuePair<string, Dictionary<string, string>> entry in GetEntries(configuration))
             {
+                if (IsSource(entry.Value)) continue;
                 iFileMoverExporter exporter = CreateExporter(entry.Value["type"]);
                 exporter.UpdateSettings(entry.Value);
                 exporters.Add(exporter);
@@ -67,6 +69,25 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
                 if (entry.Value.ContainsKey("type")) typed.Add(entry.Key, entry.Value);
             }
             return typed;
+        }
+
+        public static bool IsSource(Dictionary<string, string> entry)
+        {
+            return entry.ContainsKey("direction") && entry["direction"].Trim().Equals("import", StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static iFileMoverImporter CreateImporter(string type)
+        {
+            switch (type.Trim().ToLowerInvariant())
+            {
+                case "filesystem": return new LocalImporter();
+                case "ftp": return new FtpImporter();
+                case "ftpchilkat": return new FtpChilkatImporter();
+                case "sftp": return new SftpImporter();
+                case "sftpssh": return new SftpSSHImporter();
+                case "sql": return new SqlImporter();
+                default: throw new ArgumentException("Unknown FileMover source type: " + type);
+            }
         }
 
         public static iFileMoverExporter CreateExporter(string type)
