@@ -291,7 +291,12 @@ namespace LordeVan.XStream.Tests
         public void XStream_exe_imports_plugins_runs_queue_exports_and_providers_reports_usage_and_stops_cleanly()
         {
             string dir = NewDirectory();
-            string engine = EngineCopy(dir, "DoWorkInterval_MS", "300", "AppDomainsSamplingInterval_SEC", "1", "AppDomainsLoggingInterval_SEC", "2", "InternalProviders", "AuditTrailProvider=500");
+            var licensing = new HttpTestListener();
+            licensing.Respond = r => Tuple.Create(200, new string('K', 2000));
+            string certs = Directory.CreateDirectory(Path.Combine(dir, "certs")).FullName;
+            string engine = EngineCopy(dir, "DoWorkInterval_MS", "300", "AppDomainsSamplingInterval_SEC", "1", "AppDomainsLoggingInterval_SEC", "2",
+                "InternalProviders", "AuditTrailProvider=500;ApplePushNotificationCertificationProvider=60000", "nextstopLicensingDomain", licensing.Url.Substring(7).TrimEnd('/'),
+                "PushNotificationsAppleCertPath", certs);
             string plugin = TestPlugins.Build(Path.Combine(engine, "Plugins"), out string version);
             string outFile = Path.Combine(dir, "out.txt");
             var output = new System.Text.StringBuilder();
@@ -307,6 +312,8 @@ namespace LordeVan.XStream.Tests
             Assert.True(WaitFor(() => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = " + entry)), output.ToString());
             Assert.StartsWith("queue " + entry + " " + version, File.ReadAllLines(outFile).Single());
             Assert.True(WaitFor(() => (long)Scalar("SELECT count(*) FROM tblAuditTrail WHERE PendingPKID = " + change) == 1), output.ToString());
+            Assert.True(WaitFor(() => File.Exists(Path.Combine(certs, "ApplePushNSM3.p12"))), output.ToString());
+            licensing.Dispose();
             string usageLog = Path.Combine(engine, "logs", "AppDomainUtils.log");
             Assert.True(WaitFor(() => File.Exists(usageLog) && File.ReadAllText(usageLog).Contains("LogData - start")), output.ToString());
             StopEngine(process);

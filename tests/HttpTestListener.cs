@@ -17,6 +17,7 @@ namespace LordeVan.XStream.Tests
         public class Request
         {
             public string Method, Path, Body;
+            public byte[] BodyBytes;
             public NameValueCollectionCopy Headers;
         }
 
@@ -30,12 +31,16 @@ namespace LordeVan.XStream.Tests
         public Func<Request, Tuple<int, string>> Respond = r => Tuple.Create(200, "");
         public readonly string Url;
 
-        public HttpTestListener()
+        /// <summary>On the given port, or a free one.</summary>
+        public HttpTestListener(int port = 0)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            if (port == 0)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
             Url = "http://127.0.0.1:" + port + "/";
             listener.Prefixes.Add(Url);
             listener.Start();
@@ -50,7 +55,12 @@ namespace LordeVan.XStream.Tests
                 try { context = listener.GetContext(); } catch { return; }
                 var request = new Request { Method = context.Request.HttpMethod, Path = context.Request.Url.PathAndQuery, Headers = new NameValueCollectionCopy() };
                 foreach (string key in context.Request.Headers.AllKeys) request.Headers[key] = context.Request.Headers[key];
-                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) request.Body = reader.ReadToEnd();
+                using (var received = new MemoryStream())
+                {
+                    context.Request.InputStream.CopyTo(received);
+                    request.BodyBytes = received.ToArray();
+                    request.Body = Encoding.UTF8.GetString(request.BodyBytes);
+                }
                 lock (Requests) Requests.Add(request);
                 Tuple<int, string> answer = Respond(request);
                 byte[] body = Encoding.UTF8.GetBytes(answer.Item2 ?? "");

@@ -46,7 +46,8 @@ namespace LordeVan.XStream.Library
             HttpPost = 21,
             PluginUpdate = 22,
             WebPushNotification = 23,
-            ExportToQuickBooks = 24
+            ExportToQuickBooks = 24,
+            PushNotification = 25
         }
 
         /// <summary>

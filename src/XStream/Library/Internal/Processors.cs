@@ -5,28 +5,6 @@ namespace LordeVan.XStream.Library.Internal
     // The processors the internal providers hand their work to. Their jobs come with the issues
     // named below.
 
-    public class PushNotificationsProcessor : IDisposable
-    {
-        public PushNoficationsCerts pncs;
-
-        public void Process()
-        {
-            throw new NotImplementedException("PushNotificationsProcessor comes with issue #10.");
-        }
-
-        public void Dispose()
-        {
-        }
-    }
-
-    internal static class PushNotificationSettings
-    {
-        public static string PushNotificationsCertExpires => throw new NotImplementedException("PushNotificationSettings comes with issue #10.");
-        public static string PushNotificationsAppleCertPath => throw new NotImplementedException("PushNotificationSettings comes with issue #10.");
-        public static string PushNotificationsAppleCert => throw new NotImplementedException("PushNotificationSettings comes with issue #10.");
-        public static string PushNotificationsAppleCertNsm3 => throw new NotImplementedException("PushNotificationSettings comes with issue #10.");
-    }
-
     public class ReoptimizationProcessor
     {
         public ReoptimizationProcessor(int maxParallelism, string profileSettings)
