@@ -295,7 +295,7 @@ namespace LordeVan.XStream.Tests
             licensing.Respond = r => Tuple.Create(200, new string('K', 2000));
             string certs = Directory.CreateDirectory(Path.Combine(dir, "certs")).FullName;
             string engine = EngineCopy(dir, "DoWorkInterval_MS", "300", "AppDomainsSamplingInterval_SEC", "1", "AppDomainsLoggingInterval_SEC", "2",
-                "InternalProviders", "AuditTrailProvider=500;ApplePushNotificationCertificationProvider=60000", "nextstopLicensingDomain", licensing.Url.Substring(7).TrimEnd('/'),
+                "InternalProviders", "AuditTrailProvider=500;PostProcessProvider=500;ApplePushNotificationCertificationProvider=60000", "nextstopLicensingDomain", licensing.Url.Substring(7).TrimEnd('/'),
                 "PushNotificationsAppleCertPath", certs);
             string plugin = TestPlugins.Build(Path.Combine(engine, "Plugins"), out string version);
             string outFile = Path.Combine(dir, "out.txt");
@@ -308,11 +308,13 @@ namespace LordeVan.XStream.Tests
             Db().FetchNonSP(string.Format("INSERT INTO tblImportExportConfig (ConfigType, ConfigXML, PluginExportType, PluginExportPKID) VALUES ('{0}', '{1}', 'TESTQUEUE', {2})", configType, Settings(outFile), pkid));
             int entry = AddQueueEntry(configType);
             int change = Convert.ToInt32(Scalar("INSERT INTO tblAuditPending (OrderID, TableName, FieldName) VALUES (1, 'tblOrder', 'Status') RETURNING PKID"));
+            int tableChange = Convert.ToInt32(Scalar("INSERT INTO tblPostProcessQueue (TableName, TriggerType, TablePKID, Inserted) VALUES ('tblWorker', 'INSERT', '1', '{}') RETURNING PKID"));
 
             Assert.True(WaitFor(() => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = " + entry)), output.ToString());
             Assert.StartsWith("queue " + entry + " " + version, File.ReadAllLines(outFile).Single());
             Assert.True(WaitFor(() => (long)Scalar("SELECT count(*) FROM tblAuditTrail WHERE PendingPKID = " + change) == 1), output.ToString());
             Assert.True(WaitFor(() => File.Exists(Path.Combine(certs, "ApplePushNSM3.p12"))), output.ToString());
+            Assert.True(WaitFor(() => (bool)Scalar("SELECT ProcessedTime IS NOT NULL FROM tblPostProcessQueue WHERE PKID = " + tableChange)), output.ToString());
             licensing.Dispose();
             string usageLog = Path.Combine(engine, "logs", "AppDomainUtils.log");
             Assert.True(WaitFor(() => File.Exists(usageLog) && File.ReadAllText(usageLog).Contains("LogData - start")), output.ToString());
