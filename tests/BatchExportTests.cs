@@ -46,7 +46,7 @@ namespace LordeVan.XStream.Tests
             return customer;
         }
 
-        private static void GenerateKeys(string publicFile, string secretFile, string passphrase)
+        internal static void GenerateKeys(string publicFile, string secretFile, string passphrase)
         {
             var generator = new RsaKeyPairGenerator();
             generator.Init(new KeyGenerationParameters(new SecureRandom(), 1024));

@@ -64,11 +64,18 @@ namespace LordeVan.XStream.Tests
                 lock (Requests) Requests.Add(request);
                 Tuple<int, string> answer = Respond(request);
                 byte[] body = Encoding.UTF8.GetBytes(answer.Item2 ?? "");
-                context.Response.StatusCode = answer.Item1;
-                if (answer.Item2 != null && answer.Item2.StartsWith("<")) context.Response.ContentType = "text/xml; charset=utf-8";
-                context.Response.ContentLength64 = body.Length;
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
+                try
+                {
+                    context.Response.StatusCode = answer.Item1;
+                    if (answer.Item2 != null && answer.Item2.StartsWith("<")) context.Response.ContentType = "text/xml; charset=utf-8";
+                    context.Response.ContentLength64 = body.Length;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+                catch (Exception)
+                {
+                    // The client gave up waiting.
+                }
             }
         }
 

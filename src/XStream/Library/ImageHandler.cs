@@ -51,7 +51,7 @@ namespace LordeVan.XStream.Library
             string sImageConvertPath = LordeVan.XStream.Library.Properties.Settings.Default.ImageConvertPath;
             // convert.exe must exist under ImageConvertPath; if it is missing, an error message is
             // returned instead of throwing.
-            if (!System.IO.File.Exists(sImageConvertPath + @"\convert.exe"))
+            if (!System.IO.File.Exists(sImageConvertPath + System.IO.Path.DirectorySeparatorChar + "convert.exe"))
             {
                 string msg1 = "ImageMagik Not found at " + sImageConvertPath;
                 _log.Error(msg1);
@@ -59,13 +59,13 @@ namespace LordeVan.XStream.Library
             }
             try
             {
-                // Paths are joined with a backslash, so strImagePath must not end in one and the
-                // type strings are used as file extensions without a dot.
-                string imgPath = strImagePath + @"\" + strImageName + "." + strImageTypeFrom;
-                string strConvertedImagePath = strImagePath + @"\" + strImageName + "." + strImageTypeTo;
+                // Paths are joined with a directory separator, so strImagePath must not end in one
+                // and the type strings are used as file extensions without a dot.
+                string imgPath = strImagePath + System.IO.Path.DirectorySeparatorChar + strImageName + "." + strImageTypeFrom;
+                string strConvertedImagePath = strImagePath + System.IO.Path.DirectorySeparatorChar + strImageName + "." + strImageTypeTo;
                 using (System.Diagnostics.Process proc = new System.Diagnostics.Process())
                 {
-                    proc.StartInfo.FileName = sImageConvertPath + @"\convert";
+                    proc.StartInfo.FileName = sImageConvertPath + System.IO.Path.DirectorySeparatorChar + "convert";
                     // The paths are wrapped in quotes so that paths containing spaces reach
                     // convert as single arguments.
                     proc.StartInfo.Arguments = "-type truecolor -quality 100 -colorspace rgb -density 72 \"" + imgPath + "\" \"" + strConvertedImagePath + "\"";
