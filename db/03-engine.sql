@@ -10,12 +10,17 @@ AS $$
     ORDER BY c.ConfigType
 $$ LANGUAGE sql;
 
+-- The first run after now of a schedule due at NextRun that runs every Minutes.
+CREATE FUNCTION xs_NextRun(NextRun timestamp, Minutes int)
+RETURNS timestamp
+AS $$ SELECT $1 + make_interval(mins => $2 * (floor(extract(epoch FROM localtimestamp - $1) / 60 / $2)::int + 1)) $$ LANGUAGE sql;
+
 -- The schedule moves on to its first run after now.
 CREATE FUNCTION spXS_UpdateNextRun(ScheduleID int, Note text DEFAULT NULL)
 RETURNS void
 AS $$
     UPDATE tblRecurringExports r
-    SET NextRun = r.NextRun + make_interval(mins => r.RecurrenceMinutes * (floor(extract(epoch FROM localtimestamp - r.NextRun) / 60 / r.RecurrenceMinutes)::int + 1)),
+    SET NextRun = xs_NextRun(r.NextRun, r.RecurrenceMinutes),
         LastRun = localtimestamp, FailedAttempts = 0, LastResult = $2
     WHERE r.ScheduleID = $1
 $$ LANGUAGE sql;

@@ -58,7 +58,7 @@ RETURNS void
 AS $$
     UPDATE tblXSStoredProcedures s
     SET LastRun = localtimestamp, LastResult = $2,
-        NextRun = s.NextRun + make_interval(mins => s.IntervalMinutes * (floor(extract(epoch FROM localtimestamp - s.NextRun) / 60 / s.IntervalMinutes)::int + 1))
+        NextRun = xs_NextRun(s.NextRun, s.IntervalMinutes)
     WHERE s.PKID = $1
 $$ LANGUAGE sql;
 
@@ -83,7 +83,7 @@ RETURNS void
 AS $$
     UPDATE tblSubscriptions s
     SET LastSent = localtimestamp,
-        NextSend = s.NextSend + make_interval(mins => s.IntervalMinutes * (floor(extract(epoch FROM localtimestamp - s.NextSend) / 60 / s.IntervalMinutes)::int + 1))
+        NextSend = xs_NextRun(s.NextSend, s.IntervalMinutes)
     WHERE s.PKID = $1
 $$ LANGUAGE sql;
 
