@@ -120,13 +120,11 @@ namespace LordeVan.XStream.Library.Internal
     public class StatusAlertProcessor
     {
         private static readonly notLog4Net _log = new notLog4Net(typeof(StatusAlertProcessor));
-        private readonly string profileSettings;
         private readonly string smsNotificationsUrl;
         private readonly int smsNotificationsUrlTimeout;
 
         public StatusAlertProcessor(string profileSettings, string smsNotificationsUrl, int smsNotificationsUrlTimeout)
         {
-            this.profileSettings = profileSettings;
             this.smsNotificationsUrl = smsNotificationsUrl;
             this.smsNotificationsUrlTimeout = smsNotificationsUrlTimeout;
         }

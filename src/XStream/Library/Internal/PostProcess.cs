@@ -105,12 +105,10 @@ namespace LordeVan.XStream.Library.Internal
     {
         private static readonly notLog4Net _log = new notLog4Net(typeof(ReoptimizationProcessor));
         private readonly int maxParallelism;
-        private readonly string profileSettings;
 
         public ReoptimizationProcessor(int maxParallelism, string profileSettings)
         {
             this.maxParallelism = maxParallelism;
-            this.profileSettings = profileSettings;
         }
 
         public void Process()
