@@ -5,7 +5,10 @@ CREATE TABLE tblProfile (
     CXTID text PRIMARY KEY,
     dbversion text NOT NULL DEFAULT '1.0',
     CompanyName text,
-    IsQboEnabled boolean NOT NULL DEFAULT false
+    IsQboEnabled boolean NOT NULL DEFAULT false,
+    AgingPeriod int,
+    StartPastDueEnforcementDay int,
+    StartCreditHoldEnforcementDay int
 );
 
 CREATE TABLE tblXSPlugins (

@@ -34,12 +34,15 @@ AS $$
     INSERT INTO tblXSPlugins (PluginID, AssemblyName, AssemblyBinary, AssemblyVersion, UpdatedBy) VALUES ($1, $2, $3, $4, $5)
 $$ LANGUAGE sql;
 
+-- Updates the plugin and queues a PluginUpdate entry (ActionType 22, OrderID the plugin's PKID), so
+-- that the engines running on this database reload its domains.
 CREATE FUNCTION spXS_UpdatePlugin(PKID int, PluginID text, AssemblyName text, AssemblyBinary bytea, AssemblyVersion text, UpdatedBy text DEFAULT 'X Stream')
 RETURNS void
 AS $$
     UPDATE tblXSPlugins
     SET PluginID = $2, AssemblyName = $3, AssemblyBinary = $4, AssemblyVersion = $5, UpdatedBy = $6, UpdatedWhen = localtimestamp
-    WHERE tblXSPlugins.PKID = $1
+    WHERE tblXSPlugins.PKID = $1;
+    INSERT INTO tblQueue (OrderID, ActionType) VALUES ($1, 22);
 $$ LANGUAGE sql;
 
 CREATE FUNCTION spGetPendingRecurringExports()

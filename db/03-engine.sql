@@ -1,13 +1,13 @@
 -- Procedures of the engine's batch and queue runs.
 
--- One row per configured queue export that has pending entries.
+-- One row per ConfigType that has pending entries, with its config columns when it has a config row.
 CREATE FUNCTION spGetExportValues()
 RETURNS TABLE ("ConfigType" text, "ConfigXML" text, "PluginExportType" text, "PluginExportPKID" int)
 AS $$
-    SELECT c.ConfigType, c.ConfigXML, c.PluginExportType, c.PluginExportPKID
-    FROM tblImportExportConfig c
-    WHERE EXISTS (SELECT 1 FROM tblQueue q WHERE q.ConfigType = c.ConfigType AND q.CompletedTime IS NULL)
-    ORDER BY c.ConfigType
+    SELECT q.ConfigType, c.ConfigXML, c.PluginExportType, c.PluginExportPKID
+    FROM (SELECT DISTINCT ConfigType FROM tblQueue WHERE CompletedTime IS NULL AND ConfigType IS NOT NULL) q
+    LEFT JOIN tblImportExportConfig c ON c.ConfigType = q.ConfigType
+    ORDER BY q.ConfigType
 $$ LANGUAGE sql;
 
 -- The first run after now of a schedule due at NextRun that runs every Minutes.

@@ -21,7 +21,20 @@ CREATE TABLE tblOrderRouteStops (
     PostalCode text,
     ArrivalTime timestamp,
     CompletedTime timestamp,
-    POD text
+    POD text,
+    BookedAmount numeric(12, 2),
+    PiecesCharge numeric(12, 2),
+    WeightCharge numeric(12, 2),
+    Rate numeric(12, 2),
+    MiscCharge1 numeric(12, 2),
+    MiscCharge2 numeric(12, 2),
+    RouteSurchargePrice numeric(12, 2),
+    Pieces int,
+    Weight numeric(12, 2),
+    MiscQty1 numeric(12, 2),
+    MiscQty2 numeric(12, 2),
+    MiscItem1 text,
+    MiscItem2 text
 );
 
 -- The stop of an RR Donnelley event (R received, P proof of arrival, D delivered).
@@ -33,7 +46,7 @@ AS $$
     FROM tblOrderRouteStops s WHERE s.PKID = $1
 $$ LANGUAGE sql;
 
--- Orders and their items (parcels), as the Cardinal updates read them.
+-- Orders and their items (parcels), as the Cardinal updates and the post-processing read them.
 CREATE TABLE tblOrder (
     OrderID numeric(18, 0) PRIMARY KEY,
     Status int,
@@ -46,7 +59,15 @@ CREATE TABLE tblOrder (
     StopStatusCode text,
     StopStatusComment text,
     CompletedTime timestamp,
-    TimeStampOffset int
+    TimeStampOffset int,
+    OriginLat numeric(9, 6),
+    OriginLon numeric(9, 6),
+    DestLat numeric(9, 6),
+    DestLon numeric(9, 6),
+    Weight numeric(12, 2),
+    ParcelLength numeric(12, 2),
+    ParcelHeight numeric(12, 2),
+    ParcelWidth numeric(12, 2)
 );
 
 CREATE TABLE tblOrderItems (

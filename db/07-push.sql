@@ -26,7 +26,7 @@ CREATE TABLE tblAttachments (
 );
 
 -- The proof of delivery attachments of an order or stop.
-CREATE FUNCTION spWebPushNotificationGetVPOD(ORDER_ID text, "TYPE" text)
+CREATE FUNCTION spWebPushNotificationGetVPOD(ORDER_ID text, TYPE text)
 RETURNS TABLE ("AttachmentID" int, "FileName" text, "S3FilePath" text)
 AS $$
     SELECT a.AttachmentID, a.FileName, a.S3FilePath FROM tblAttachments a

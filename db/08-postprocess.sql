@@ -79,6 +79,58 @@ CREATE FUNCTION spRO_GetRouteStopsForOnDemandOrder(orderid numeric)
 RETURNS TABLE ("PKID" int, "DriverID" int, "ArrivalTime" timestamp, "IsActive" int, "stopType" smallint)
 AS $$ SELECT s.PKID, s.DriverID, s.ArrivalTime, CASE WHEN s.IsActive THEN 1 ELSE 0 END, s.StopType FROM tblOrderRouteStops s WHERE s.OrderID = $1 ORDER BY s.PKID $$ LANGUAGE sql;
 
+-- The other tables post-processing follows: customers and workers (QuickBooks Online), drivers
+-- and vehicles (assisted dispatch) and an order's recurring re-rating flags.
+CREATE TABLE tblCustomer (
+    PKID serial PRIMARY KEY,
+    LocalName text, LocalAddress text, LocalState text, LocalZip text, LocalPlus4 text, LocalPhone1 text,
+    LocalPhone2 text, LocalFax text, LocalEmail text, LocalLat numeric(9, 6), LocalLon numeric(9, 6),
+    BillingAddress text, BillingAddress2 text, BillingState text, BillingZip text, BillingPlus4 text,
+    BillingPhone text, BillingFax text, BillingEmail text, BillingLat numeric(9, 6), BillingLon numeric(9, 6),
+    BillingStatus int, Notes text, BillingTerms text, UseLocalAsBilling boolean NOT NULL DEFAULT false,
+    StartPastDueEnforcementDay int, StartCreditHoldEnforcementDay int, UpdatedBy text
+);
+
+CREATE TABLE tblWorker (
+    PKID serial PRIMARY KEY,
+    LastName text, FirstName text, Address text, Address2 text, City text, Zip text, State text, Notes text,
+    Email1 text, Phone text, MobilePhone text, FaxPhone text, UpdatedBy text
+);
+
+CREATE TABLE tblOrderDrivers (
+    PKID serial PRIMARY KEY,
+    OrderID numeric(18, 0) NOT NULL,
+    DriverID int
+);
+
+CREATE TABLE tblActiveDrivers (
+    DriverID int PRIMARY KEY
+);
+
+CREATE TABLE tblDrivers (
+    DriverID int PRIMARY KEY,
+    AssistedDispatch boolean NOT NULL DEFAULT false,
+    VehicleID int
+);
+
+CREATE TABLE tblVehicles (
+    VehicleID int PRIMARY KEY,
+    MaxWeight numeric(12, 2),
+    Capacity numeric(12, 2),
+    VehicleClass text,
+    Description text
+);
+
+CREATE TABLE tblRecurringRerate (
+    PKID serial PRIMARY KEY,
+    OrderID numeric(18, 0) NOT NULL,
+    OrderActive boolean NOT NULL DEFAULT false, OrderBaseRate boolean NOT NULL DEFAULT false,
+    OrderSurcharges boolean NOT NULL DEFAULT false, OrderItems boolean NOT NULL DEFAULT false,
+    OrderReCalculateDistance boolean NOT NULL DEFAULT false, OrderAllowCharge boolean NOT NULL DEFAULT false,
+    DriverActive boolean NOT NULL DEFAULT false, DriverAllowCharge boolean NOT NULL DEFAULT false,
+    DriverAllow2 boolean NOT NULL DEFAULT false
+);
+
 -- Re-optimisation requests: a route (RouteID, PostDate) or a stop (PKID), or an on-demand order.
 CREATE TABLE tblReOptimizationRequests (
     RequestID serial PRIMARY KEY,
@@ -107,9 +159,11 @@ AS $$ SELECT RequestID, RequestType, RouteID, PostDate, PKID, OrderID FROM tblRe
 -- Stand-in for the route optimiser (not in the code): the live stops of the routes the request
 -- names (its route, the route of its stop, or the routes of its on-demand order's stops) are
 -- sequenced by time window, and the request is marked done with the number of stops sequenced.
+-- The new sequence is a write-back of the engine's: the tables' triggers do not post-process it.
 CREATE FUNCTION spRO_ReOptimize(RequestID int)
 RETURNS TABLE ("Sequenced" int)
 AS $$
+    SELECT set_config('xstream.writeback', 'on', true);
     WITH request AS (SELECT * FROM tblReOptimizationRequests r WHERE r.RequestID = $1),
     routes AS (
         SELECT r.RouteID, r.PostDate FROM request r WHERE r.RouteID IS NOT NULL

@@ -25,9 +25,14 @@ if ! as_pg "$PG_BIN/pg_ctl" -D "$PG_DIR" status >/dev/null 2>&1; then
   as_pg "$PG_BIN/pg_ctl" -D "$PG_DIR" -o "-p $PG_PORT -k /tmp -c listen_addresses=127.0.0.1" -l "$PG_DIR/log" -w start >/dev/null
 fi
 psql_do() { psql -h 127.0.0.1 -p "$PG_PORT" -U postgres -v ON_ERROR_STOP=1 -q "$@"; }
-psql_do -d postgres -c "DROP DATABASE IF EXISTS $DB WITH (FORCE)" -c "CREATE DATABASE $DB"
+psql_do -d postgres -v db="$DB" <<'SQL'
+DROP DATABASE IF EXISTS :"db" WITH (FORCE);
+CREATE DATABASE :"db";
+SQL
 for f in db/*.sql; do psql_do -d "$DB" -f "$f"; done
-psql_do -d "$DB" -c "INSERT INTO tblProfile (CXTID) VALUES ('$CXTID')"
+psql_do -d "$DB" -v cxtid="$CXTID" <<'SQL'
+INSERT INTO tblProfile (CXTID) VALUES (:'cxtid');
+SQL
 
 if ! (exec 3<>"/dev/tcp/127.0.0.1/$TDS_PORT") 2>/dev/null; then
   dotnet build stubs/SqlServer -c Release -nologo -v q -o /tmp/xstream-sqlserver >/dev/null

@@ -1,15 +1,11 @@
 using System;
 using System.Data;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Ionic.Zip;
 using LordeVan.Utilities.General;
 using LordeVan.XStream.Library;
-using Org.BouncyCastle.Bcpg;
-using Org.BouncyCastle.Bcpg.OpenPgp;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Security;
 using Xunit;
 
 namespace LordeVan.XStream.Tests
@@ -26,7 +22,7 @@ namespace LordeVan.XStream.Tests
 
         internal static void RunSingleBatch(int scheduleId)
         {
-            EngineTests.Db().FetchNonSP("UPDATE tblRecurringExports SET NextRun = localtimestamp - interval '1 minute' WHERE ScheduleID = " + scheduleId);
+            EngineTests.Sql("UPDATE tblRecurringExports SET NextRun = localtimestamp - interval '1 minute' WHERE ScheduleID = @p0", scheduleId);
             DataRow row = new HostBatchProvider().GetPendingBatches(Instance).Rows.Cast<DataRow>().Single(r => (int)r["ScheduleID"] == scheduleId);
             new HostBatchProvider().RunSingleBatch(new object[] { PLUGINTYPE.BATCH, row, Instance, "D" + scheduleId, null, "D" + scheduleId, CxtbllAccess.getConnectionString(Instance), Instance, Instance, false });
         }
@@ -41,21 +37,36 @@ namespace LordeVan.XStream.Tests
             string customer = "C" + Guid.NewGuid().ToString("N").Substring(0, 8);
             for (int i = 0; i < signatures.Length; i++)
             {
-                EngineTests.Db().FetchNonSP(string.Format("INSERT INTO tblPOD (CustID, PostDate, ExportLine, Signature) VALUES ('{0}', current_date, 'line{1}\t{0}', {2})", customer, i + 1, signatures[i] == null ? "NULL" : "'" + signatures[i] + "'"));
+                EngineTests.Sql("INSERT INTO tblPOD (CustID, PostDate, ExportLine, Signature) VALUES (@p0, current_date, @p1, @p2)", customer, "line" + (i + 1) + "\t" + customer, signatures[i]);
             }
             return customer;
         }
 
-        internal static void GenerateKeys(string publicFile, string secretFile, string passphrase)
+        /// <summary>Runs gpg with the key folder as its home and passphrase "secret"; returns its output.</summary>
+        internal static string Gpg(string home, string arguments, string input = "")
         {
-            var generator = new RsaKeyPairGenerator();
-            generator.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
-            AsymmetricCipherKeyPair pair = generator.GenerateKeyPair();
-            var secret = new PgpSecretKey(PgpSignature.DefaultCertification, PublicKeyAlgorithmTag.RsaGeneral, pair.Public, pair.Private, DateTime.UtcNow, "xstream-test", SymmetricKeyAlgorithmTag.Aes256, passphrase.ToCharArray(), null, null, new SecureRandom());
-            using (Stream file = File.Create(secretFile))
-            using (var output = new ArmoredOutputStream(file)) secret.Encode(output);
-            using (Stream file = File.Create(publicFile))
-            using (var output = new ArmoredOutputStream(file)) secret.PublicKey.Encode(output);
+            var info = new ProcessStartInfo("gpg", "--batch --homedir " + home + " --pinentry-mode loopback --passphrase secret " + arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (Process gpg = Process.Start(info))
+            {
+                gpg.StandardInput.Write(input);
+                gpg.StandardInput.Close();
+                string output = gpg.StandardOutput.ReadToEnd();
+                gpg.WaitForExit();
+                return output;
+            }
+        }
+
+        /// <summary>
+        /// A key folder with a key as gpg makes it: a signing primary key and an encryption subkey,
+        /// passphrase "secret"; public.asc holds both, secret.asc the subkey's secret alone.
+        /// </summary>
+        internal static string GenerateKeys()
+        {
+            string home = EngineTests.NewDirectory();
+            Gpg(home, "--gen-key", "Key-Type: RSA\nKey-Length: 2048\nKey-Usage: sign\nSubkey-Type: RSA\nSubkey-Length: 2048\nSubkey-Usage: encrypt\nName-Real: xstream-test\nPassphrase: secret\n%commit\n");
+            File.WriteAllText(Path.Combine(home, "public.asc"), Gpg(home, "--armor --export xstream-test"));
+            File.WriteAllText(Path.Combine(home, "secret.asc"), Gpg(home, "--armor --export-secret-subkeys xstream-test"));
+            return home;
         }
 
         private static string SynoLinSettings(string customer, string remote, string password, string extra = "")
@@ -84,11 +95,10 @@ namespace LordeVan.XStream.Tests
                 entry.Extract(bmp);
                 Assert.Equal("BM", System.Text.Encoding.ASCII.GetString(bmp.ToArray(), 0, 2));
             }
-            Assert.True((bool)EngineTests.Scalar("SELECT NextRun > localtimestamp FROM tblRecurringExports WHERE ScheduleID = " + scheduleId));
+            Assert.True((bool)EngineTests.Scalar("SELECT NextRun > localtimestamp FROM tblRecurringExports WHERE ScheduleID = @p0", scheduleId));
 
-            string keys = EngineTests.NewDirectory();
-            GenerateKeys(Path.Combine(keys, "public.asc"), Path.Combine(keys, "secret.asc"), "secret");
-            EngineTests.Db().FetchNonSP("UPDATE tblRecurringExports SET ConfigXML = '" + SynoLinSettings(customer, remote + "/pgp", "xstream", Setting("UsePGP", "yes") + Setting("KeyFileName", keys.TrimStart('/') + "/public.asc")) + "' WHERE ScheduleID = " + scheduleId);
+            string keys = GenerateKeys();
+            EngineTests.Sql("UPDATE tblRecurringExports SET ConfigXML = @p0 WHERE ScheduleID = @p1", SynoLinSettings(customer, remote + "/pgp", "xstream", Setting("UsePGP", "yes") + Setting("KeyFileName", keys.TrimStart('/') + "/public.asc")), scheduleId);
             RunSingleBatch(scheduleId);
 
             string pgpDir = Path.Combine(dir, "pgp");
@@ -97,6 +107,7 @@ namespace LordeVan.XStream.Tests
             string zipFile = Path.Combine(keys, "sigs.zip");
             pgp.Decrypt(Directory.GetFiles(pgpDir, "SIGS*.zip.pgp").Single(), Path.Combine(keys, "secret.asc"), "secret", zipFile);
             using (ZipFile zip = ZipFile.Read(zipFile)) Assert.Single(zip.Entries);
+            Assert.Equal("signed by gpg", pgp.DecryptString(Gpg(keys, "--armor --sign --encrypt -r xstream-test", "signed by gpg"), Path.Combine(keys, "secret.asc"), "secret"));
         }
 
         [Fact]
@@ -107,7 +118,7 @@ namespace LordeVan.XStream.Tests
 
             RunSingleBatch(scheduleId);
 
-            DataRow row = EngineTests.Db().FetchNonSP("SELECT NextRun > localtimestamp AS advanced, FailedAttempts, LastResult FROM tblRecurringExports WHERE ScheduleID = " + scheduleId).Tables[0].Rows[0];
+            DataRow row = EngineTests.Sql("SELECT NextRun > localtimestamp AS advanced, FailedAttempts, LastResult FROM tblRecurringExports WHERE ScheduleID = @p0", scheduleId).Tables[0].Rows[0];
             Assert.False((bool)row["advanced"]);
             Assert.Equal(1, row["FailedAttempts"]);
             Assert.Contains("530", (string)row["LastResult"]);
@@ -117,33 +128,34 @@ namespace LordeVan.XStream.Tests
         public void GenericBatchDelimited_sends_the_delimited_files_and_signature_zip_to_the_folder_and_FTP()
         {
             string name = "gbd" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string customer = AddPods(Signature);
             EngineTests.Db().FetchNonSP(@"CREATE FUNCTION " + name + @"_data(PostDate timestamp, CustID text, RequireSigs boolean) RETURNS SETOF refcursor AS $$
                 DECLARE a refcursor := 'a'; b refcursor := 'b';
                 BEGIN
-                  OPEN a FOR SELECT 'X1' AS ""FileTag"", CustID AS ""Customer"", 'first, table' AS ""Note"";
+                  OPEN a FOR SELECT 'X1' AS ""FileTag"", CustID AS ""Customer"", 'first, table' AS ""Note"", RequireSigs::text AS ""Sigs"";
                   RETURN NEXT a;
                   OPEN b FOR SELECT 'X2' AS ""FileTag"", 'second' AS ""Line"";
                   RETURN NEXT b;
                 END $$ LANGUAGE plpgsql");
-            EngineTests.Db().FetchNonSP("CREATE FUNCTION " + name + "_sigs(CustID text) RETURNS TABLE (\"PKID\" numeric, \"Signature\" text) AS $$ SELECT 77.00::numeric, '" + Signature + "'::text $$ LANGUAGE sql");
+            EngineTests.Db().FetchNonSP("CREATE FUNCTION " + name + "_sigs(CustID text) RETURNS TABLE (\"PKID\" numeric, \"Signature\" text) AS $$ SELECT 77.00::numeric, p.Signature FROM tblPOD p WHERE p.CustID = $1 $$ LANGUAGE sql");
             string folder = EngineTests.NewDirectory();
             string settings = "<appSettings>" + Setting("DestinationType", "FTP, FILESYSTEM") + Setting("FileSystemPath", folder)
                 + Setting("FtpAddress", "127.0.0.1:2121") + Setting("Login", "xstream") + Setting("Password", "xstream") + Setting("RemotePath", name)
-                + Setting("CustID", "CUST1") + Setting("DataStoredProcedure", name + "_data") + Setting("SignatureStoredProcedure", name + "_sigs")
+                + Setting("CustID", customer) + Setting("DataStoredProcedure", name + "_data") + Setting("SignatureStoredProcedure", name + "_sigs")
                 + Setting("DataFilenameFormat", "'export_xxxx.csv'") + Setting("OutputFileNameDataField", "FileTag") + Setting("RandomStringLength", "0")
-                + Setting("Delimiter", ";") + Setting("QuoteAllFields", "yes") + "</appSettings>";
+                + Setting("Delimiter", ";") + "</appSettings>";
             int scheduleId = EngineTests.AddSchedule("", 0, settings, 14);
 
             RunSingleBatch(scheduleId);
 
-            // Every table is written under the one name: the folder keeps the first, FTP the last.
-            Assert.Equal(new[] { "\"X1\";\"CUST1\";\"first, table\"" }, File.ReadAllLines(Path.Combine(folder, "export_X1.csv")));
-            Assert.Equal(new[] { "\"X2\";\"second\"" }, File.ReadAllLines(Path.Combine(FtpRoot, name, "export_X1.csv")));
-            foreach (string zipFile in new[] { Path.Combine(folder, "SIGSexport_xxxx.csv.zip"), Path.Combine(FtpRoot, name, "SIGSexport_xxxx.csv.zip") })
+            // Each table is written under its own name; unset, QuoteAllFields and RequireSignatures are on.
+            foreach (string dir in new[] { folder, Path.Combine(FtpRoot, name) })
             {
-                using (ZipFile zip = ZipFile.Read(zipFile)) Assert.Equal("77.bmp", zip.Entries.Single().FileName);
+                Assert.Equal(new[] { "\"X1\";\"" + customer + "\";\"first, table\";\"true\"" }, File.ReadAllLines(Path.Combine(dir, "export_X1.csv")));
+                Assert.Equal(new[] { "\"X2\";\"second\"" }, File.ReadAllLines(Path.Combine(dir, "export_X2.csv")));
+                using (ZipFile zip = ZipFile.Read(Path.Combine(dir, "SIGSexport_xxxx.csv.zip"))) Assert.Equal("77.bmp", zip.Entries.Single().FileName);
             }
-            Assert.True((bool)EngineTests.Scalar("SELECT NextRun > localtimestamp FROM tblRecurringExports WHERE ScheduleID = " + scheduleId));
+            Assert.True((bool)EngineTests.Scalar("SELECT NextRun > localtimestamp FROM tblRecurringExports WHERE ScheduleID = @p0", scheduleId));
         }
     }
 }

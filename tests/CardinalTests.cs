@@ -26,9 +26,9 @@ namespace LordeVan.XStream.Tests
         private static decimal AddOrder(string pod, string signature, string stopStatus = null, int offset = 60)
         {
             decimal orderId = Math.Abs(Guid.NewGuid().GetHashCode() % 100000000);
-            EngineTests.Db().FetchNonSP(string.Format("INSERT INTO tblOrder (OrderID, POD, SignatureImage, StopStatusCode, StopStatusComment, CompletedTime, TimeStampOffset) VALUES ({0}, {1}, {2}, {3}, 'refused', '2026-03-01 10:00:00', {4})",
-                orderId, pod == null ? "NULL" : "'" + pod + "'", signature == null ? "NULL" : "'" + signature + "'", stopStatus == null ? "NULL" : "'" + stopStatus + "'", offset));
-            EngineTests.Db().FetchNonSP(string.Format("INSERT INTO tblOrderItems (OrderID, LineNumber, Description, ASNBarcode, Scanned, ScanTime, PalletNumber, ManualScan, ParcelStatusCode, ParcelStatusComment) VALUES ({0}, '1', 'Invoice: 5001, box', '0000000000AB-5001', 1, '2026-03-01 09:30:00', 'P1', 2, NULL, NULL), ({0}, '2', 'Invoice: 5002, box', '0000000000AB-5002', NULL, NULL, '', NULL, 'CH12', 'damaged')", orderId));
+            EngineTests.Sql("INSERT INTO tblOrder (OrderID, POD, SignatureImage, StopStatusCode, StopStatusComment, CompletedTime, TimeStampOffset) VALUES (@p0, @p1, @p2, @p3, 'refused', '2026-03-01 10:00:00', @p4)",
+                orderId, pod, signature, stopStatus, offset);
+            EngineTests.Sql("INSERT INTO tblOrderItems (OrderID, LineNumber, Description, ASNBarcode, Scanned, ScanTime, PalletNumber, ManualScan, ParcelStatusCode, ParcelStatusComment) VALUES (@p0, '1', 'Invoice: 5001, box', '0000000000AB-5001', 1, '2026-03-01 09:30:00', 'P1', 2, NULL, NULL), (@p0, '2', 'Invoice: 5002, box', '0000000000AB-5002', NULL, NULL, '', NULL, 'CH12', 'damaged')", orderId);
             return orderId;
         }
 
@@ -97,20 +97,26 @@ namespace LordeVan.XStream.Tests
         }
 
         [Fact]
-        public void A_SOAP_fault_leaves_the_entry_failed_with_the_fault_text()
+        public void A_SOAP_fault_leaves_the_entry_failed_with_the_fault_text_also_when_a_later_line_is_sent()
         {
             using (var listener = new HttpTestListener())
             {
-                listener.Respond = r => Tuple.Create(500, Envelope("<soap:Fault><faultcode>soap:Server</faultcode><faultstring>Order not found</faultstring><detail>"
+                // Line 1 of an item activity faults, line 2 is sent.
+                listener.Respond = r => r.Body.Contains("addOrderItemActivity") && r.Body.Contains("<lineNumber>2</lineNumber>") ? Tuple.Create(200, Envelope("<ns2:addOrderItemActivityResponse xmlns:ns2=\"" + Ns + "\"/>"))
+                    : Tuple.Create(500, Envelope("<soap:Fault><faultcode>soap:Server</faultcode><faultstring>Order not found</faultstring><detail>"
                     + "<ns2:EMobileServiceException xmlns:ns2=\"http://webservice.emobile.airversent.com/\"><errorCode>E42</errorCode><message>Order not found</message></ns2:EMobileServiceException>"
                     + "</detail></soap:Fault>"));
                 string configType = Config(listener);
                 int entry = QueueExportTests.AddEntry(configType, 7, AddOrder("Pat Smith", null).ToString());
+                int activity = QueueExportTests.AddEntry(configType, 5, AddOrder("Pat Smith", null).ToString());
 
                 QueueExportTests.Export(configType);
 
-                Assert.False((bool)QueueExportTests.Entry(entry)["done"]);
-                Assert.Equal("E42 Order not found", QueueExportTests.Entry(entry)["LastResult"]);
+                foreach (int failed in new[] { entry, activity })
+                {
+                    Assert.False((bool)QueueExportTests.Entry(failed)["done"]);
+                    Assert.Equal("E42 Order not found", QueueExportTests.Entry(failed)["LastResult"]);
+                }
             }
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using LordeVan.XStream.Library;
@@ -30,9 +31,15 @@ namespace LordeVan.XStream.Tests
             return new CxtbllAccess(Instance);
         }
 
-        internal static object Scalar(string sql)
+        /// <summary>Runs the SQL with the values as its parameters @p0, @p1, ...</summary>
+        internal static DataSet Sql(string sql, params object[] values)
         {
-            return Db().FetchNonSP(sql).Tables[0].Rows[0][0];
+            return Db().FetchNonSP(sql, values.Select((v, i) => new SqlParameter("@p" + i, v ?? DBNull.Value)).ToList());
+        }
+
+        internal static object Scalar(string sql, params object[] values)
+        {
+            return Sql(sql, values).Tables[0].Rows[0][0];
         }
 
         /// <summary>Imports the plugin file as the engine start does and returns its PKID.</summary>
@@ -40,7 +47,7 @@ namespace LordeVan.XStream.Tests
         {
             CxtbllAccess.Instance = Instance;
             PluginHostProvider.ImportPluginsFromFileToDB(new[] { file }, Instance, CxtbllAccess.getConnectionString(Instance), Instance, Instance);
-            return Convert.ToInt32(Scalar("SELECT max(PKID) FROM tblXSPlugins WHERE PluginID = '" + pluginId + "'"));
+            return Convert.ToInt32(Scalar("SELECT max(PKID) FROM tblXSPlugins WHERE PluginID = @p0", pluginId));
         }
 
         internal static AppDomainUtils NewAppDomainUtils(string dir, int maxOccurrences = 0, int maxLifetime = 0)
@@ -54,13 +61,14 @@ namespace LordeVan.XStream.Tests
         internal static int AddSchedule(string pluginId, int pkid, string configXml, int exportType = 12)
         {
             int scheduleId = Math.Abs(Guid.NewGuid().GetHashCode() % 1000000);
-            Db().FetchNonSP(string.Format("INSERT INTO tblRecurringExports (ScheduleID, ExportType, ConfigType, ConfigXML, PluginExportType, PluginExportPKID, NextRun) VALUES ({0}, {1}, 'CT{0}', '{2}', '{3}', {4}, localtimestamp - interval '1 minute')", scheduleId, exportType, configXml.Replace("'", "''"), pluginId, pkid));
+            Sql("INSERT INTO tblRecurringExports (ScheduleID, ExportType, ConfigType, ConfigXML, PluginExportType, PluginExportPKID, NextRun) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, localtimestamp - interval '1 minute')",
+                scheduleId, exportType, "CT" + scheduleId, configXml, pluginId, pkid);
             return scheduleId;
         }
 
         internal static void RunBatch(AppDomainUtils au, int scheduleId, string domainName)
         {
-            Db().FetchNonSP("UPDATE tblRecurringExports SET NextRun = localtimestamp - interval '1 minute' WHERE ScheduleID = " + scheduleId);
+            Sql("UPDATE tblRecurringExports SET NextRun = localtimestamp - interval '1 minute' WHERE ScheduleID = @p0", scheduleId);
             DataRow row = new HostBatchProvider().GetPendingBatches(Instance).Rows.Cast<DataRow>().Single(r => (int)r["ScheduleID"] == scheduleId);
             au.runAppDomainPlugin(new object[] { PLUGINTYPE.BATCH, row, Instance, row["ConfigType"].ToString(), null, domainName, CxtbllAccess.getConnectionString(Instance), Instance, Instance, false });
         }
@@ -82,7 +90,7 @@ namespace LordeVan.XStream.Tests
             RunBatch(au, scheduleId, "BATCH_" + scheduleId);
 
             Assert.StartsWith("batch " + scheduleId + " " + version, File.ReadAllLines(outFile).Single());
-            Assert.True((bool)Scalar("SELECT NextRun > localtimestamp FROM tblRecurringExports WHERE ScheduleID = " + scheduleId));
+            Assert.True((bool)Scalar("SELECT NextRun > localtimestamp FROM tblRecurringExports WHERE ScheduleID = @p0", scheduleId));
             au.Close();
         }
         [Fact]
@@ -90,11 +98,11 @@ namespace LordeVan.XStream.Tests
         {
             string dir = NewDirectory();
             int pkid = ImportPlugin(TestPlugins.Build(Path.Combine(dir, "v1"), out string v1), "TESTQUEUE");
-            Assert.Equal(v1, Scalar("SELECT AssemblyVersion FROM tblXSPlugins WHERE PKID = " + pkid));
-            Assert.Equal(4L, Scalar("SELECT count(DISTINCT PluginID) FROM tblXSPlugins WHERE PluginID IN ('TESTBATCH', 'TESTALL', 'TESTQUEUE', 'TESTOLDQ')"));
+            Assert.Equal(v1, Scalar("SELECT AssemblyVersion FROM tblXSPlugins WHERE PKID = @p0", pkid));
+            Assert.Equal(4L, Scalar("SELECT count(DISTINCT PluginID) FROM tblXSPlugins WHERE AssemblyVersion = @p0 AND PluginID IN ('TESTBATCH', 'TESTALL', 'TESTQUEUE', 'TESTOLDQ')", v1));
 
             Assert.Equal(pkid, ImportPlugin(TestPlugins.Build(Path.Combine(dir, "v2"), out string v2), "TESTQUEUE"));
-            Assert.Equal(v2, Scalar("SELECT AssemblyVersion FROM tblXSPlugins WHERE PKID = " + pkid));
+            Assert.Equal(v2, Scalar("SELECT AssemblyVersion FROM tblXSPlugins WHERE PKID = @p0", pkid));
         }
 
         [Fact]
@@ -113,7 +121,7 @@ namespace LordeVan.XStream.Tests
             RunBatch(au, failing, "FAIL_" + failing);
 
             Assert.StartsWith("all " + version, File.ReadAllLines(outFile).Single());
-            DataRow row = Db().FetchNonSP("SELECT NextRun > localtimestamp AS advanced, FailedAttempts, LastResult FROM tblRecurringExports WHERE ScheduleID = " + failing).Tables[0].Rows[0];
+            DataRow row = Sql("SELECT NextRun > localtimestamp AS advanced, FailedAttempts, LastResult FROM tblRecurringExports WHERE ScheduleID = @p0", failing).Tables[0].Rows[0];
             Assert.False((bool)row["advanced"]);
             Assert.Equal(1, row["FailedAttempts"]);
             Assert.Contains("plugin broke", (string)row["LastResult"]);
@@ -122,14 +130,17 @@ namespace LordeVan.XStream.Tests
 
         internal static int AddQueueEntry(string configType, int actionType = 12)
         {
-            return Convert.ToInt32(Scalar(string.Format("INSERT INTO tblQueue (OrderID, ActionType, ConfigType) VALUES (1, {0}, '{1}') RETURNING QueueID", actionType, configType)));
+            return Convert.ToInt32(Scalar("INSERT INTO tblQueue (OrderID, ActionType, ConfigType) VALUES (1, @p0, @p1) RETURNING QueueID", actionType, configType));
         }
 
+        /// <summary>Runs the queue export on a thread named as the engine names it.</summary>
         internal static void RunQueue(AppDomainUtils au, string configType)
         {
             CxtbllAccess.Instance = Instance;
             DataRow row = new CxtbllAccess().FetchSP("spGetExportValues").Tables[0].Rows.Cast<DataRow>().Single(r => (string)r["ConfigType"] == configType);
-            au.runAppDomainPlugin(new object[] { PLUGINTYPE.QUEUE, row, Instance, configType, null, "QUEUE_" + configType, CxtbllAccess.getConnectionString(Instance), Instance, Instance, false });
+            var thread = new System.Threading.Thread(au.runAppDomainPlugin) { Name = "QUEUE_" + configType };
+            thread.Start(new object[] { PLUGINTYPE.QUEUE, row, Instance, configType, null, "QUEUE_" + configType, CxtbllAccess.getConnectionString(Instance), Instance, Instance, false });
+            thread.Join();
         }
 
         [Fact]
@@ -143,7 +154,7 @@ namespace LordeVan.XStream.Tests
             foreach (var config in new[] { new[] { "TESTQUEUE", "Q", "" }, new[] { "TESTOLDQ", "O", "" }, new[] { "TESTQUEUE", "T", "<add key=\"Throw\" value=\"bad entry\"/>" }, new[] { "TESTQUEUE", "N", "<add key=\"NonFatal\" value=\"not yet\"/>" } })
             {
                 string configType = config[1] + suffix;
-                Db().FetchNonSP(string.Format("INSERT INTO tblImportExportConfig (ConfigType, ConfigXML, PluginExportType, PluginExportPKID) VALUES ('{0}', '{1}', '{2}', {3})", configType, Settings(outFile, config[2]), config[0], ImportPlugin(file, config[0])));
+                Sql("INSERT INTO tblImportExportConfig (ConfigType, ConfigXML, PluginExportType, PluginExportPKID) VALUES (@p0, @p1, @p2, @p3)", configType, Settings(outFile, config[2]), config[0], ImportPlugin(file, config[0]));
                 entries[config[1]] = AddQueueEntry(configType);
             }
             var au = NewAppDomainUtils(dir);
@@ -153,7 +164,7 @@ namespace LordeVan.XStream.Tests
             string[] lines = File.ReadAllLines(outFile);
             Assert.Contains(lines, l => l.StartsWith("queue " + entries["Q"] + " " + version));
             Assert.Contains(lines, l => l.StartsWith("oldqueue " + entries["O"] + " " + version));
-            DataTable queue = Db().FetchNonSP("SELECT QueueID, CompletedTime IS NOT NULL AS done, NumAttempts, LastResult, FirstAttempted IS NOT NULL AS marked FROM tblQueue WHERE QueueID IN (" + string.Join(",", entries.Values) + ")").Tables[0];
+            DataTable queue = Sql("SELECT QueueID, CompletedTime IS NOT NULL AS done, NumAttempts, LastResult, FirstAttempted IS NOT NULL AS marked FROM tblQueue WHERE QueueID IN (@p0, @p1, @p2, @p3)", entries.Values.Cast<object>().ToArray()).Tables[0];
             Func<string, DataRow> entry = key => queue.Rows.Cast<DataRow>().Single(r => (int)r["QueueID"] == entries[key]);
             Assert.True((bool)entry("Q")["done"] && (bool)entry("O")["done"] && (bool)entry("Q")["marked"]);
             Assert.False((bool)entry("T")["done"]);
@@ -176,15 +187,13 @@ namespace LordeVan.XStream.Tests
             RunBatch(au, scheduleId, "RELOAD_" + scheduleId);
 
             ImportPlugin(TestPlugins.Build(Path.Combine(dir, "v2"), out string v2), "TESTBATCH");
-            int update = AddQueueEntry("PU", 22);
-            Db().FetchNonSP("UPDATE tblQueue SET OrderID = " + pkid + " WHERE QueueID = " + update);
             RunBatch(au, scheduleId, "RELOAD_" + scheduleId);
 
             string[] lines = File.ReadAllLines(outFile);
             Assert.Contains(" " + v1 + " ", lines[0]);
             Assert.Contains(" " + v2 + " ", lines[1]);
             Assert.NotEqual(lines[0].Split(' ').Last(), lines[1].Split(' ').Last());
-            Assert.True((bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = " + update));
+            Assert.True((bool)Scalar("SELECT bool_and(CompletedTime IS NOT NULL) FROM tblQueue WHERE ActionType = 22 AND OrderID = @p0", pkid));
             au.Close();
         }
 
@@ -227,7 +236,7 @@ namespace LordeVan.XStream.Tests
                 iu.runInternalThread(au, thread, Instance, 60000, 0, Instance, false, provider);
                 iu.instanceThreads.GetItemFromInstanceList(thread)?.Join();
             };
-            Func<int, bool> done = id => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = " + id);
+            Func<int, bool> done = id => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = @p0", id);
             int first = AddQueueEntry("PU", 22);
 
             run("X" + name, "NoSuchProvider");
@@ -292,6 +301,7 @@ namespace LordeVan.XStream.Tests
         {
             string dir = NewDirectory();
             var licensing = new HttpTestListener();
+            var receiver = new HttpTestListener();
             licensing.Respond = r => Tuple.Create(200, new string('K', 2000));
             string certs = Directory.CreateDirectory(Path.Combine(dir, "certs")).FullName;
             string engine = EngineCopy(dir, "DoWorkInterval_MS", "300", "AppDomainsSamplingInterval_SEC", "1", "AppDomainsLoggingInterval_SEC", "2",
@@ -303,19 +313,26 @@ namespace LordeVan.XStream.Tests
             var process = StartEngine(engine, output);
 
             Assert.True(WaitFor(() => !File.Exists(plugin)), output.ToString());
-            int pkid = Convert.ToInt32(Scalar("SELECT PKID FROM tblXSPlugins WHERE PluginID = 'TESTQUEUE' AND AssemblyVersion = '" + version + "'"));
+            int pkid = Convert.ToInt32(Scalar("SELECT PKID FROM tblXSPlugins WHERE PluginID = 'TESTQUEUE' AND AssemblyVersion = @p0", version));
             string configType = "E" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            Db().FetchNonSP(string.Format("INSERT INTO tblImportExportConfig (ConfigType, ConfigXML, PluginExportType, PluginExportPKID) VALUES ('{0}', '{1}', 'TESTQUEUE', {2})", configType, Settings(outFile), pkid));
+            string ops = configType + "@example.test";
+            Sql("INSERT INTO tblImportExportConfig (ConfigType, ConfigXML, PluginExportType, PluginExportPKID) VALUES (@p0, @p1, 'TESTQUEUE', @p2)", configType, Settings(outFile, BatchExportTests.Setting("ErrorEmailTo", ops)), pkid);
             int entry = AddQueueEntry(configType);
-            int change = Convert.ToInt32(Scalar("INSERT INTO tblAuditPending (OrderID, TableName, FieldName) VALUES (1, 'tblOrder', 'Status') RETURNING PKID"));
-            int tableChange = Convert.ToInt32(Scalar("INSERT INTO tblPostProcessQueue (TableName, TriggerType, TablePKID, Inserted) VALUES ('tblWorker', 'INSERT', '1', '{}') RETURNING PKID"));
+            int post = QueueExportTests.AddEntry("H" + configType, 21, url: receiver.Url + "in", data: "<a>posted</a>", contentType: "text/xml");
+            decimal order = PostProcessTests.NewId();
+            Sql("INSERT INTO tblOrder (OrderID, Status) VALUES (@p0, 1); UPDATE tblOrder SET Status = 2 WHERE OrderID = @p0", order);
+            string worker = Scalar("INSERT INTO tblWorker (FirstName) VALUES ('Sam') RETURNING PKID").ToString();
 
-            Assert.True(WaitFor(() => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = " + entry)), output.ToString());
+            Assert.True(WaitFor(() => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = @p0", entry)), output.ToString());
             Assert.StartsWith("queue " + entry + " " + version, File.ReadAllLines(outFile).Single());
-            Assert.True(WaitFor(() => (long)Scalar("SELECT count(*) FROM tblAuditTrail WHERE PendingPKID = " + change) == 1), output.ToString());
+            Assert.Equal("queue " + entry + " failed", Scalar("SELECT Body FROM tblMailOutbox WHERE ToEmail = @p0", ops));
+            Assert.True(WaitFor(() => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = @p0", post)), output.ToString());
+            Assert.Equal("<a>posted</a>", receiver.Requests.Single().Body);
+            Assert.True(WaitFor(() => (long)Scalar("SELECT count(*) FROM tblAuditTrail WHERE OrderID = @p0 AND FieldName = 'Status' AND OldValue = '1' AND NewValue = '2'", order) == 1), output.ToString());
             Assert.True(WaitFor(() => File.Exists(Path.Combine(certs, "ApplePushNSM3.p12"))), output.ToString());
-            Assert.True(WaitFor(() => (bool)Scalar("SELECT ProcessedTime IS NOT NULL FROM tblPostProcessQueue WHERE PKID = " + tableChange)), output.ToString());
+            Assert.True(WaitFor(() => (bool)Scalar("SELECT bool_and(ProcessedTime IS NOT NULL) FROM tblPostProcessQueue WHERE TableName = 'tblWorker' AND TablePKID = @p0", worker)), output.ToString());
             licensing.Dispose();
+            receiver.Dispose();
             string usageLog = Path.Combine(engine, "logs", "AppDomainUtils.log");
             Assert.True(WaitFor(() => File.Exists(usageLog) && File.ReadAllText(usageLog).Contains("LogData - start")), output.ToString());
             StopEngine(process);

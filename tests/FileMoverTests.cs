@@ -69,14 +69,14 @@ namespace LordeVan.XStream.Tests
                 + "OPEN b FOR SELECT 'stops' AS \"TableName\", Region AS \"Region\", 5 AS \"Count\"; RETURN NEXT b; END $$ LANGUAGE plpgsql");
             string sqlTarget = EngineTests.NewDirectory();
             Run(18, Entry("sql", "type", "sql", "direction", "import", "StoredProcedure", procedure, "Parameters", "[{\"parametername\":\"@Region\",\"value\":\"north\",\"type\":22,\"size\":10}]",
-                    "FileNamePattern", "'sq_TableName'", "IncludeTableNameInOutput", "false", "CSVIncludeHeader", "true")
+                    "FileNamePattern", "'sq_TableName'", "IncludeTableNameInOutput", "false", "CSVIncludeHeader", "true", "ExportType", "csv")
                 + Entry("dst", "type", "filesystem", "filepath", sqlTarget));
-            Assert.Equal(new[] { "Region,Count", "north,3" }, File.ReadAllLines(Path.Combine(sqlTarget, "sq_orders.CSV")));
-            Assert.Equal(new[] { "Region,Count", "north,5" }, File.ReadAllLines(Path.Combine(sqlTarget, "sq_stops.CSV")));
+            Assert.Equal(new[] { "Region,Count", "north,3" }, File.ReadAllLines(Path.Combine(sqlTarget, "sq_orders.csv")));
+            Assert.Equal(new[] { "Region,Count", "north,5" }, File.ReadAllLines(Path.Combine(sqlTarget, "sq_stops.csv")));
 
             string to = "mover" + id + "@example.test";
             Run(18, fromLocal + Entry("mail", "type", "email", "toemail", to, "subject", "Files", "body", "Attached", "fromemail", "xstream@example.test", "fromname", "XStream"));
-            DataTable mail = EngineTests.Db().FetchNonSP("SELECT AttachmentFileName, Attachment FROM tblMailOutbox WHERE ToEmail = '" + to + "' ORDER BY AttachmentFileName").Tables[0];
+            DataTable mail = EngineTests.Sql("SELECT AttachmentFileName, Attachment FROM tblMailOutbox WHERE ToEmail = @p0 ORDER BY AttachmentFileName", to).Tables[0];
             Assert.Equal(new[] { "a_" + id + ".txt", "b_" + id + ".txt" }, mail.Rows.Cast<DataRow>().Select(r => (string)r["AttachmentFileName"]));
             Assert.Equal("content of a_" + id + ".txt", System.Text.Encoding.ASCII.GetString((byte[])mail.Rows[0]["Attachment"]));
         }
@@ -86,6 +86,15 @@ namespace LordeVan.XStream.Tests
             var configuration = new LordeVan.XStream.Library.ConfigurationSettings();
             configuration.LoadSettings("<appSettings>" + entryXml + "</appSettings>");
             return FileMover.GetEntries(configuration).Values.Single();
+        }
+
+        /// <summary>A report of success: its first and last lines, and between them only steps that succeeded.</summary>
+        private static void AssertSucceeded(string report)
+        {
+            string[] lines = report.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.EndsWith("self test started.", lines.First());
+            Assert.EndsWith("self test completed.", lines.Last());
+            Assert.All(lines.Skip(1).Take(lines.Length - 2), l => Assert.Matches(@"^(Connected to |Uploaded |Listed |Downloaded |Deleted |Directory: .* available\.$|S?FTP self test succeeded\.$)", l));
         }
 
         [Fact]
@@ -108,8 +117,8 @@ namespace LordeVan.XStream.Tests
                 importer.UpdateSettings(Settings(mover.Value));
                 foreach (string report in new[] { exporter.SelfTest(), importer.SelfTest() })
                 {
-                    Assert.DoesNotContain("fail", report, StringComparison.OrdinalIgnoreCase);
-                    Assert.Contains("self test completed", report);
+                    AssertSucceeded(report);
+                    if (mover.Key != "filesystem") Assert.Contains("self test succeeded.", report);
                 }
                 if (mover.Key == "filesystem") continue;
                 iFileMoverImporter refused = FileMover.CreateImporter(mover.Key);
@@ -122,7 +131,7 @@ namespace LordeVan.XStream.Tests
             Assert.Contains("Email has been queued to be sent.", mail.SelfTest());
             iFileMoverImporter sql = FileMover.CreateImporter("sql");
             sql.UpdateSettings(Settings(Entry("e", "type", "sql", "StoredProcedure", "spGetServerTime", "TableNameColumn", "ServerTime")));
-            Assert.DoesNotContain("fail", sql.SelfTest(), StringComparison.OrdinalIgnoreCase);
+            AssertSucceeded(sql.SelfTest());
         }
 
         [Fact]
@@ -131,14 +140,14 @@ namespace LordeVan.XStream.Tests
             string id = Guid.NewGuid().ToString("N").Substring(0, 8);
             EngineTests.Db().FetchNonSP("CREATE FUNCTION tool" + id + "(ToEmail text) RETURNS void AS $$ INSERT INTO tblMailOutbox (ToEmail, Subject) VALUES ($1, 'tool') $$ LANGUAGE sql");
             Run(16, BatchExportTests.Setting("StoredProcedure", "tool" + id) + BatchExportTests.Setting("Parameters", "[{\"parametername\":\"@ToEmail\",\"value\":\"sp" + id + "\",\"type\":22,\"size\":50}]"));
-            Assert.Equal(1L, EngineTests.Scalar("SELECT count(*) FROM tblMailOutbox WHERE ToEmail = 'sp" + id + "'"));
+            Assert.Equal(1L, EngineTests.Scalar("SELECT count(*) FROM tblMailOutbox WHERE ToEmail = @p0", "sp" + id));
 
             string folder = EngineTests.NewDirectory();
             Run(17, BatchExportTests.Setting("Command", "/bin/sh") + BatchExportTests.Setting("Arguments", "-c \"echo ran > out.txt\"") + BatchExportTests.Setting("WorkingDirectory", folder));
             Assert.Equal("ran", File.ReadAllText(Path.Combine(folder, "out.txt")).Trim());
             int failing = EngineTests.AddSchedule("", 0, "<appSettings>" + BatchExportTests.Setting("Command", "/bin/sh") + BatchExportTests.Setting("Arguments", "-c \"echo broken >&2; exit 3\"") + "</appSettings>", 17);
             BatchExportTests.RunSingleBatch(failing);
-            Assert.Equal("Exit code 3: broken", EngineTests.Scalar("SELECT LastResult FROM tblRecurringExports WHERE ScheduleID = " + failing));
+            Assert.Equal("Exit code 3: broken", EngineTests.Scalar("SELECT LastResult FROM tblRecurringExports WHERE ScheduleID = @p0", failing));
 
             using (var listener = new HttpTestListener())
             {
@@ -148,11 +157,11 @@ namespace LordeVan.XStream.Tests
 
             string configType = QueueExportTests.NewConfigType("PP");
             int entry = QueueExportTests.AddEntry(configType, 12);
-            EngineTests.Db().FetchNonSP("UPDATE tblQueue SET CompletedTime = localtimestamp WHERE QueueID = " + entry);
-            EngineTests.Db().FetchNonSP("CREATE FUNCTION post" + id + "(QueueID int) RETURNS void AS $$ INSERT INTO tblMailOutbox (ToEmail, Subject) VALUES ('post" + id + "', $1::text) $$ LANGUAGE sql");
+            EngineTests.Sql("UPDATE tblQueue SET CompletedTime = localtimestamp WHERE QueueID = @p0", entry);
+            EngineTests.Db().FetchNonSP("CREATE FUNCTION post" + id + "(QueueID int) RETURNS void AS $$ INSERT INTO tblMailOutbox (ToEmail, Subject) VALUES ('post', $1::text) $$ LANGUAGE sql");
             Run(20, BatchExportTests.Setting("StoredProcedure", "post" + id) + BatchExportTests.Setting("ConfigType", configType));
-            Assert.Equal(entry.ToString(), EngineTests.Scalar("SELECT Subject FROM tblMailOutbox WHERE ToEmail = 'post" + id + "'"));
-            Assert.True((bool)EngineTests.Scalar("SELECT PostProcessed IS NOT NULL FROM tblQueue WHERE QueueID = " + entry));
+            Assert.Equal(1L, EngineTests.Scalar("SELECT count(*) FROM tblMailOutbox WHERE ToEmail = 'post' AND Subject = @p0", entry.ToString()));
+            Assert.True((bool)EngineTests.Scalar("SELECT PostProcessed IS NOT NULL FROM tblQueue WHERE QueueID = @p0", entry));
         }
     }
 }

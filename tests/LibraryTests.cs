@@ -23,20 +23,19 @@ namespace LordeVan.XStream.Tests
         [Fact]
         public void EncryptDecryptUtiity_decrypts_what_it_encrypted_as_files_strings_and_streams()
         {
-            string dir = EngineTests.NewDirectory();
+            string dir = BatchExportTests.GenerateKeys();
             string publicKey = Path.Combine(dir, "public.asc"), secretKey = Path.Combine(dir, "secret.asc");
-            BatchExportTests.GenerateKeys(publicKey, secretKey, "pass");
             File.WriteAllText(Path.Combine(dir, "plain.txt"), "delivery file");
             var pgp = new EncryptDecryptUtiity { EncryptKeyFileName = publicKey };
 
             pgp.Encrypt(Path.Combine(dir, "plain.txt"), publicKey, Path.Combine(dir, "plain.txt.asc"));
-            pgp.Decrypt(Path.Combine(dir, "plain.txt.asc"), secretKey, "pass", Path.Combine(dir, "back.txt"));
+            pgp.Decrypt(Path.Combine(dir, "plain.txt.asc"), secretKey, "secret", Path.Combine(dir, "back.txt"));
             Assert.Equal("delivery file", File.ReadAllText(Path.Combine(dir, "back.txt")));
             Assert.StartsWith("-----BEGIN PGP MESSAGE-----", File.ReadAllText(Path.Combine(dir, "plain.txt.asc")));
 
-            Assert.Equal("some text", pgp.DecryptString(pgp.EncryptString("some text", publicKey), secretKey, "pass"));
+            Assert.Equal("some text", pgp.DecryptString(pgp.EncryptString("some text", publicKey), secretKey, "secret"));
             MemoryStream encrypted = pgp.EncryptStream(new MemoryStream(Encoding.UTF8.GetBytes("stream data")), new MemoryStream(File.ReadAllBytes(publicKey)));
-            Assert.Equal("stream data", Encoding.UTF8.GetString(pgp.DecryptStream(encrypted, new MemoryStream(File.ReadAllBytes(secretKey)), "pass").ToArray()));
+            Assert.Equal("stream data", Encoding.UTF8.GetString(pgp.DecryptStream(encrypted, new MemoryStream(File.ReadAllBytes(secretKey)), "secret").ToArray()));
             Assert.ThrowsAny<Exception>(() => pgp.DecryptString(pgp.EncryptString("x", publicKey), secretKey, "wrong"));
         }
 

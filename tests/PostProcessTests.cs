@@ -15,19 +15,14 @@ namespace LordeVan.XStream.Tests
     {
         private static readonly object[] Parameters = { DatabaseTests.Instance };
         private const string QboOn = "[{\"CXTID\":\"XS0001\",\"IsQboEnabled\":true}]";
-
-        private static void Change(string table, string trigger, string key, string inserted, string deleted)
-        {
-            Func<string, string> json = v => v == null ? "NULL" : "'" + v.Replace("'", "''") + "'";
-            EngineTests.Db().FetchNonSP(string.Format("INSERT INTO tblPostProcessQueue (TableName, TriggerType, TablePKID, Inserted, Deleted) VALUES ('{0}', '{1}', '{2}', {3}, {4})", table, trigger, key, json(inserted), json(deleted)));
-        }
+        private const string QboOff = "[{\"CXTID\":\"XS0001\",\"IsQboEnabled\":false}]";
 
         private static DataTable Queued(string configType, decimal id)
         {
-            return EngineTests.Db().FetchNonSP("SELECT ActionType, Data, SoapAction, URL, ContentType FROM tblQueue WHERE ConfigType = '" + configType + "' AND OrderID = " + id + " ORDER BY QueueID").Tables[0];
+            return EngineTests.Sql("SELECT ActionType, Data, SoapAction, URL, ContentType FROM tblQueue WHERE ConfigType = @p0 AND OrderID = @p1 ORDER BY QueueID", configType, id).Tables[0];
         }
 
-        private static decimal NewId()
+        internal static decimal NewId()
         {
             return Math.Abs(Guid.NewGuid().GetHashCode() % 100000000) + 1;
         }
@@ -35,23 +30,24 @@ namespace LordeVan.XStream.Tests
         [Fact]
         public void QuickBooks_changes_are_queued_only_when_enabled()
         {
-            decimal customer = NewId(), order = NewId(), worker = NewId();
-            Change("tblCustomer", "UPDATE", customer.ToString(), "{\"LocalName\":\"New Co\",\"UpdatedBy\":\"clerk\"}", "{\"LocalName\":\"Old Co\",\"UpdatedBy\":\"clerk\"}");
-            Change("tblOrder", "UPDATE", order.ToString(), "{\"OrderID\":\"" + order + "\",\"Status\":\"3\"}", "{\"OrderID\":\"" + order + "\",\"Status\":\"6\"}");
-            Change("tblWorker", "INSERT", worker.ToString(), "{\"FirstName\":\"Sam\",\"LastName\":\"Lee\"}", null);
+            decimal order = NewId();
+            decimal customer = Convert.ToDecimal(EngineTests.Scalar("INSERT INTO tblCustomer (LocalName, UpdatedBy) VALUES ('Old Co', 'clerk') RETURNING PKID"));
+            EngineTests.Sql("INSERT INTO tblOrder (OrderID, Status) VALUES (@p0, 6)", order);
+            new PostProcessProvider(2, QboOff).Process(Parameters);
+            EngineTests.Sql("UPDATE tblCustomer SET LocalName = 'New Co' WHERE PKID = @p0; UPDATE tblOrder SET Status = 3 WHERE OrderID = @p1", customer, order);
+            decimal worker = Convert.ToDecimal(EngineTests.Scalar("INSERT INTO tblWorker (FirstName, LastName) VALUES ('Sam', 'Lee') RETURNING PKID"));
 
             new PostProcessProvider(2, QboOn).Process(Parameters);
 
-            Assert.Equal("Customer", (string)JObject.Parse((string)Queued("QuickBooksOut", customer).Rows[0]["Data"])["type"]);
+            Assert.Equal("Customer", (string)JObject.Parse((string)Queued("QuickBooksOut", customer).Rows.Cast<DataRow>().Single()["Data"])["type"]);
             Assert.Equal(24, Queued("QuickBooksOut", customer).Rows[0]["ActionType"]);
             JObject payment = JObject.Parse((string)Queued("QuickBooksOut", order).Rows[0]["Data"]);
             Assert.Equal("OrderPayment", (string)payment["type"]);
             Assert.Equal("HumanResource", (string)JObject.Parse((string)Queued("QuickBooksOut", worker).Rows[0]["Data"])["type"]);
             Assert.Equal(0L, EngineTests.Scalar("SELECT count(*) FROM tblPostProcessQueue WHERE ProcessedTime IS NULL"));
 
-            decimal off = NewId();
-            Change("tblWorker", "INSERT", off.ToString(), "{\"FirstName\":\"Al\",\"LastName\":\"Ng\"}", null);
-            new PostProcessProvider(2, "[{\"CXTID\":\"XS0001\",\"IsQboEnabled\":false}]").Process(Parameters);
+            decimal off = Convert.ToDecimal(EngineTests.Scalar("INSERT INTO tblWorker (FirstName, LastName) VALUES ('Al', 'Ng') RETURNING PKID"));
+            new PostProcessProvider(2, QboOff).Process(Parameters);
             Assert.Equal(0, Queued("QuickBooksOut", off).Rows.Count);
         }
 
@@ -60,8 +56,9 @@ namespace LordeVan.XStream.Tests
         {
             EngineTests.Db().FetchNonSP("DELETE FROM tblAssistedDispatch; INSERT INTO tblAssistedDispatch (Type, ProviderName, ContentType) VALUES (0, 'Dispatcher', 'application/json')");
             decimal assigned = NewId(), picked = NewId();
-            Change("tblOrderDrivers", "INSERT", "1", "{\"OrderID\":\"" + assigned + "\",\"DriverID\":\"42\"}", null);
-            Change("tblOrderStatus", "UPDATE", picked.ToString(), "{\"OrderID\":\"" + picked + "\",\"PickedUp\":\"2026-05-01 10:00\"}", "{\"OrderID\":\"" + picked + "\"}");
+            EngineTests.Sql("INSERT INTO tblOrderStatus (OrderID) VALUES (@p0)", picked);
+            new PostProcessProvider(2, QboOn).Process(Parameters);
+            EngineTests.Sql("INSERT INTO tblOrderDrivers (OrderID, DriverID) VALUES (@p0, 42); UPDATE tblOrderStatus SET PickedUp = '2026-05-01 10:00' WHERE OrderID = @p1", assigned, picked);
 
             new PostProcessProvider(2, QboOn).Process(Parameters);
 
@@ -69,7 +66,9 @@ namespace LordeVan.XStream.Tests
             Assert.Equal(12, driver["ActionType"]);
             Assert.Equal("tblOrderDrivers", driver["SoapAction"]);
             Assert.Equal("application/json", driver["ContentType"]);
-            Assert.Equal("tblOrderStatus", Queued("AD", picked).Rows.Cast<DataRow>().Single()["SoapAction"]);
+            DataRow pickup = Queued("AD", picked).Rows.Cast<DataRow>().Single();
+            Assert.Equal("tblOrderStatus", pickup["SoapAction"]);
+            Assert.Equal("PickedUp", pickup["Data"]);
         }
 
         [Fact]
@@ -77,8 +76,9 @@ namespace LordeVan.XStream.Tests
         {
             using (var listener = new HttpTestListener())
             {
-                EngineTests.Db().FetchNonSP("DELETE FROM tblLicenseKey; INSERT INTO tblLicenseKey (WebSitesBaseUrl) VALUES ('" + listener.Url + "')");
-                Change("tblRecurringRerate", "INSERT", "9", "{\"OrderID\":\"7701\",\"OrderActive\":\"1\",\"OrderBaseRate\":\"1\",\"OrderItems\":\"0\",\"OrderSurcharges\":\"1\",\"OrderAllowCharge\":\"0\",\"DriverActive\":\"1\",\"DriverAllow2\":\"0\"}", null);
+                EngineTests.Db().FetchNonSP("DELETE FROM tblLicenseKey");
+                EngineTests.Sql("INSERT INTO tblLicenseKey (WebSitesBaseUrl) VALUES (@p0)", listener.Url);
+                EngineTests.Db().FetchNonSP("INSERT INTO tblRecurringRerate (OrderID, OrderActive, OrderBaseRate, OrderSurcharges, DriverActive) VALUES (7701, true, true, true, true)");
 
                 new PostProcessProvider(2, QboOn).Process(Parameters);
 
@@ -96,25 +96,28 @@ namespace LordeVan.XStream.Tests
         public void Moved_stops_and_time_window_changes_queue_re_optimisation_which_the_processor_works_off()
         {
             string r1 = "R" + NewId(), r2 = "R" + NewId();
-            int moved = Convert.ToInt32(EngineTests.Scalar("INSERT INTO tblOrderRouteStops (RouteID, PostDate, StopTimeMin) VALUES ('" + r2 + "', '2026-05-01', '2026-05-01 12:00') RETURNING PKID"));
-            EngineTests.Db().FetchNonSP("INSERT INTO tblOrderRouteStops (RouteID, PostDate, StopTimeMin) VALUES ('" + r2 + "', '2026-05-01', '2026-05-01 09:00')");
-            Change("tblOrderRouteStops", "UPDATE", moved.ToString(), "{\"RouteID\":\"" + r2 + "\",\"PostDate\":\"2026-05-01\",\"IsActive\":\"1\"}", "{\"RouteID\":\"" + r1 + "\",\"PostDate\":\"2026-05-01\",\"IsActive\":\"1\"}");
             decimal order = NewId();
-            int live = Convert.ToInt32(EngineTests.Scalar("INSERT INTO tblOrderRouteStops (OrderID, RouteID, PostDate, DriverID, StopType) VALUES (" + order + ", '" + r1 + "', '2026-05-01', 5, 0) RETURNING PKID"));
-            EngineTests.Db().FetchNonSP("INSERT INTO tblOrderRouteStops (OrderID, RouteID, PostDate, DriverID, StopType, ArrivalTime) VALUES (" + order + ", '" + r1 + "', '2026-05-01', 5, 0, localtimestamp)");
-            EngineTests.Db().FetchNonSP("INSERT INTO tblOrderStatus (OrderID, AtOrigin) VALUES (" + order + ", localtimestamp)");
-            Change("tblOrder", "UPDATE", order.ToString(), "{\"OrderID\":\"" + order + "\",\"ReadyTimeTo\":\"2026-05-01 11:00\"}", "{\"OrderID\":\"" + order + "\",\"ReadyTimeTo\":\"2026-05-01 10:00\"}");
+            int moved = Convert.ToInt32(EngineTests.Scalar("INSERT INTO tblOrderRouteStops (RouteID, PostDate, StopTimeMin) VALUES (@p0, '2026-05-01', '2026-05-01 12:00') RETURNING PKID", r1));
+            EngineTests.Sql("INSERT INTO tblOrderRouteStops (RouteID, PostDate, StopTimeMin) VALUES (@p0, '2026-05-01', '2026-05-01 09:00')", r2);
+            int live = Convert.ToInt32(EngineTests.Scalar("INSERT INTO tblOrderRouteStops (OrderID, RouteID, PostDate, DriverID, StopType) VALUES (@p0, @p1, '2026-05-01', 5, 0) RETURNING PKID", order, r1));
+            EngineTests.Sql("INSERT INTO tblOrderRouteStops (OrderID, RouteID, PostDate, DriverID, StopType, ArrivalTime) VALUES (@p0, @p1, '2026-05-01', 5, 0, localtimestamp)", order, r1);
+            EngineTests.Sql("INSERT INTO tblOrderStatus (OrderID, AtOrigin) VALUES (@p0, localtimestamp); INSERT INTO tblOrder (OrderID, ReadyTimeTo) VALUES (@p0, '2026-05-01 10:00')", order);
+            new PostProcessProvider(2, QboOn).Process(Parameters);
+            new ReoptimizationProvider(2, QboOn).Process(Parameters);
+            // The re-optimiser's new sequences are not post-processed again.
+            Assert.Equal(0L, EngineTests.Scalar("SELECT count(*) FROM tblPostProcessQueue WHERE ProcessedTime IS NULL"));
 
+            EngineTests.Sql("UPDATE tblOrderRouteStops SET RouteID = @p0 WHERE PKID = @p1; UPDATE tblOrder SET ReadyTimeTo = '2026-05-01 11:00' WHERE OrderID = @p2", r2, moved, order);
             new PostProcessProvider(2, QboOn).Process(Parameters);
 
-            DataTable requests = EngineTests.Db().FetchNonSP("SELECT RouteID, PKID FROM tblReOptimizationRequests WHERE PKID IN (" + moved + "," + live + ") AND ProcessedTime IS NULL").Tables[0];
+            DataTable requests = EngineTests.Sql("SELECT RouteID, PKID FROM tblReOptimizationRequests WHERE PKID IN (@p0, @p1) AND ProcessedTime IS NULL", moved, live).Tables[0];
             Assert.Equal(new[] { r1, r2 }, requests.Rows.Cast<DataRow>().Where(r => !(r["RouteID"] is DBNull)).Select(r => (string)r["RouteID"]).OrderBy(r => r == r2));
             Assert.Equal(1, requests.Rows.Cast<DataRow>().Count(r => Convert.ToInt32(r["PKID"]) == live));
 
             new ReoptimizationProvider(2, QboOn).Process(Parameters);
 
             Assert.Equal(0L, EngineTests.Scalar("SELECT count(*) FROM tblReOptimizationRequests WHERE ProcessedTime IS NULL"));
-            Assert.Equal(2, EngineTests.Scalar("SELECT Sequence FROM tblOrderRouteStops WHERE PKID = " + moved));
+            Assert.Equal(2, EngineTests.Scalar("SELECT Sequence FROM tblOrderRouteStops WHERE PKID = @p0", moved));
         }
     }
 }

@@ -158,9 +158,10 @@ namespace LordeVan.XStream.Tests
                 byte[] auth = new byte[16];
                 new SecureRandom().NextBytes(auth);
                 string user = "user" + Guid.NewGuid().ToString("N").Substring(0, 8);
-                int credential = Convert.ToInt32(EngineTests.Scalar(string.Format("INSERT INTO tblPushInfo (UserID, Endpoint, p256dh, Auth) VALUES ('{0}', '{1}push/{0}', '{2}', '{3}') RETURNING PKID",
-                    user, listener.Url, ToBase64Url(((ECPublicKeyParameters)subscriber.Public).Q.GetEncoded(false)), ToBase64Url(auth))));
+                int credential = Convert.ToInt32(EngineTests.Scalar("INSERT INTO tblPushInfo (UserID, Endpoint, p256dh, Auth) VALUES (@p0, @p1, @p2, @p3) RETURNING PKID",
+                    user, listener.Url + "push/" + user, ToBase64Url(((ECPublicKeyParameters)subscriber.Public).Q.GetEncoded(false)), ToBase64Url(auth)));
                 EngineTests.Db().FetchNonSP("DELETE FROM tblLicenseKey; INSERT INTO tblLicenseKey (WebSitesBaseUrl) VALUES ('https://sites.example'); UPDATE tblQueue SET CompletedTime = localtimestamp WHERE ActionType = 23");
+                string proof = EngineTests.Scalar("INSERT INTO tblAttachments (EntityID, EntityType, FileName) VALUES ('5005', 'Order', 'proof.JPG') RETURNING AttachmentID").ToString();
                 string data = "{\"CustID\":\"C1\",\"message\":\"Your order arrived\",\"trigger\":\"Delivered\",\"entityType\":\"Order\",\"entityAction\":\"Update\",\"id\":\"5005\"}";
                 int entry = QueueExportTests.AddEntry("WEBPUSH", 23, data: data, user: user);
 
@@ -174,6 +175,7 @@ namespace LordeVan.XStream.Tests
                 Assert.Equal("Order ID 5005 - Order Delivered", (string)notification["title"]);
                 Assert.Equal("Your order arrived", (string)notification["body"]);
                 Assert.Equal("https://sites.example/rapidship/customizations/icons/favicon.ico", (string)notification["icon"]);
+                Assert.StartsWith("https://sites.example/SyradexWebService/CXTWCF.svc/v2/Files/" + proof + "/Stream/", (string)notification["image"]);
                 Assert.True((bool)QueueExportTests.Entry(entry)["done"]);
 
                 listener.Respond = r => Tuple.Create(410, "gone");
@@ -182,7 +184,7 @@ namespace LordeVan.XStream.Tests
 
                 Assert.True((bool)QueueExportTests.Entry(gone)["done"]);
                 Assert.StartsWith("Error processing queue row", (string)QueueExportTests.Entry(gone)["LastResult"]);
-                Assert.Equal(1L, EngineTests.Scalar("SELECT count(*) FROM tblPushInfo WHERE PKID = " + credential));
+                Assert.Equal(1L, EngineTests.Scalar("SELECT count(*) FROM tblPushInfo WHERE PKID = @p0", credential));
             }
         }
     }

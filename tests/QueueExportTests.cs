@@ -22,16 +22,15 @@ namespace LordeVan.XStream.Tests
             string configType = prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
             if (configXml != null)
             {
-                EngineTests.Db().FetchNonSP("INSERT INTO tblImportExportConfig (ConfigType, ConfigXML) VALUES ('" + configType + "', '" + configXml.Replace("'", "''") + "')");
+                EngineTests.Sql("INSERT INTO tblImportExportConfig (ConfigType, ConfigXML) VALUES (@p0, @p1)", configType, configXml);
             }
             return configType;
         }
 
         internal static int AddEntry(string configType, int actionType, string orderId = "1", string url = null, string data = null, string contentType = null, string soapAction = null, string user = null, string password = null)
         {
-            Func<string, string> text = v => v == null ? "NULL" : "'" + v.Replace("'", "''") + "'";
-            return Convert.ToInt32(EngineTests.Scalar(string.Format("INSERT INTO tblQueue (ActionType, ConfigType, OrderID, URL, Data, ContentType, SoapAction, RemoteUsername, RemotePassword) VALUES ({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, {8}) RETURNING QueueID",
-                actionType, text(configType), orderId, text(url), text(data), text(contentType), text(soapAction), text(user), text(password))));
+            return Convert.ToInt32(EngineTests.Scalar("INSERT INTO tblQueue (ActionType, ConfigType, OrderID, URL, Data, ContentType, SoapAction, RemoteUsername, RemotePassword) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8) RETURNING QueueID",
+                actionType, configType, orderId, url, data, contentType, soapAction, user, password));
         }
 
         internal static void Export(string configType)
@@ -41,7 +40,7 @@ namespace LordeVan.XStream.Tests
 
         internal static DataRow Entry(int queueId)
         {
-            return EngineTests.Db().FetchNonSP("SELECT CompletedTime IS NOT NULL AS done, NumAttempts, LastResult FROM tblQueue WHERE QueueID = " + queueId).Tables[0].Rows[0];
+            return EngineTests.Sql("SELECT CompletedTime IS NOT NULL AS done, NumAttempts, LastResult FROM tblQueue WHERE QueueID = @p0", queueId).Tables[0].Rows[0];
         }
 
         [Fact]
@@ -134,7 +133,7 @@ namespace LordeVan.XStream.Tests
             controller.UnRegisterAPlugin("P1", plugin);
             plugin.Fail("not sent");
 
-            DataTable mail = EngineTests.Db().FetchNonSP("SELECT Body, Subject, ReturnEmailAddress FROM tblMailOutbox WHERE ToEmail = '" + to + "'").Tables[0];
+            DataTable mail = EngineTests.Sql("SELECT Body, Subject, ReturnEmailAddress FROM tblMailOutbox WHERE ToEmail = @p0", to).Tables[0];
             Assert.Equal("the export broke", mail.Rows.Cast<DataRow>().Single()["Body"]);
             Assert.Equal("xstream@example.test", mail.Rows[0]["ReturnEmailAddress"]);
         }

@@ -9,7 +9,8 @@ namespace LordeVan.XStream.Tests
     /// Builds a plugin DLL against XStreamLib: a batch plugin (TESTBATCH), an export-all plugin
     /// (TESTALL), a queue plugin (TESTQUEUE) and an old-style queue plugin (TESTOLDQ). Each appends
     /// "kind key version domain" (domain: an id of its AppDomain) to the file its OutFile setting
-    /// names; the Throw and NonFatal settings make it fail.
+    /// names; the Throw and NonFatal settings make it fail. The queue plugin raises ErrorEmail when its
+    /// settings name ErrorEmailTo.
     /// </summary>
     public static class TestPlugins
     {
@@ -40,10 +41,15 @@ namespace TestPlugins {
     public string ExportAll() { Out.Write(s, ""all""); return """"; }
   }
   [ExportType(""TESTQUEUE"")]
-  public class Queue : IXStreamQueuePlugin {
+  public class Queue : IXStreamQueuePlugin, IManagedErrorEmailPlugin {
     IXStreamPluginConfiguration c;
+    public IXStreamPluginConfiguration Configuration { get { return c; } }
+    public event EventHandler<string> ErrorEmail;
     public void UpdateSettings(IXStreamPluginConfiguration configuration) { c = configuration; }
-    public void Process(DataRow row) { Out.Write(c.Settings, ""queue "" + row[""QueueID""]); }
+    public void Process(DataRow row) {
+      Out.Write(c.Settings, ""queue "" + row[""QueueID""]);
+      if (c.ContainsKey(""ErrorEmailTo"") && ErrorEmail != null) ErrorEmail(this, ""queue "" + row[""QueueID""] + "" failed"");
+    }
   }
   [ExportType(""TESTOLDQ"")]
   public class OldQueue : IXExportQueuePlugin {

@@ -100,17 +100,27 @@ namespace LordeVan.Utilities.General
             }
         }
 
+        /// <summary>
+        /// The first key flagged for encryption (as gpg's encryption subkey is), else the first
+        /// key whose algorithm can encrypt.
+        /// </summary>
         private static PgpPublicKey ReadEncryptionKey(Stream publicKey)
         {
             var bundle = new PgpPublicKeyRingBundle(PgpUtilities.GetDecoderStream(publicKey));
+            PgpPublicKey fallback = null;
             foreach (PgpPublicKeyRing ring in bundle.GetKeyRings())
             {
                 foreach (PgpPublicKey key in ring.GetPublicKeys())
                 {
-                    if (key.IsEncryptionKey) return key;
+                    if (!key.IsEncryptionKey) continue;
+                    foreach (PgpSignature signature in key.GetSignatures())
+                    {
+                        if (signature.HasSubpackets && (signature.GetHashedSubPackets().GetKeyFlags() & (PgpKeyFlags.CanEncryptCommunications | PgpKeyFlags.CanEncryptStorage)) != 0) return key;
+                    }
+                    fallback = fallback ?? key;
                 }
             }
-            throw new ArgumentException("No encryption key found in the public key file.");
+            return fallback ?? throw new ArgumentException("No encryption key found in the public key file.");
         }
 
         private static byte[] Decrypt(Stream input, Stream secretKey, string passphrase)
@@ -129,7 +139,13 @@ namespace LordeVan.Utilities.General
                 PgpObject message = plain.NextPgpObject();
                 if (message is PgpCompressedData compressed)
                 {
-                    message = new PgpObjectFactory(compressed.GetDataStream()).NextPgpObject();
+                    plain = new PgpObjectFactory(compressed.GetDataStream());
+                    message = plain.NextPgpObject();
+                }
+                // A signed message puts its one-pass signatures before the literal data.
+                while (message is PgpOnePassSignatureList || message is PgpSignatureList)
+                {
+                    message = plain.NextPgpObject();
                 }
                 var literal = message as PgpLiteralData;
                 if (literal == null)

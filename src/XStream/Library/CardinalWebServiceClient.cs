@@ -125,8 +125,8 @@ namespace LordeVan.XStream.Library
 
         /// <summary>
         /// Sends one SOAP call per row. A failing row is logged and the remaining rows still run.
-        /// strRet is reset for every row, so the result reflects only the last row: empty when it
-        /// succeeded, and empty for a table with no rows.
+        /// The result is the last failure, and empty when every row succeeded or the table has no
+        /// rows.
         /// </summary>
         public string OrderItemActivityUpdate(string strActivity, System.Data.DataTable dtCardinal)
         {
@@ -136,8 +136,6 @@ namespace LordeVan.XStream.Library
             {
                 try
                 {
-                    strRet = "";
-
                     WebReference.addOrderItemActivity addItem = new WebReference.addOrderItemActivity();
                     WebReference.orderItemActivity item = new WebReference.orderItemActivity();
                     item.activity = strActivity;
@@ -584,9 +582,9 @@ namespace LordeVan.XStream.Library
         }
 
         /// <summary>
-        /// The offset is in minutes and is appended as hours:minutes. For example, -90 gives
-        /// "-1:30", 330 gives "5:30" with no sign, and -300 gives "-5:00". An empty or non-numeric
-        /// offset leaves the string unchanged.
+        /// The offset is in minutes and is appended as a signed hh:mm. For example, -90 gives
+        /// "-01:30", 330 gives "+05:30", and -300 gives "-05:00". An empty or non-numeric offset
+        /// leaves the string unchanged.
         /// </summary>
         public DateTime GetLocalDateTimeKindFromString(string stringDateToParse, string offset)
         {

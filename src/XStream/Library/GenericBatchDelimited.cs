@@ -172,7 +172,7 @@ namespace LordeVan.XStream.Library
                 this.Configuration.Settings.Add("filemover_gbdftp_password", this.Configuration.GetSetting("Password") ?? "");
                 this.Configuration.Settings.Add("filemover_gbdftp_remoteaddress", this.Configuration.GetSetting("RemotePath") ?? "");
                 // Passive FTP is used unless UsePassive is set.
-                this.Configuration.Settings.Add("filemover_gbdftp_usepassive", this.Configuration.GetSetting("UsePassive") ?? "true");
+                this.Configuration.Settings.Add("filemover_gbdftp_usepassive", this.Configuration.GetSetting("UsePassive", "true"));
             }
 
             if ((destinationType & DESTINATIONTYPE.FILESYSTEM) == DESTINATIONTYPE.FILESYSTEM)
@@ -191,7 +191,7 @@ namespace LordeVan.XStream.Library
                 strDelimiter = ",";
             }
             // Stored as "1" or "0"; a missing setting means signatures are required.
-            RequireSigs = GeneralUtility.ParseStringToBool(Configuration.GetSetting("RequireSignatures") ?? "1") ? "1" : "0";
+            RequireSigs = GeneralUtility.ParseStringToBool(Configuration.GetSetting("RequireSignatures", "1")) ? "1" : "0";
             strDataFilenameFormat = Configuration.GetSetting("DataFilenameFormat");
 
             int intAdjust;
@@ -208,7 +208,7 @@ namespace LordeVan.XStream.Library
             }
             strOutputFileNameDataField = Configuration.GetSetting("OutputFileNameDataField") ?? "";
             // Quoting of every field defaults to on when the setting is missing.
-            QuoteAllFields = GeneralUtility.ParseStringToBool(Configuration.GetSetting("QuoteAllFields") ?? "1") ? "1" : "0";
+            QuoteAllFields = GeneralUtility.ParseStringToBool(Configuration.GetSetting("QuoteAllFields", "1")) ? "1" : "0";
             _fileMover = new FileMover(this.Configuration);
         }
 
@@ -295,8 +295,8 @@ namespace LordeVan.XStream.Library
                     new Parameter("RequireSigs", SqlDbType.Bit, bRequireSigs)
                 };
 
-                // Every non-empty result table is written as its own file under the same name and
-                // triggers its own signature pass.
+                // Every non-empty result table is written as its own file, named from the template,
+                // and triggers its own signature pass.
                 using (DataSet ds = bllA.FetchSP(strDataStoredProcedure, parameters))
                 {
                     foreach (DataTable dt in ds.Tables)
@@ -313,6 +313,7 @@ namespace LordeVan.XStream.Library
                                 };
 
                                 bool bFileNameSet = false;
+                                string strTableFileName = strFileName;
                                 using (var csvWriter = new CsvWriter(writer, config))
                                 {
                                     foreach (DataRow dr in dt.Rows)
@@ -321,7 +322,7 @@ namespace LordeVan.XStream.Library
                                         if (!string.IsNullOrWhiteSpace(strOutputFileNameDataField) && !bFileNameSet)
                                         {
                                             string strFileNamePart = dr[strOutputFileNameDataField].ToString();
-                                            strFileName = strFileName.Replace("xxxx", strFileNamePart);
+                                            strTableFileName = strFileName.Replace("xxxx", strFileNamePart);
                                             bFileNameSet = true;
                                         }
 
@@ -351,7 +352,7 @@ namespace LordeVan.XStream.Library
 
                                     if (mem.Length > 0)
                                     {
-                                        _fileMover.ExportFile(strFileName, mem);
+                                        _fileMover.ExportFile(strTableFileName, mem);
                                     }
                                 }
                             }

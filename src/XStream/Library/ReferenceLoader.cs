@@ -36,6 +36,11 @@ namespace LordeVan.XStream.Library
         /// </summary>
         static bool loaded = false;
 
+        /// <summary>
+        /// Takes the error e-mails of the plugins this domain runs.
+        /// </summary>
+        private readonly PluginErrorEmailController errorEmailController = new PluginErrorEmailController();
+
         public ReferenceLoader()
         {
             string connectionString = String.Empty;
@@ -296,13 +301,13 @@ namespace LordeVan.XStream.Library
                         HostBatchProvider commandBatch = new HostBatchProvider();
                         // The argument array is positional. Its order must match what
                         // RunSingleBatch expects, and domainName appears in two slots.
-                        commandBatch.RunSingleBatch(new object[] { pluginType, row, instance, domainName, null, domainName, connectionString, syradexId, serviceDBs, isHosted });
+                        commandBatch.RunSingleBatch(new object[] { pluginType, row, instance, domainName, errorEmailController, domainName, connectionString, syradexId, serviceDBs, isHosted });
 
                         break;
                     case PLUGINTYPE.QUEUE:
 
                         Exporter commandQueue = new Exporter();
-                        commandQueue.ExportData(new object[] { pluginType, row, instance, configType, null, domainName, connectionString, syradexId, serviceDBs, isHosted });
+                        commandQueue.ExportData(new object[] { pluginType, row, instance, configType, errorEmailController, domainName, connectionString, syradexId, serviceDBs, isHosted });
 
                         break;
 
@@ -594,8 +599,7 @@ namespace LordeVan.XStream.Library
                     {
 
                         // Reads the loaded image through the non-public GetRawBytes method by
-                        // reflection. If the method is missing, Invoke throws and the catch leaves
-                        // the flag false.
+                        // reflection.
                         MethodInfo getRawBytes = pluginAssembly.GetType().GetMethod("GetRawBytes", BindingFlags.Instance | BindingFlags.NonPublic);
                         // Mono has no GetRawBytes; there the image kept when the plugin was loaded
                         // is hashed.

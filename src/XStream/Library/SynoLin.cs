@@ -305,7 +305,7 @@ namespace LordeVan.XStream.Library
                 // The key file name is prefixed with a directory separator when set.
                 strEncryptKeyFileName = Path.DirectorySeparatorChar + strEncryptKeyFileName;
             }
-            RequireSigs = GeneralUtility.ParseStringToBool(Configuration.GetSetting("RequireSigs") ?? "1") ? "1" : "0";
+            RequireSigs = GeneralUtility.ParseStringToBool(Configuration.GetSetting("RequireSigs", "1")) ? "1" : "0";
             // PGP is off unless the setting says otherwise.
             UsePGP = GeneralUtility.ParseStringToBool(Configuration.GetSetting("UsePGP") ?? "no");
             UpdateFtpSettings(strFtpAddress, strRemotePath);

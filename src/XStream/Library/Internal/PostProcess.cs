@@ -20,6 +20,9 @@ namespace LordeVan.XStream.Library.Internal
         private static readonly notLog4Net _log = new notLog4Net(typeof(PostProcess));
         private readonly string profileSettings;
 
+        /// <summary>The tables QuickBooksOnline follows.</summary>
+        private static readonly string[] QuickBooksTables = { "tblCustomer", "tblOrder", "tblOrderItems", "tblOrderRouteStops", "tblProfile", "tblWorker" };
+
         /// <summary>
         /// What changed a table row. INSERT, UPDATE and DELETE are the triggers' names; TableUpdate
         /// is an update whose columns the handler compares itself.
@@ -65,7 +68,7 @@ namespace LordeVan.XStream.Library.Internal
             Dictionary<string, string> inserted = Columns(change["Inserted"]);
             Dictionary<string, string> deleted = Columns(change["Deleted"]);
 
-            QuickBooksOnline.QuickBooksOnlineProcess(table, trigger, inserted, deleted, key, profileSettings);
+            if (QuickBooksTables.Contains(table)) QuickBooksOnline.QuickBooksOnlineProcess(table, trigger, inserted, deleted, key, profileSettings);
             AssistedDispatch.AssistedDispatchProcess(table, trigger, inserted, deleted, key);
             switch (table)
             {

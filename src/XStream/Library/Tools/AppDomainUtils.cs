@@ -298,8 +298,8 @@ namespace LordeVan.XStream.Library.Tools
                                     // example 12,500 ms now against 10,000 ms before gives 2,500
                                     // ms. A negative difference means the counter restarted, as
                                     // happens when a domain is recreated under the same name; the
-                                    // previous total is then used in place of the interval value.
-                                    processorTime = processorTime - found.TotalProcessorTime < 0 ? found.TotalProcessorTime : processorTime - found.TotalProcessorTime;
+                                    // new domain's total is then the interval value.
+                                    processorTime = processorTime - found.TotalProcessorTime < 0 ? processorTime : processorTime - found.TotalProcessorTime;
                                     // Change in peak memory since the last report; on first sight
                                     // of a domain this stays zero.
                                     chgValue = (group.SurvivedMemoryMax - found.TotalSurvivedMemory);
@@ -1242,8 +1242,8 @@ namespace LordeVan.XStream.Library.Tools
 
         /// <summary>
         /// Sends the alert only if more than FatalLoggingInterval seconds have passed since
-        /// lastMessageSent. Because lastMessageSent is never updated, the first check always
-        /// passes; the local builder cleared on success is discarded either way.
+        /// lastMessageSent, which is set when an alert is sent; the local builder cleared on
+        /// success is discarded either way.
         /// </summary>
         public void queueThenSendExceptionEmail(StringBuilder sbMessage, AppDomainUtilsPluginDomain plugin, string domainName)
         {
@@ -1256,6 +1256,7 @@ namespace LordeVan.XStream.Library.Tools
             {
                 if (sendExceptionLog(plugin, sb.ToString(), "X Stream service message", domainName, null))
                 {
+                    lastMessageSent = DateTime.Now;
                     sb.Clear();
                 }
             }

@@ -3,6 +3,7 @@ using LordeVan.Utilities.General;
 using Microsoft.Practices.EnterpriseLibrary.TransientFaultHandling;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -119,10 +120,10 @@ namespace LordeVan.XStream.Library.Internal.SMSNotifications
                     //Multiple recipients are separated by a semicolon.
                     string[] recipients = smsTo.Split(';');
 
-                    foreach (string recipient in recipients)
+                    foreach (string recipient in recipients.Select(r => r.Trim()))
                     {
-                        // Split keeps empty and space-padded entries, so a trailing ';' or a space
-                        // after ';' yields an entry that has to get through this check.
+                        // Split keeps empty entries, so a trailing ';' yields an entry that has to
+                        // get through this check.
                         if (EmailUtility.IsValidPhone(recipient))
                         {
                             dynamic objSMS = new Newtonsoft.Json.Linq.JObject();

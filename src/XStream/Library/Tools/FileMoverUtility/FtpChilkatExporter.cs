@@ -81,7 +81,8 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
                 IdleTimeout         = idleTimeout,
                 SessionLogFile      = sessionLogFile,
                 VerboseLogFile      = verboseLogFile,
-                AuthenticateTls     = authenticateTls
+                AuthenticateTls     = authenticateTls,
+                UseTemporaryFilename = useTemporaryFilename
             };
         }
 
@@ -119,8 +120,6 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
                 try
                 {
                     FtpChilkatUtility remote = InitializeFTP();
-                    // useTemporaryFilename is passed only to the self-test; ExportFile never hands
-                    // it to the client.
                     message.Append(remote.SelfTest(remoteFilePath, "./", true, false, true, useTemporaryFilename, true, false));
                 }
                 catch (Exception ex)

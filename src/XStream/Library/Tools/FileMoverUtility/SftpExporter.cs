@@ -59,11 +59,10 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
             sshKeyFile = dic.ContainsKey("sshkeyfile") ? dic["sshkeyfile"] : string.Empty;
             sshPassphrase = dic.ContainsKey("sshpassphrase") ? dic["sshpassphrase"] : string.Empty;
             useTemporaryFilename = dic.ContainsKey("usetemporaryfilename") ? dic["usetemporaryfilename"].ToLower() == "true" ? true : false : false;
-            // This value is always overwritten by the next line, so "connecttimeout" wins and
-            // "timeout" has no effect.
+            // "connecttimeout" wins over "timeout".
             connectTimeout = dic.ContainsKey("timeout") ? Convert.ToInt32(dic["timeout"]) : -1;
 
-            connectTimeout = dic.ContainsKey("connecttimeout") ? Convert.ToInt32(dic["connecttimeout"]) : -1;
+            connectTimeout = dic.ContainsKey("connecttimeout") ? Convert.ToInt32(dic["connecttimeout"]) : connectTimeout;
             idleTimeout = dic.ContainsKey("idletimeout") ? Convert.ToInt32(dic["idletimeout"]) : -1;
 
             sessionLogFile =dic.ContainsKey("sessionlogfile") ? dic["sessionlogfile"] : string.Empty;

@@ -140,7 +140,7 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
                             inStream.fileName = $"{filename}.{fileExtension}";
 
                             //export to json, xml, or csv
-                            switch (_exportType)
+                            switch (_exportType?.ToUpper())
                             {
                                 case "JSON":
                                     inStream.data = new MemoryStream(Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(output, Newtonsoft.Json.Formatting.None)));
@@ -176,8 +176,6 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
             StringBuilder builder = new StringBuilder();
             builder.AppendLine("SQL import self test started.");
 
-            // This check ignores case, but the export switch in ImportFiles does not, so "csv"
-            // passes here and still exports nothing there.
             if (string.IsNullOrWhiteSpace(_exportType) ||
                 !(_exportType.Equals("CSV", StringComparison.OrdinalIgnoreCase) ||
                   _exportType.Equals("XML", StringComparison.OrdinalIgnoreCase) ||
