@@ -30,12 +30,11 @@ namespace LordeVan.XStream.Tests
         [Fact]
         public void QuickBooks_changes_are_queued_only_when_enabled()
         {
-            decimal order = NewId();
-            decimal customer = Convert.ToDecimal(EngineTests.Scalar("INSERT INTO tblCustomer (LocalName, UpdatedBy) VALUES ('Old Co', 'clerk') RETURNING PKID"));
-            EngineTests.Sql("INSERT INTO tblOrder (OrderID, Status) VALUES (@p0, 6)", order);
+            decimal order = NewId(), customer = NewId(), worker = NewId(), off = NewId();
+            EngineTests.Sql("INSERT INTO tblCustomer (PKID, LocalName, UpdatedBy) VALUES (@p0, 'Old Co', 'clerk'); INSERT INTO tblOrder (OrderID, Status) VALUES (@p1, 6)", customer, order);
             new PostProcessProvider(2, QboOff).Process(Parameters);
             EngineTests.Sql("UPDATE tblCustomer SET LocalName = 'New Co' WHERE PKID = @p0; UPDATE tblOrder SET Status = 3 WHERE OrderID = @p1", customer, order);
-            decimal worker = Convert.ToDecimal(EngineTests.Scalar("INSERT INTO tblWorker (FirstName, LastName) VALUES ('Sam', 'Lee') RETURNING PKID"));
+            EngineTests.Sql("INSERT INTO tblWorker (PKID, FirstName, LastName) VALUES (@p0, 'Sam', 'Lee')", worker);
 
             new PostProcessProvider(2, QboOn).Process(Parameters);
 
@@ -46,7 +45,7 @@ namespace LordeVan.XStream.Tests
             Assert.Equal("HumanResource", (string)JObject.Parse((string)Queued("QuickBooksOut", worker).Rows[0]["Data"])["type"]);
             Assert.Equal(0L, EngineTests.Scalar("SELECT count(*) FROM tblPostProcessQueue WHERE ProcessedTime IS NULL"));
 
-            decimal off = Convert.ToDecimal(EngineTests.Scalar("INSERT INTO tblWorker (FirstName, LastName) VALUES ('Al', 'Ng') RETURNING PKID"));
+            EngineTests.Sql("INSERT INTO tblWorker (PKID, FirstName, LastName) VALUES (@p0, 'Al', 'Ng')", off);
             new PostProcessProvider(2, QboOff).Process(Parameters);
             Assert.Equal(0, Queued("QuickBooksOut", off).Rows.Count);
         }
