@@ -326,6 +326,13 @@ namespace LordeVan.XStream.Tests
             Assert.True(WaitFor(() => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = @p0", entry)), output.ToString());
             Assert.StartsWith("queue " + entry + " " + version, File.ReadAllLines(outFile).Single());
             Assert.Equal("queue " + entry + " failed", Scalar("SELECT Body FROM tblMailOutbox WHERE ToEmail = @p0", ops));
+            File.Move(TestPlugins.Build(Path.Combine(dir, "v2"), out string v2), plugin);
+            Assert.True(WaitFor(() => !File.Exists(plugin)), output.ToString());
+            int next = AddQueueEntry(configType);
+            Assert.True(WaitFor(() => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = @p0", next)), output.ToString());
+            string[] lines = File.ReadAllLines(outFile);
+            Assert.StartsWith("queue " + next + " " + v2, lines[1]);
+            Assert.NotEqual(lines[0].Split(' ').Last(), lines[1].Split(' ').Last());
             Assert.True(WaitFor(() => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = @p0", post)), output.ToString());
             Assert.Equal("<a>posted</a>", receiver.Requests.Single().Body);
             Assert.True(WaitFor(() => (long)Scalar("SELECT count(*) FROM tblAuditTrail WHERE OrderID = @p0 AND FieldName = 'Status' AND OldValue = '1' AND NewValue = '2'", order) == 1), output.ToString());

@@ -48,15 +48,16 @@ namespace LordeVan.XStream.Tests
         {
             using (var listener = new HttpTestListener())
             {
-                listener.Respond = r => r.Path == "/fail" ? Tuple.Create(500, "server broke") : Tuple.Create(200, "thanks");
+                listener.Respond = r => r.Path == "/fail" ? Tuple.Create(500, "server broke") : r.Path == "/empty" ? Tuple.Create(500, "") : Tuple.Create(200, "thanks");
                 string configType = NewConfigType("HP");
                 int first = AddEntry(configType, 21, url: listener.Url + "ok", data: "<a>1</a>", contentType: "text/xml", soapAction: "urn:act", user: "user", password: "pass ");
                 int second = AddEntry(configType, 21, url: listener.Url + "ok", data: "<a>2</a>", contentType: "text/xml", soapAction: "urn:act", user: "user", password: "pass");
                 int failing = AddEntry(configType, 21, url: listener.Url + "fail", data: "<a>3</a>", contentType: "text/xml");
+                int empty = AddEntry(configType, 21, url: listener.Url + "empty", data: "<a>4</a>", contentType: "text/xml");
 
                 Export(configType);
 
-                Assert.Equal(new[] { "<a>1</a>", "<a>2</a>", "<a>3</a>" }, listener.Requests.Select(r => r.Body));
+                Assert.Equal(new[] { "<a>1</a>", "<a>2</a>", "<a>3</a>", "<a>4</a>" }, listener.Requests.Select(r => r.Body));
                 HttpTestListener.Request request = listener.Requests[0];
                 Assert.StartsWith("text/xml", request.Headers["Content-Type"]);
                 Assert.Equal("urn:act", request.Headers["SOAPAction"]);
@@ -65,9 +66,11 @@ namespace LordeVan.XStream.Tests
                 Assert.False((bool)Entry(failing)["done"]);
                 Assert.Equal(1, Entry(failing)["NumAttempts"]);
                 Assert.Equal("server broke", Entry(failing)["LastResult"]);
+                Assert.False((bool)Entry(empty)["done"]);
+                Assert.Contains("500", (string)Entry(empty)["LastResult"]);
 
                 Export(configType);
-                Assert.Equal(3, listener.Requests.Count);
+                Assert.Equal(4, listener.Requests.Count);
             }
         }
 
@@ -91,6 +94,16 @@ namespace LordeVan.XStream.Tests
             Assert.StartsWith("%PDF-1.4", pdf);
             Assert.Contains("(Delivery report)", pdf);
             Assert.True((bool)Entry(entry)["done"]);
+
+            configType = NewConfigType("EDI", "<appSettings>" + BatchExportTests.Setting("StoredProcedure", name) + BatchExportTests.Setting("ParameterField", "OrderID")
+                + BatchExportTests.Setting("filemover_edi_type", "filesystem") + BatchExportTests.Setting("filemover_edi_filepath", folder) + "</appSettings>");
+            int[] sameSecond = { AddEntry(configType, 15, orderId: "43"), AddEntry(configType, 15, orderId: "44") };
+            EngineTests.Sql("UPDATE tblQueue SET AddedToQueueTime = '2021-01-03 14:05:09.007' WHERE QueueID = @p0; UPDATE tblQueue SET AddedToQueueTime = '2021-01-03 14:05:09.5' WHERE QueueID = @p1", sameSecond[0], sameSecond[1]);
+
+            Export(configType);
+
+            Assert.Equal("43,box,2", File.ReadAllLines(Path.Combine(folder, "export_20210103_140509007.csv"))[1]);
+            Assert.Equal("44,box,2", File.ReadAllLines(Path.Combine(folder, "export_20210103_140509500.csv"))[1]);
         }
 
         [Fact]

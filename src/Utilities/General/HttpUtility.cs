@@ -11,7 +11,8 @@ namespace LordeVan.Utilities.General
         /// <summary>
         /// POSTs data to url with the given content type, SOAPAction header (when not blank) and
         /// Basic credentials (when a user is given), and returns the response body. An error
-        /// status throws HttpResponseException with the body the server sent.
+        /// status throws HttpResponseException with the body the server sent, or the error's message when
+        /// that body is empty.
         /// </summary>
         public static string SendHttp(string data, string url, string contentType, string soapAction, string username, string password)
         {
@@ -45,7 +46,8 @@ namespace LordeVan.Utilities.General
                 using (errorResponse)
                 using (var reader = new StreamReader(errorResponse.GetResponseStream()))
                 {
-                    throw new HttpResponseException(ex.Message, (int)errorResponse.StatusCode, reader.ReadToEnd());
+                    string text = reader.ReadToEnd();
+                    throw new HttpResponseException(ex.Message, (int)errorResponse.StatusCode, text.Length > 0 ? text : ex.Message);
                 }
             }
         }

@@ -132,10 +132,12 @@ namespace LordeVan.XStream.Engine
 
         /// <summary>
         /// Starts each pending recurring export (spGetPendingRecurringExports) and each queue export
-        /// with pending entries (spGetExportValues) unless its domain's thread is still running.
+        /// with pending entries (spGetExportValues) unless its domain's thread is still running,
+        /// after importing what is in ./Plugins.
         /// </summary>
         private void DoWork()
         {
+            ImportPlugins();
             foreach (string instance in instances)
             {
                 try

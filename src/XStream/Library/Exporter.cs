@@ -133,7 +133,7 @@ namespace LordeVan.XStream.Library
                         else row_BeginProcessingTime = row_CurrentTime;
                         
                         DateTime row_dtEventCompleted;
-                        if (!row.IsNull("AddedToQueueTime")) row_dtEventCompleted = DateTime.Parse(row["AddedToQueueTime"].ToString());
+                        if (!row.IsNull("AddedToQueueTime")) row_dtEventCompleted = Convert.ToDateTime(row["AddedToQueueTime"]);
                         else row_dtEventCompleted = row_BeginProcessingTime;
 
                         // ActionType must be a numeric string; a null or non-numeric value throws
