@@ -820,10 +820,14 @@ namespace LordeVan.XStream.Library.Tools
                         try
                         {
                             // If unloading fails the old entry stays registered and childDomain
-                            // stays null, so the null check below aborts this run.
-                            System.AppDomain.Unload(plugin.Domain);
-
-                            pluginDomains.TryRemove(domainName, out AppDomainUtilsPluginDomain tmpPlugin);
+                            // stays null, so the null check below aborts this run. The sampling
+                            // lock keeps SampleData out of the domain while it unloads (Mono
+                            // aborts the process when a call into an unloading domain is running).
+                            lock (syncObjectSample)
+                            {
+                                System.AppDomain.Unload(plugin.Domain);
+                                pluginDomains.TryRemove(domainName, out AppDomainUtilsPluginDomain tmpPlugin);
+                            }
                             childDomain = System.AppDomain.CreateDomain(domainName, evidence, ads);
 
                             AppDomainUtilsPluginDomain pluginDomain = new AppDomainUtilsPluginDomain();
@@ -1009,11 +1013,16 @@ namespace LordeVan.XStream.Library.Tools
                 childDomain.SetData("serviceDBs", serviceDBs);
 
                 PluginUpdateProvider pluginUpdate = new PluginUpdateProvider();
-                pluginUpdate.Process(new object[] { instance });
-
-                if (pluginUpdate.pkids.Count != 0)
+                // One thread at a time takes the update entries and refreshes the list, so a check
+                // made meanwhile waits for the refreshed list instead of comparing the old one.
+                lock (instancePlugins)
                 {
-                    UpdateInstancePlugins(instance, pluginUpdate.pkids);
+                    pluginUpdate.Process(new object[] { instance });
+
+                    if (pluginUpdate.pkids.Count != 0)
+                    {
+                        UpdateInstancePlugins(instance, pluginUpdate.pkids);
+                    }
                 }
 
                 if (instancePlugins.ContainsKey(instance))
