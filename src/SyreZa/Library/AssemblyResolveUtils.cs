@@ -76,12 +76,12 @@ namespace LordeVan.XStream.Library
                 {
                     string[] resourceFiles = returnedAssembly.GetManifestResourceNames();
 
-                    // SingleOrDefault throws if more than one type name contains "resources", and
-                    // .Name throws if none does, so the parent must hold exactly one such type.
-                    string resourceToFind = returnedAssembly.GetTypes().SingleOrDefault(t => t.Name.Contains("resources")).Name;
+                    // SingleOrDefault throws if more than one type name contains "resources" in any
+                    // case; a parent with none has no resource to find.
+                    string resourceToFind = returnedAssembly.GetTypes().SingleOrDefault(t => t.Name.IndexOf("resources", StringComparison.OrdinalIgnoreCase) >= 0)?.Name;
 
                     // Attempt to locate a resource in the loaded assemblies with the extention .resources.dll.
-                    string resource = resourceFiles.SingleOrDefault(n => n.Contains(resourceToFind));
+                    string resource = resourceToFind == null ? null : resourceFiles.SingleOrDefault(n => n.Contains(resourceToFind));
 
                     // No matching embedded resource means the runtime falls back to its normal
                     // failure for this request.

@@ -10,8 +10,8 @@ namespace LordeVan.XStream.Library
         /// </summary>
         public static Int32 GetTrueMemoryForProcess(Process checkProcess)
         {
-            // 1048576 = 1024 ^ 2 
-            return checkProcess != null ? (Int32)(checkProcess.WorkingSet64 / 1.048576e6F) : 0;
+            // 1000000 = 10 ^ 6
+            return checkProcess != null ? (Int32)(checkProcess.WorkingSet64 / 1e6F) : 0;
         }
 
     }

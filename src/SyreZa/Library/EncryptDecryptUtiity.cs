@@ -111,9 +111,9 @@ namespace LordeVan.XStream.Library
         {
             using (PgpUtility program = new PgpUtility())
             {
-                // Output is ASCII armored and written without an integrity check packet.
+                // Output is ASCII armored and written with an integrity check packet.
                 bool armor = true;
-                bool withIntegrityCheck = false;
+                bool withIntegrityCheck = true;
                 program.Encrypt(inputFN, PublicKeyFN, EncFN, armor, withIntegrityCheck);
             }
         }

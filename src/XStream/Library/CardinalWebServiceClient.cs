@@ -189,6 +189,13 @@ namespace LordeVan.XStream.Library
 
                     string strCode = ex.Code.Name;
 
+                    // A fault without a detail element gives its message, and the next row is sent.
+                    if (ex.Detail == null)
+                    {
+                        strRet = ex.Message;
+                        continue;
+                    }
+
                     // When using wsdl.exe to import the EmobileService.wsdl file, the 
                     // returned exception object is not strongly typed.  So we must manually
                     // load the details into an XmlDocument and parse manually.
@@ -526,6 +533,12 @@ namespace LordeVan.XStream.Library
             catch (System.Web.Services.Protocols.SoapException ex)
             {
                 string strCode = ex.Code.Name;
+
+                // A fault without a detail element gives its message.
+                if (ex.Detail == null)
+                {
+                    return ex.Message;
+                }
 
                 // When using wsdl.exe to import the EmobileService.wsdl file, the 
                 // returned exception object is not strongly typed.  So we must manually

@@ -57,8 +57,8 @@ namespace LordeVan.XStream.Library
 		}
 
 		/// <summary>
-		/// Forces a rescan even when instances are already loaded; it may do nothing if another
-		/// thread is loading at the time.
+		/// Forces a rescan even when instances are already loaded; if another thread is loading at
+		/// the time, it waits for that load instead.
 		/// </summary>
 		public static void ReLoadInstances()
 		{
@@ -320,37 +320,41 @@ namespace LordeVan.XStream.Library
 
         private void Initialize(string connectionString, string instance, string syradexID, bool isHosted)
         {
-            if (lstSQLServerInstances == null)
+            // The shared lists are changed under the lock that the instance load holds.
+            lock (objLoadInstanceMutex)
             {
-                lstSQLServerInstances = new List<string>();
-            }
-            if (dConnectionStrings == null)
-            {
-                dConnectionStrings = new Dictionary<string, string>();
-            }
-            if (cxtids == null)
-            {
-                cxtids = new Dictionary<string, string>();
-            }
-            // An instance already registered keeps its first connection string in the shared map,
-            // though this thread still uses the string passed here.
-            if (!lstSQLServerInstances.Contains(instance))
-            {
-                lstSQLServerInstances.Add(instance);
-            }
-            if (!dConnectionStrings.ContainsKey(instance))
-            {
-                dConnectionStrings.Add(instance, connectionString);
-            }
-            // A blank ID leaves any existing mapping for the instance as it is; a non-blank one
-            // replaces it.
-            if (!string.IsNullOrWhiteSpace(syradexID))
-            {
-                if (cxtids.ContainsKey(instance))
+                if (lstSQLServerInstances == null)
                 {
-                    cxtids.Remove(instance);
+                    lstSQLServerInstances = new List<string>();
                 }
-                cxtids.Add(instance, syradexID);
+                if (dConnectionStrings == null)
+                {
+                    dConnectionStrings = new Dictionary<string, string>();
+                }
+                if (cxtids == null)
+                {
+                    cxtids = new Dictionary<string, string>();
+                }
+                // An instance already registered keeps its first connection string in the shared map,
+                // though this thread still uses the string passed here.
+                if (!lstSQLServerInstances.Contains(instance))
+                {
+                    lstSQLServerInstances.Add(instance);
+                }
+                if (!dConnectionStrings.ContainsKey(instance))
+                {
+                    dConnectionStrings.Add(instance, connectionString);
+                }
+                // A blank ID leaves any existing mapping for the instance as it is; a non-blank one
+                // replaces it.
+                if (!string.IsNullOrWhiteSpace(syradexID))
+                {
+                    if (cxtids.ContainsKey(instance))
+                    {
+                        cxtids.Remove(instance);
+                    }
+                    cxtids.Add(instance, syradexID);
+                }
             }
             strInstance = instance;
             strSyradexConnString = connectionString;
@@ -1262,12 +1266,11 @@ namespace LordeVan.XStream.Library
 
 		private static void LoadInstances()
 		{
-			// Only one thread rebuilds the lists at a time; any other caller waits five seconds
-			// and returns without loading, so it reads whatever lists exist then, which may still
-			// be empty or null.
+			// Only one thread rebuilds the lists at a time; any other caller waits for that load
+			// to end and returns without loading, so it reads the lists that load made.
 			if (!Monitor.TryEnter(objLoadInstanceMutex, 0))
 			{
-				Thread.Sleep(5000);
+				lock (objLoadInstanceMutex) { }
 				return;
 			}
 
@@ -1532,8 +1535,9 @@ namespace LordeVan.XStream.Library
 									Log.Info(string.Format("Database syradexData found with version {0}.", dbVersion), null);
 								}
 							}
-							catch (SqlException e)
+							catch (Exception e)
 							{
+								// An empty tblprofile gives no dbversion and counts as damaged too.
 								Log.Error("The SYRADEX database is damaged.", e);
 								bRc = false;
 							}
@@ -1571,7 +1575,7 @@ namespace LordeVan.XStream.Library
 
 			string strKey = @"SOFTWARE\Alrora Technology";
 			Log.Info("Checking " + strKey + ", thread: " + threadName, null);
-			settingsKey = Registry.LocalMachine.OpenSubKey(strKey);
+			settingsKey = Registry.LocalMachine.OpenSubKey(strKey) ?? Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Alrora Technology");
 
 			try
 			{
@@ -1579,13 +1583,13 @@ namespace LordeVan.XStream.Library
 				{
 					try
 					{
-						// A missing Provider value under the native key means the settings were
+						// A missing native key or Provider value under it means the settings were
 						// written under the 32-bit redirected key, so that key is opened instead.
 						if ((string)settingsKey.GetValue("Provider", "Does Not Exist") == "Does Not Exist")
 						{
 							strKey = @"SOFTWARE\Wow6432Node\Alrora Technology";
-							// The handle from the first OpenSubKey is replaced here without being
-							// disposed; the finally block disposes only the second one.
+							// The first handle is disposed here; the finally block disposes the second.
+							settingsKey.Dispose();
 							settingsKey = Registry.LocalMachine.OpenSubKey(strKey);
 							Log.Info("SYRADEX keys not found, checking " + strKey + ", thread: " + threadName, null);
 						}
@@ -1609,14 +1613,10 @@ namespace LordeVan.XStream.Library
 							bool bHosted;
 							int iHosted;
 							// SYRADEXHosted accepts a number or true/false; any positive number
-							// sets Hosted, while zero or a negative number leaves it unchanged
-							// rather than clearing it.
+							// sets Hosted, and zero or a negative number clears it.
 							if (Int32.TryParse(strHosted, out iHosted))
 							{
-								if (iHosted > 0)
-								{
-									Hosted = true;
-								}
+								Hosted = iHosted > 0;
 							}
 							else if (Boolean.TryParse(strHosted, out bHosted))
 							{
@@ -1681,9 +1681,9 @@ namespace LordeVan.XStream.Library
 				);
 			}
 
-			// The built string is always tested by connecting; a null string, when settings are
-			// incomplete, goes through this test too and yields null.
-			if (!ValidConnectionString(strConn))
+			// The built string is tested by connecting; a null string, when settings are
+			// incomplete, is not tested and yields null.
+			if (strConn != null && !ValidConnectionString(strConn))
 			{
 				strConn = null;
 			}

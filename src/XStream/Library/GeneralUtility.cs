@@ -66,16 +66,16 @@ namespace LordeVan.XStream.Library
         /// <param name="strConfigXml"></param>
         public static void LoadCustomAppSettings(string strConfigXml)
         {
-            //delete any past one
-            if (File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "CustomSettings.config")))
-                File.Delete(Path.Combine(Directory.GetCurrentDirectory(), "CustomSettings.config"));
-
             //save new xml
             var configXml = new XmlDocument();
             configXml.LoadXml(strConfigXml);
 
             //set new base folder
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+
+            //delete any past one
+            if (File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "CustomSettings.config")))
+                File.Delete(Path.Combine(Directory.GetCurrentDirectory(), "CustomSettings.config"));
 
             //save custom config
             configXml.Save(Path.Combine(Directory.GetCurrentDirectory() ,"CustomSettings.config"));

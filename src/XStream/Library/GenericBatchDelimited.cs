@@ -299,6 +299,8 @@ namespace LordeVan.XStream.Library
                 // and triggers its own signature pass.
                 using (DataSet ds = bllA.FetchSP(strDataStoredProcedure, parameters))
                 {
+                    // A table whose name another table already took gets its index added.
+                    var usedFileNames = new HashSet<string>();
                     foreach (DataTable dt in ds.Tables)
                     {
                         if (dt.Rows.Count > 0)
@@ -352,6 +354,10 @@ namespace LordeVan.XStream.Library
 
                                     if (mem.Length > 0)
                                     {
+                                        if (!usedFileNames.Add(strTableFileName))
+                                        {
+                                            strTableFileName = strTableFileName.Insert(strTableFileName.Contains(".") ? strTableFileName.LastIndexOf('.') : strTableFileName.Length, "_" + ds.Tables.IndexOf(dt));
+                                        }
                                         _fileMover.ExportFile(strTableFileName, mem);
                                     }
                                 }

@@ -72,9 +72,13 @@ namespace LordeVan.XStream.Library
                     proc.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                     proc.StartInfo.CreateNoWindow = true;
                     proc.Start();
-                    // The wait has no timeout, so a hung convert blocks this thread; the exit code
-                    // is not checked, so "Success" only means the process ended.
+                    // The wait has no timeout, so a hung convert blocks this thread; a non-zero exit
+                    // code is a failed conversion.
                     proc.WaitForExit();
+                    if (proc.ExitCode != 0)
+                    {
+                        throw new Exception("convert exited with code " + proc.ExitCode);
+                    }
                 }
             }
             catch (Exception ex)

@@ -4,8 +4,8 @@ using LordeVan.XStream.Interfaces;
 namespace LordeVan.XStream.Library
 {
     /// <summary>
-    /// Creates instances of one plugin type. Factories stay registered after Dispose, so Dispose
-    /// releases nothing.
+    /// Creates instances of one plugin type. A factory is disposed when a newer one replaces it;
+    /// Dispose releases nothing.
     /// </summary>
     public abstract class PluginFactory : IDisposable
     {

@@ -86,13 +86,11 @@ namespace LordeVan.XStream.Library
 			{
 				// A type already registered as a batch plugin is reported as a mismatch rather
 				// than loaded again from the database as a queue plugin.
-				using (var _ = FindBatchPluginFactory(pluginExportType))
+				// The registered batch factory stays in use, so it is not disposed here.
+				if (FindBatchPluginFactory(pluginExportType) != null)
 				{
-					if (_ != null)
-					{
-						// The plugin ID is not found in the known *queue* plugins, but it is a known *batch* plugin.
-						throw new Exception($"Plugin Type Mismatch: {pluginExportType} not found as a queue plugin, but found as a batch plugin.");
-					}
+					// The plugin ID is not found in the known *queue* plugins, but it is a known *batch* plugin.
+					throw new Exception($"Plugin Type Mismatch: {pluginExportType} not found as a queue plugin, but found as a batch plugin.");
 				}
 				// LoadPlugin registers nothing if the database row, the sandbox check or the type
 				// scan fails, so the second lookup can still return null.
@@ -147,31 +145,29 @@ namespace LordeVan.XStream.Library
 					return ats != null && ats.Length > 0 && allInterfaces.Contains(typeof(IXExportQueuePlugin));
 				}))
 				{
-					using (var dllHost = new QueuePluginFactory(pluginType, CxtbllAccess.Instance, hostAssembly.UpdatedWhen,
-						typeof(IXExportQueuePlugin)))
+					var dllHost = new QueuePluginFactory(pluginType, CxtbllAccess.Instance, hostAssembly.UpdatedWhen,
+						typeof(IXExportQueuePlugin));
+					// Only the type whose export type equals the requested pluginID is
+					// registered; other exporters in the same assembly are ignored here.
+					if (
+						dllHost.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase))
 					{
-						// Only the type whose export type equals the requested pluginID is
-						// registered; other exporters in the same assembly are ignored here.
-						if (
-							dllHost.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase))
+						var existing = QueuePluginFactories.Find(p =>
+							p != null && p.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase) &&
+							(p.Instance == CxtbllAccess.Instance || p.Instance == null));
+						try
 						{
-							var existing = QueuePluginFactories.Find(p =>
-								p != null && p.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase) &&
-								(p.Instance == CxtbllAccess.Instance || p.Instance == null));
-							try
-							{
-								// The old factory for this id and instance is removed and disposed
-								// before the new one is added, so the list never holds two entries
-								// for the same key. Remove and Dispose both tolerate a null when
-								// nothing was found.
-								QueuePluginFactories.Remove(existing);
-							}
-							finally
-							{
-								existing?.Dispose();
-							}
-							QueuePluginFactories.Add(dllHost);
+							// The old factory for this id and instance is removed and disposed
+							// before the new one is added, so the list never holds two entries
+							// for the same key. Remove and Dispose both tolerate a null when
+							// nothing was found.
+							QueuePluginFactories.Remove(existing);
 						}
+						finally
+						{
+							existing?.Dispose();
+						}
+						QueuePluginFactories.Add(dllHost);
 					}
 				}
 
@@ -183,21 +179,19 @@ namespace LordeVan.XStream.Library
 					return ats != null && ats.Length > 0 && allInterfaces.Contains(typeof(IXStreamQueuePlugin));
 				}))
 				{
-					using (var dllHost = new QueuePluginFactory(pluginType, CxtbllAccess.Instance, hostAssembly.UpdatedWhen,
-						typeof(IXStreamQueuePlugin)))
+					var dllHost = new QueuePluginFactory(pluginType, CxtbllAccess.Instance, hostAssembly.UpdatedWhen,
+						typeof(IXStreamQueuePlugin));
+					if (dllHost.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase))
 					{
-						if (dllHost.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase))
+						// Same replacement rule as above, with the using block disposing the
+						// replaced factory.
+						using (var existing = QueuePluginFactories.Find(p =>
+							p != null && p.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase) &&
+							(p.Instance == CxtbllAccess.Instance || p.Instance == null)))
 						{
-							// Same replacement rule as above, with the using block disposing the
-							// replaced factory.
-							using (var existing = QueuePluginFactories.Find(p =>
-								p != null && p.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase) &&
-								(p.Instance == CxtbllAccess.Instance || p.Instance == null)))
-							{
-								QueuePluginFactories.Remove(existing);
-							}
-							QueuePluginFactories.Add(dllHost);
+							QueuePluginFactories.Remove(existing);
 						}
+						QueuePluginFactories.Add(dllHost);
 					}
 				}
 
@@ -209,24 +203,22 @@ namespace LordeVan.XStream.Library
 					return ats != null && ats.Length > 0 && allInterfaces.Contains(typeof(IXExportAllPlugin));
 				}))
 				{
-					using (var dllHost = new BatchPluginFactory(pluginType, CxtbllAccess.Instance, hostAssembly.UpdatedWhen,
-						typeof(IXExportAllPlugin)))
+					var dllHost = new BatchPluginFactory(pluginType, CxtbllAccess.Instance, hostAssembly.UpdatedWhen,
+						typeof(IXExportAllPlugin));
+					if (dllHost.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase))
 					{
-						if (dllHost.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase))
+						var existing = BatchPluginFactories.Find(p =>
+							p != null && p.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase) &&
+							(p.Instance == CxtbllAccess.Instance || p.Instance == null));
+						try
 						{
-							var existing = BatchPluginFactories.Find(p =>
-								p != null && p.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase) &&
-								(p.Instance == CxtbllAccess.Instance || p.Instance == null));
-							try
-							{
-								BatchPluginFactories.Remove(existing);
-							}
-							finally
-							{
-								existing?.Dispose();
-							}
-							BatchPluginFactories.Add(dllHost);
+							BatchPluginFactories.Remove(existing);
 						}
+						finally
+						{
+							existing?.Dispose();
+						}
+						BatchPluginFactories.Add(dllHost);
 					}
 				}
 
@@ -238,19 +230,17 @@ namespace LordeVan.XStream.Library
 					return ats != null && ats.Length > 0 && allInterfaces.Contains(typeof(IXStreamBatchPlugin));
 				}))
 				{
-					using (var dllHost = new BatchPluginFactory(pluginType, CxtbllAccess.Instance, hostAssembly.UpdatedWhen, typeof(IXStreamBatchPlugin)))
+					var dllHost = new BatchPluginFactory(pluginType, CxtbllAccess.Instance, hostAssembly.UpdatedWhen, typeof(IXStreamBatchPlugin));
+					if (dllHost.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase))
 					{
-						if (dllHost.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase))
+						using (var existing = BatchPluginFactories.Find(p =>
+							p != null && p.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase) &&
+							(p.Instance == CxtbllAccess.Instance || p.Instance == null)))
 						{
-							using (var existing = BatchPluginFactories.Find(p =>
-								p != null && p.PluginExportType.Equals(pluginID, StringComparison.OrdinalIgnoreCase) &&
-								(p.Instance == CxtbllAccess.Instance || p.Instance == null)))
-							{
-								BatchPluginFactories.Remove(existing);
-							}
-
-							BatchPluginFactories.Add(dllHost);
+							BatchPluginFactories.Remove(existing);
 						}
+
+						BatchPluginFactories.Add(dllHost);
 					}
 				}
 			}
@@ -331,6 +321,7 @@ namespace LordeVan.XStream.Library
 			string serviceDBs)
 		{
 			var pluginIDs = new List<string>();
+			AppDomain childDomain = null;
 			try
 			{
 				// The Guid prefix keeps domain names unique when the same file is inspected more
@@ -342,7 +333,7 @@ namespace LordeVan.XStream.Library
 					LoaderOptimization = LoaderOptimization.SingleDomain,
 					ShadowCopyFiles = "true"
 				};
-				AppDomain childDomain = AppDomain.CreateDomain(domainName, null, domainSetup);
+				childDomain = AppDomain.CreateDomain(domainName, null, domainSetup);
 				childDomain.SetData("filename", filename);
 				childDomain.SetData("connectionString", connectionString);
 				childDomain.SetData("instance", instance);
@@ -362,13 +353,26 @@ namespace LordeVan.XStream.Library
 				// only serializable data crosses the domain boundary; "pluginIDs" must be set by
 				// getPluginIDs.
 				pluginIDs = (List<string>)JsonConvert.DeserializeObject(childDomain.GetData("pluginIDs").ToString(), typeof(List<string>));
-				// Unload runs only on success; after an exception the child domain stays loaded
-				// and an empty list is returned.
-				AppDomain.Unload(childDomain);
 			}
 			catch (Exception ex)
 			{
 				Log.Error(ex, null);
+			}
+			finally
+			{
+				// The child domain is unloaded on every path; after an exception an empty list is
+				// returned.
+				try
+				{
+					if (childDomain != null)
+					{
+						AppDomain.Unload(childDomain);
+					}
+				}
+				catch (Exception ex)
+				{
+					Log.Error(ex, null);
+				}
 			}
 			return pluginIDs;
 		}
@@ -482,25 +486,32 @@ namespace LordeVan.XStream.Library
 							// The image is first checked with isPluginValid inside a separate
 							// AppDomain, so a failing plugin is rejected before anything is loaded
 							// into the current domain.
-							ObjectHandle handle = Activator.CreateInstance(childDomain,
-								typeof(ReferenceLoader).Assembly.FullName,
-								typeof(ReferenceLoader).FullName, false, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, null,
-								CultureInfo.CurrentCulture, new object[] { });
 							bool valid = false;
-							using (var loader = (ReferenceLoader)handle.Unwrap())
-							{
-								AssemblyResolveUtils.Initialize(childDomain);
-								valid = loader.isPluginValid(image, pluginID);
-							}
 							try
 							{
-								// A failed unload is only logged as a warning and does not change
-								// the validity result.
-								AppDomain.Unload(childDomain);
+								ObjectHandle handle = Activator.CreateInstance(childDomain,
+									typeof(ReferenceLoader).Assembly.FullName,
+									typeof(ReferenceLoader).FullName, false, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, null,
+									CultureInfo.CurrentCulture, new object[] { });
+								using (var loader = (ReferenceLoader)handle.Unwrap())
+								{
+									AssemblyResolveUtils.Initialize(childDomain);
+									valid = loader.isPluginValid(image, pluginID);
+								}
 							}
-							catch (Exception ex)
+							finally
 							{
-								_log.Warn("Failed to unload childDomain", ex);
+								try
+								{
+									// The domain is unloaded also when the check throws. A failed
+									// unload is only logged as a warning and does not change the
+									// validity result.
+									AppDomain.Unload(childDomain);
+								}
+								catch (Exception ex)
+								{
+									_log.Warn("Failed to unload childDomain", ex);
+								}
 							}
 
 							if (valid)

@@ -433,10 +433,8 @@ namespace LordeVan.XStream.Library
                     case "AuditTrailProvider":
                         {
                             var maxParalellism = 4;
-                            // TryParse writes 0 to the out variable when parsing fails, so the
-                            // default of 4 survives only for a valid number. A missing setting
-                            // produces 0 and not 4.
-                            int.TryParse(domain.GetData("MaxParallelism_AuditTrail")?.ToString(), out maxParalellism);
+                            // The default of 4 stays when the setting is missing or not a number.
+                            if (int.TryParse(domain.GetData("MaxParallelism_AuditTrail")?.ToString(), out int auditTrailSetting)) maxParalellism = auditTrailSetting;
 
                             AuditTrailProvider t1 = new AuditTrailProvider(maxParalellism);
 
@@ -446,7 +444,7 @@ namespace LordeVan.XStream.Library
                     case "PostProcessProvider":
                         {
                             var maxParalellism = 4;
-                            int.TryParse(domain.GetData("MaxParallelism_PostProcess")?.ToString(), out maxParalellism);
+                            if (int.TryParse(domain.GetData("MaxParallelism_PostProcess")?.ToString(), out int postProcessSetting)) maxParalellism = postProcessSetting;
 
                             PostProcessProvider t2 = new PostProcessProvider(maxParalellism, profileSettings);
 
@@ -506,7 +504,7 @@ namespace LordeVan.XStream.Library
                     case "ReoptimizationProvider":
                         {
                             var maxParalellism = 4;
-                            int.TryParse(domain.GetData("MaxParallelism_ReOptimization")?.ToString(), out maxParalellism);
+                            if (int.TryParse(domain.GetData("MaxParallelism_ReOptimization")?.ToString(), out int reOptimizationSetting)) maxParalellism = reOptimizationSetting;
 
                             var reOptimizationProvider = new ReoptimizationProvider(maxParalellism, profileSettings);
 

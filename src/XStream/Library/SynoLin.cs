@@ -184,6 +184,8 @@ namespace LordeVan.XStream.Library
                     // The trimmed text only decides whether a data file is sent; the untrimmed
                     // text is what gets uploaded.
                     string strData = sbToWrite.ToString().Trim();
+                    // A failure to send the signatures fails the run once the data file is sent.
+                    Exception sigsError = null;
 
                     //PGP encryption
                     if (UsePGP)
@@ -221,6 +223,7 @@ namespace LordeVan.XStream.Library
                         {
                             //First chance theory here..  Just log and move along.
                             _log.Error("Error in ExportAll method.", llex);
+                            sigsError = llex;
                         }
 
 
@@ -256,6 +259,7 @@ namespace LordeVan.XStream.Library
                         {
                             //First chance theory here..  Just log and move along.
                             _log.Error("Error in ExportAll method.", llex);
+                            sigsError = llex;
                         }
 
                         //Send the data file
@@ -272,6 +276,11 @@ namespace LordeVan.XStream.Library
                     foreach (string file in list_Filenames)
                     {
                         File.Delete(file);
+                    }
+
+                    if (sigsError != null)
+                    {
+                        throw new Exception("The signature archive was not sent.", sigsError);
                     }
                 }
             }

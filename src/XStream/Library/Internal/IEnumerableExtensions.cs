@@ -35,6 +35,11 @@ namespace LordeVan.XStream.Library.Internal
                                 }
                                 continue;
                             }
+                            catch (Exception exception)
+                            {
+                                // An awaited failure arrives unwrapped; the partition goes on with its next item.
+                                _log.Error("Exception from ForEachAsync() " + exception.Message, exception);
+                            }
                             
                         }
                             

@@ -42,7 +42,8 @@ namespace LordeVan.XStream.Library.Internal
 
         public static Mutex OpenMutex()
         {
-            if (!Mutex.TryOpenExisting(MUTEX_NAME, out mut))
+            // The handle opened once is kept for later calls.
+            if (mut == null && !Mutex.TryOpenExisting(MUTEX_NAME, out mut))
             {
                 mut = new Mutex(false, MUTEX_NAME);
             }
@@ -112,9 +113,10 @@ namespace LordeVan.XStream.Library.Internal
                         {
                             _log.Error("PushNotificationCertification, baseaddress: " + wc.BaseAddress + ", endpoint: " + endpoint + ", failed to save new cert to: " + certFilePath, e);
 
-                            // put the file back if it fails
+                            // put the file back if it fails, in place of a new file written before the failure
                             if (File.Exists(certFilePath + ".bak"))
                             {
+                                File.Delete(certFilePath);
                                 File.Move(certFilePath + ".bak", certFilePath);
                             }
                         }

@@ -265,7 +265,7 @@ namespace LordeVan.XStream.Library.Internal
                             {
                                 displayName = deletedTable[TBL_CUSTOMER_COL_LOCAL_NAME] + " " + id;
                             }
-                            var queueJson = string.Format(JSON_FOR_QB_CUSTOMER_MODEL_QUEUE_FMT, id, displayName);                        
+                            var queueJson = string.Format(JSON_FOR_QB_CUSTOMER_MODEL_QUEUE_FMT, id, System.Web.HttpUtility.JavaScriptStringEncode(displayName));                        
                             InsertQboQueueEntry(id, queueJson);                             
                         }                        
                         break;
@@ -369,7 +369,7 @@ namespace LordeVan.XStream.Library.Internal
 
                             // Trim removes edge spaces, for example when the first name is empty.
                             displayName = displayName.Trim();
-                            var queueJson = string.Format(JSON_FOR_QB_WORKER_QUEUE_FMT, id, displayName);
+                            var queueJson = string.Format(JSON_FOR_QB_WORKER_QUEUE_FMT, id, System.Web.HttpUtility.JavaScriptStringEncode(displayName));
                             InsertQboQueueEntry(id, queueJson);
                         }
                         break;

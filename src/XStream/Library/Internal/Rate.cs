@@ -17,8 +17,8 @@ namespace LordeVan.XStream.Library.Internal
     {
         private static readonly notLog4Net _log = new notLog4Net(typeof(PostProcess));
         private static string AUTHORIZATION_FORMAT = "Token {0}";
-        private static string connectionString = string.Empty;
-        private static string instanceName = string.Empty;
+        private string connectionString = string.Empty;
+        private string instanceName = string.Empty;
 
         /// <summary>
         /// Call the LOGIX method named OrderRate to rate orders
@@ -141,6 +141,7 @@ namespace LordeVan.XStream.Library.Internal
 
                 // The response is disposed when this block ends, so callers may read its status
                 // code and reason phrase but its content is already captured in responseBody.
+                using (client)
                 using (HttpResponseMessage response = await client.PostAsync(uri, ContentBody))
                 {
                     PostingAnswer.response = response;

@@ -48,7 +48,8 @@ namespace LordeVan.XStream.Library.Logging
         {
             // Each call hands its work to a new thread, so the caller never waits on the lock, but
             // a start and its matching end may be applied out of order; an end handled first finds
-            // no entry and is only logged.
+            // no entry and is only logged. The time is taken at the call, not when the lock is got.
+            DateTime startedAt = DateTime.Now;
             Thread task = new Thread(() =>
             {
                 lock (_activityListLockObj)
@@ -58,12 +59,12 @@ namespace LordeVan.XStream.Library.Logging
                         ActivityLoggerEntry activity = _activityEntries.FirstOrDefault(entry => entry.ActivityId.Equals(activityId));
                         if (activity == null)
                         {
-                            activity = new ActivityLoggerEntry(activityId) { LastStartTime = DateTime.Now, TimesStarted = 1 };
+                            activity = new ActivityLoggerEntry(activityId) { LastStartTime = startedAt, TimesStarted = 1 };
                             _activityEntries.Add(activity);
                         }
                         else
                         {
-                            activity.LastStartTime = DateTime.Now;
+                            activity.LastStartTime = startedAt;
                             activity.TimesStarted++;
                         }
                     }
@@ -77,6 +78,7 @@ namespace LordeVan.XStream.Library.Logging
 
         public void RecordActivityEnd(string activityId)
         {
+            DateTime endedAt = DateTime.Now;
             Thread task = new Thread(() =>
             {
                 lock (_activityListLockObj)
@@ -88,7 +90,7 @@ namespace LordeVan.XStream.Library.Logging
                         {
                             // Measured from the most recent start of this id, so overlapping runs
                             // of the same id share one start time.
-                            int durationInMs = (int)(DateTime.Now.Subtract(activity.LastStartTime)).TotalMilliseconds;
+                            int durationInMs = (int)(endedAt.Subtract(activity.LastStartTime)).TotalMilliseconds;
                             int workingMemory = DiagnosticUtility.GetTrueMemoryForProcess(Process.GetCurrentProcess());
                             bool isHealthy = true;
 
@@ -181,9 +183,9 @@ namespace LordeVan.XStream.Library.Logging
             string returnValue = null;
             // Returns null when nothing has been recorded, so callers must allow for a null
             // report.
-            if (_activityEntries != null && _activityEntries.Any())
+            lock (_activityListLockObj)
             {
-                lock (_activityListLockObj)
+                if (_activityEntries != null && _activityEntries.Any())
                 {
                     try
                     {

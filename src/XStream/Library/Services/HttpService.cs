@@ -38,9 +38,9 @@ namespace LordeVan.XStream.Library.Services
         /// </summary>
         public static void Delete(string domainAndProtocol, string endpointPath)
         {
-            // Makes up to MAX_RETRIES attempts and stops on 200 OK or 404. GetResponse throws for
-            // 4xx/5xx codes, so most failures reach the catch. A non-200 success code is logged
-            // and retried.
+            // Makes up to MAX_RETRIES attempts and stops on 200 OK, 204 No Content or 404.
+            // GetResponse throws for 4xx/5xx codes, so most failures reach the catch. Another
+            // success code is logged and retried.
             for(int attempt=0; attempt < MAX_RETRIES; attempt++)
             {
                 try
@@ -57,7 +57,7 @@ namespace LordeVan.XStream.Library.Services
 
                     using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                     {
-                        if (response.StatusCode == HttpStatusCode.OK) break;
+                        if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.NoContent) break;
                         else
                         {
                             using (Stream stream = response.GetResponseStream())
@@ -71,6 +71,8 @@ namespace LordeVan.XStream.Library.Services
                 }
                 catch (Exception ex)
                 {
+                    // The response of an error status is released with its connection.
+                    (ex as WebException)?.Response?.Dispose();
                     string message = String.Format(CALL_ERROR_LOG_FORMAT, domainAndProtocol, endpointPath);
                     // A 404 is treated as already deleted: it is logged at debug level and not
                     // retried.

@@ -112,9 +112,8 @@ namespace LordeVan.XStream.Library.Tools
                 fileSystemWatcherThresholds.Path = Path.GetDirectoryName(settings.thresholdConfig);
                 fileSystemWatcherThresholds.Filter = Path.GetFileName(settings.thresholdConfig);
 
-                // Only content writes raise Changed; a delete is still reported through the
-                // Deleted handler below.
-                fileSystemWatcherThresholds.NotifyFilter = NotifyFilters.LastWrite;
+                // Content writes raise Changed; the file name filter lets a delete raise Deleted.
+                fileSystemWatcherThresholds.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName;
 
                 fileSystemWatcherThresholds.Changed += FileSystemWatcherThresholds_Changed;
                 fileSystemWatcherThresholds.Deleted += FileSystemWatcherThresholds_Changed;
@@ -169,6 +168,8 @@ namespace LordeVan.XStream.Library.Tools
             LogData(true);
             // A tries value of zero unloads every domain, including ones still marked as running.
             UnloadAppDomains("Close", 0);
+            // The watcher raises no threshold events after close.
+            fileSystemWatcherThresholds?.Dispose();
         }
 
         /// <summary>
@@ -640,7 +641,7 @@ namespace LordeVan.XStream.Library.Tools
                                 if (domainThresholds != null)
                                 {
                                     //get domain specific
-                                    ThresholdElement threshold = domainThresholds?.Thresholds.FirstOrDefault(x => string.Equals(x.Domain.Trim(), domainName));
+                                    ThresholdElement threshold = domainThresholds?.Thresholds.FirstOrDefault(x => string.Equals(x.Domain.Trim(), domainName, StringComparison.OrdinalIgnoreCase));
 
                                     if (threshold != null)
                                     {
@@ -866,16 +867,11 @@ namespace LordeVan.XStream.Library.Tools
 
                         pluginDomains.TryAdd(domainName, plugin);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        try
-                        {
-                            pluginDomains.TryAdd(domainName, plugin);
-                        }
-                        catch (Exception ex)
-                        {
-                            Log.Error("Failed to add domainName: " + domainName + " to pluginDomains", ex);
-                        }
+                        // Nothing is registered for a domain that was not created, so the next run
+                        // creates it again.
+                        Log.Error("Failed to create domainName: " + domainName, ex);
                     }
                 }
 
@@ -1167,16 +1163,11 @@ namespace LordeVan.XStream.Library.Tools
 
                         pluginDomains.TryAdd(threadName, plugin);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        try
-                        {
-                            pluginDomains.TryAdd(threadName, plugin);
-                        }
-                        catch (Exception ex)
-                        {
-                            Log.Error("Failed to add threadname: " + threadName + " to pluginDomains", ex);
-                        }
+                        // Nothing is registered for a domain that was not created, so the next run
+                        // creates it again.
+                        Log.Error("Failed to create threadname: " + threadName, ex);
                     }
                 }
 
@@ -1542,7 +1533,10 @@ namespace LordeVan.XStream.Library.Tools
 
             if (bs != null)
             {
-                bs = SHA256.Create().ComputeHash(bs);
+                using (SHA256 sha = SHA256.Create())
+                {
+                    bs = sha.ComputeHash(bs);
+                }
                 System.Text.StringBuilder builder = new System.Text.StringBuilder();
                 foreach (Byte b in bs)
                 {

@@ -79,10 +79,11 @@ namespace LordeVan.XStream.Library.Internal.ReOpt
             }
 
             // if the route id or post date has changed, then we need to request a re-optimize for the old and the new route
-            if (ReOptUtilities.CheckIfChanges(deletedItems, insertedItems, "RouteID", "PostDate").Count() > 0)
+            if (triggerType == PostProcess.TriggerType.TableUpdate && ReOptUtilities.CheckIfChanges(deletedItems, insertedItems, "RouteID", "PostDate").Count() > 0)
             {
-                // Old values come from deletedItems and new ones from insertedItems; both must
-                // hold RouteID and PostDate or the indexer throws.
+                // Only an update has an old and a new row: old values come from deletedItems and
+                // new ones from insertedItems; both must hold RouteID and PostDate or the indexer
+                // throws.
                 RouteReOpt.GenerateRouteReoptimizationRequest(deletedItems["RouteID"], deletedItems["PostDate"], tablePKID);
                 RouteReOpt.GenerateRouteReoptimizationRequest(insertedItems["RouteID"], insertedItems["PostDate"], tablePKID);
             }

@@ -81,11 +81,16 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
                     var selfTestMessage = "THIS IS A SELFTEST MESSAGE FROM THE EMAIL EXPORTER.";
                     var subjectL = this.subject;
                     // The timestamp is appended so each test message has a distinct subject. The
-                    // original subject is restored on success only; if ExportFile throws, the
-                    // stamped subject stays in place.
+                    // original subject is restored also when ExportFile throws.
                     this.subject = this.subject + " - sent at " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
-                    ExportFile("SelftTest.txt", new MemoryStream(Encoding.ASCII.GetBytes(selfTestMessage)));
-                    this.subject = subjectL;
+                    try
+                    {
+                        ExportFile("SelftTest.txt", new MemoryStream(Encoding.ASCII.GetBytes(selfTestMessage)));
+                    }
+                    finally
+                    {
+                        this.subject = subjectL;
+                    }
                     results.AppendLine("Email has been queued to be sent.");
                 }
                 catch (Exception ex)

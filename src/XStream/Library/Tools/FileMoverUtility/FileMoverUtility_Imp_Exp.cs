@@ -116,7 +116,7 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
             // instead of an exception.
             if (File.Exists(fullpath))
             {
-                using (FileStream fs = new FileStream(fullpath, FileMode.Open))
+                using (FileStream fs = new FileStream(fullpath, FileMode.Open, FileAccess.Read))
                 {
                     CopyStream(fs, ms);
                     fs.Close();
@@ -278,11 +278,11 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
         {
             Dictionary<string, string> ci = new Dictionary<string, string>(settings, StringComparer.InvariantCultureIgnoreCase);
             host = ci["address"];
-            // Missing credentials default to "anonymous", and a missing port defaults to 21; a
-            // non-numeric port, connecttimeout or idletimeout throws FormatException here.
+            // Missing credentials default to "anonymous", and a missing port defaults to 22, the
+            // SSH port; a non-numeric port, connecttimeout or idletimeout throws FormatException here.
             user = ci.ContainsKey("username") ? ci["username"] : "anonymous";
             password = ci.ContainsKey("password") ? ci["password"] : "anonymous";
-            port = ci.ContainsKey("port") ? Convert.ToInt32(ci["port"]) : 21;
+            port = ci.ContainsKey("port") ? Convert.ToInt32(ci["port"]) : 22;
             KeepSessionLog = ci.ContainsKey("keeplog") ? ci["keeplog"] == "true" : false;
             VerboseLogging = ci.ContainsKey("verboselogging") ? ci["verboselogging"] == "true" : false;
             // ForceV3 defaults to true when absent, unlike the other flags, which default to
@@ -461,7 +461,7 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
             host = ci["address"];
             user = ci.ContainsKey("username") ? ci["username"] : "anonymous";
             password = ci.ContainsKey("password") ? ci["password"] : "anonymous";
-            port = ci.ContainsKey("port") ? Convert.ToInt32(ci["port"]) : 21;
+            port = ci.ContainsKey("port") ? Convert.ToInt32(ci["port"]) : 22;
             path = ci.ContainsKey("path") ? ci["path"] : "";
             sshKeyFile = ci.ContainsKey("sshkeyfile") ? ci["sshkeyfile"] : string.Empty;
             sshPassphrase = ci.ContainsKey("sshpassphrase") ? ci["sshpassphrase"] : string.Empty;
@@ -546,7 +546,7 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
             host = ci["address"];
             user = ci.ContainsKey("username") ? ci["username"] : "anonymous";
             password = ci.ContainsKey("password") ? ci["password"] : "anonymous";
-            port = ci.ContainsKey("port") ? Convert.ToInt32(ci["port"]) : 21;
+            port = ci.ContainsKey("port") ? Convert.ToInt32(ci["port"]) : 22;
             path = ci.ContainsKey("path") ? ci["path"] : "";
             boolDeleteFile = (ci.ContainsKey("deletefile") && ci["deletefile"].ToLower() == "true");
             sshKeyFile = ci.ContainsKey("sshkeyfile") ? ci["sshkeyfile"] : string.Empty;

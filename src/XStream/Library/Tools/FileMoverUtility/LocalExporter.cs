@@ -55,18 +55,9 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
         {
             string filepath = ResolveInsideDirectory(filename);
             string filepathTemp = ResolveInsideDirectory(filename + ".tmp");
-            if (File.Exists(filepath))
+            if (File.Exists(filepath) && !canOverwrite)
             {
-                if (canOverwrite)
-                {
-                    // The existing file is deleted before the write because File.Move fails when
-                    // the destination exists.
-                    File.Delete(filepath);
-                }
-                else
-                {
-                    return;
-                }
+                return;
             }
 
             using (var fstream = new FileStream(filepathTemp, FileMode.Create))
@@ -76,6 +67,9 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
                 stream.CopyTo(fstream);
                 fstream.Close();
             }
+            // The existing file is deleted only once the new data is written, because File.Move
+            // fails when the destination exists.
+            File.Delete(filepath);
             File.Move(filepathTemp, filepath);
         }
 
@@ -131,13 +125,14 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
                 {
                     try
                     {
-                        // Probes write and delete permission with a real file. An existing
-                        // test.txt in the directory would be overwritten and then removed.
-                        File.WriteAllText(System.IO.Path.Combine(directory, "test.txt"), "this is a test");
+                        // Probes write and delete permission with a real file, under a name of its
+                        // own so that no file of the directory is touched.
+                        string testFile = System.IO.Path.Combine(directory, "test_" + Guid.NewGuid().ToString("N") + ".txt");
+                        File.WriteAllText(testFile, "this is a test");
 
                         try
                         {
-                            File.Delete(System.IO.Path.Combine(directory, "test.txt"));
+                            File.Delete(testFile);
                         }
                         catch (Exception ex)
                         {

@@ -43,9 +43,8 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
             host = dic["address"];
             user = dic.ContainsKey("username") ? dic["username"] : "anonymous";
             password = dic.ContainsKey("password") ? dic["password"] : "anonymous";
-            // The default is 21, the FTP port, not the usual SFTP port. Set "port" explicitly for
-            // most SFTP servers.
-            port = dic.ContainsKey("port") ? Convert.ToInt32(dic["port"]) : 21;
+            // The default is 22, the SSH port of SFTP servers.
+            port = dic.ContainsKey("port") ? Convert.ToInt32(dic["port"]) : 22;
 
             KeepSessionLog = dic.ContainsKey("keeplog") ? dic["keeplog"].ToLower() == "true" ? true : false : false;
             VerboseLogging = dic.ContainsKey("verboselogging") ? dic["verboselogging"].ToLower() == "true" ? true : false : false;

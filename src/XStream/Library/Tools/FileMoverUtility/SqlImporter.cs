@@ -118,9 +118,10 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
                                 {
                                     // The column name is used as a regex pattern, and the value
                                     // comes from the first row only. The result is passed to
-                                    // DateTime.ToString below as a format string, so any format
-                                    // letters in the substituted value are also formatted.
-                                    fileNamePattern = Regex.Replace(fileNamePattern, _tableNameColumn, output.Rows[0][tableNameColumnIndex]?.ToString());
+                                    // DateTime.ToString below as a format string, so each character
+                                    // of the substituted value is escaped to stay as it is.
+                                    string tableName = Regex.Replace(output.Rows[0][tableNameColumnIndex]?.ToString() ?? "", ".", c => "\\" + c.Value);
+                                    fileNamePattern = Regex.Replace(fileNamePattern, _tableNameColumn, m => tableName);
                                     // The column is removed only after its value has been read. It
                                     // is left out of this table's export.
                                     if (!_includeTableNameInOutput)
@@ -131,25 +132,29 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
                             }
 
                             // With the default pattern this gives 8 date digits, "_", then 10 time
-                            // digits including four fractional-second digits. Two tables produced
-                            // in the same instant can therefore get the same name.
+                            // digits including four fractional-second digits. A table whose name
+                            // another table already took gets its index added.
                             string filename = !String.IsNullOrWhiteSpace(fileNamePattern) ? DateTime.Now.ToString(fileNamePattern) : string.Empty;
                             // Dots are stripped, so ".csv" and "csv" both give "csv". A blank
                             // extension falls back to the export type.
                             string fileExtension = !String.IsNullOrWhiteSpace(_fileExtension) ? _fileExtension.Replace(".", "") : _exportType;
                             inStream.fileName = $"{filename}.{fileExtension}";
+                            if (files.Exists(f => f.fileName == inStream.fileName))
+                            {
+                                inStream.fileName = $"{filename}_{result.Tables.IndexOf(output)}.{fileExtension}";
+                            }
 
                             //export to json, xml, or csv
                             switch (_exportType?.ToUpper())
                             {
                                 case "JSON":
-                                    inStream.data = new MemoryStream(Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(output, Newtonsoft.Json.Formatting.None)));
+                                    inStream.data = new MemoryStream(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(output, Newtonsoft.Json.Formatting.None)));
                                     break;
                                 case "XML":
-                                    inStream.data = new MemoryStream(Encoding.ASCII.GetBytes(tableToXML(output)));
+                                    inStream.data = new MemoryStream(Encoding.UTF8.GetBytes(tableToXML(output)));
                                     break;
                                 case "CSV":
-                                    inStream.data = new MemoryStream(Encoding.ASCII.GetBytes(tableToCSV(output)));
+                                    inStream.data = new MemoryStream(Encoding.UTF8.GetBytes(tableToCSV(output)));
                                     break;
                             }
 
