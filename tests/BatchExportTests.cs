@@ -156,6 +156,13 @@ namespace LordeVan.XStream.Tests
                 using (ZipFile zip = ZipFile.Read(Path.Combine(dir, "SIGSexport_xxxx.csv.zip"))) Assert.Equal("77.bmp", zip.Entries.Single().FileName);
             }
             Assert.True((bool)EngineTests.Scalar("SELECT NextRun > localtimestamp FROM tblRecurringExports WHERE ScheduleID = @p0", scheduleId));
+
+            // Without a data field naming them, the second table gets its index added.
+            string plainFolder = EngineTests.NewDirectory();
+            EngineTests.Sql("UPDATE tblRecurringExports SET ConfigXML = @p0 WHERE ScheduleID = @p1", settings.Replace(folder, plainFolder).Replace(Setting("OutputFileNameDataField", "FileTag"), ""), scheduleId);
+            RunSingleBatch(scheduleId);
+            Assert.Equal(new[] { "\"X1\";\"" + customer + "\";\"first, table\";\"true\"" }, File.ReadAllLines(Path.Combine(plainFolder, "export_xxxx.csv")));
+            Assert.Equal(new[] { "\"X2\";\"second\"" }, File.ReadAllLines(Path.Combine(plainFolder, "export_xxxx_1.csv")));
         }
     }
 }

@@ -117,6 +117,20 @@ namespace LordeVan.XStream.Tests
                     Assert.False((bool)QueueExportTests.Entry(failed)["done"]);
                     Assert.Equal("E42 Order not found", QueueExportTests.Entry(failed)["LastResult"]);
                 }
+
+                // A fault without detail gives its text; line 2 of the item activity is still sent.
+                listener.Respond = r => r.Body.Contains("addOrderItemActivity") && r.Body.Contains("<lineNumber>2</lineNumber>") ? Tuple.Create(200, Envelope("<ns2:addOrderItemActivityResponse xmlns:ns2=\"" + Ns + "\"/>"))
+                    : Tuple.Create(500, Envelope("<soap:Fault><faultcode>soap:Server</faultcode><faultstring>Busy</faultstring></soap:Fault>"));
+                configType = Config(listener);
+                int orders = QueueExportTests.AddEntry(configType, 7, AddOrder("Pat Smith", null).ToString());
+                int items = QueueExportTests.AddEntry(configType, 5, AddOrder("Pat Smith", null).ToString());
+                int sent = listener.Requests.Count;
+
+                QueueExportTests.Export(configType);
+
+                Assert.Equal("Busy", QueueExportTests.Entry(orders)["LastResult"]);
+                Assert.Equal("Busy", QueueExportTests.Entry(items)["LastResult"]);
+                Assert.Contains(listener.Requests.Skip(sent), r => r.Body.Contains("<lineNumber>2</lineNumber>"));
             }
         }
     }

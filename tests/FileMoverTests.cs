@@ -66,13 +66,19 @@ namespace LordeVan.XStream.Tests
             string procedure = "mover" + id;
             EngineTests.Db().FetchNonSP("CREATE FUNCTION " + procedure + "(Region text) RETURNS SETOF refcursor AS $$ DECLARE a refcursor := 'a'; b refcursor := 'b'; BEGIN "
                 + "OPEN a FOR SELECT 'orders' AS \"TableName\", Region AS \"Region\", 3 AS \"Count\"; RETURN NEXT a; "
-                + "OPEN b FOR SELECT 'stops' AS \"TableName\", Region AS \"Region\", 5 AS \"Count\"; RETURN NEXT b; END $$ LANGUAGE plpgsql");
+                + "OPEN b FOR SELECT 'stops' AS \"TableName\", 'Søndre' AS \"Region\", 5 AS \"Count\"; RETURN NEXT b; END $$ LANGUAGE plpgsql");
             string sqlTarget = EngineTests.NewDirectory();
             Run(18, Entry("sql", "type", "sql", "direction", "import", "StoredProcedure", procedure, "Parameters", "[{\"parametername\":\"@Region\",\"value\":\"north\",\"type\":22,\"size\":10}]",
-                    "FileNamePattern", "'sq_TableName'", "IncludeTableNameInOutput", "false", "CSVIncludeHeader", "true", "ExportType", "csv")
+                    "FileNamePattern", "'sq_'TableName", "IncludeTableNameInOutput", "false", "CSVIncludeHeader", "true", "ExportType", "csv")
                 + Entry("dst", "type", "filesystem", "filepath", sqlTarget));
             Assert.Equal(new[] { "Region,Count", "north,3" }, File.ReadAllLines(Path.Combine(sqlTarget, "sq_orders.csv")));
-            Assert.Equal(new[] { "Region,Count", "north,5" }, File.ReadAllLines(Path.Combine(sqlTarget, "sq_stops.csv")));
+            Assert.Equal(new[] { "Region,Count", "Søndre,5" }, File.ReadAllLines(Path.Combine(sqlTarget, "sq_stops.csv")));
+            // Tables under one name: the second gets its index added.
+            string sameTarget = EngineTests.NewDirectory();
+            Run(18, Entry("sql", "type", "sql", "direction", "import", "StoredProcedure", procedure, "Parameters", "[{\"parametername\":\"@Region\",\"value\":\"north\",\"type\":22,\"size\":10}]",
+                    "FileNamePattern", "'same'", "TableNameColumn", "none", "ExportType", "csv")
+                + Entry("dst", "type", "filesystem", "filepath", sameTarget));
+            Assert.Equal(new[] { "same.CSV", "same_1.CSV" }, Directory.GetFiles(sameTarget).Select(Path.GetFileName).OrderBy(n => n));
 
             string to = "mover" + id + "@example.test";
             Run(18, fromLocal + Entry("mail", "type", "email", "toemail", to, "subject", "Files", "body", "Attached", "fromemail", "xstream@example.test", "fromname", "XStream"));

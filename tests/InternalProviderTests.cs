@@ -38,6 +38,14 @@ namespace LordeVan.XStream.Tests
         }
 
         [Fact]
+        public void ForEachAsync_goes_on_with_the_other_items_when_one_fails()
+        {
+            var done = new System.Collections.Concurrent.ConcurrentBag<int>();
+            new[] { 1, 2, 3 }.ForEachAsync(1, async i => { await System.Threading.Tasks.Task.Yield(); if (i == 1) throw new InvalidOperationException("item 1"); done.Add(i); }).Wait();
+            Assert.Equal(new[] { 2, 3 }, done.OrderBy(i => i));
+        }
+
+        [Fact]
         public void A_due_stored_procedure_runs_once_per_its_schedule()
         {
             string name = Unique("sp");

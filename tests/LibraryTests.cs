@@ -11,6 +11,7 @@ using LordeVan.XStream.Interfaces;
 using LordeVan.XStream.Library;
 using LordeVan.XStream.Library.Logging;
 using LordeVan.XStream.Library.Tools;
+using Org.BouncyCastle.Bcpg.OpenPgp;
 using Xunit;
 
 namespace LordeVan.XStream.Tests
@@ -32,6 +33,10 @@ namespace LordeVan.XStream.Tests
             pgp.Decrypt(Path.Combine(dir, "plain.txt.asc"), secretKey, "secret", Path.Combine(dir, "back.txt"));
             Assert.Equal("delivery file", File.ReadAllText(Path.Combine(dir, "back.txt")));
             Assert.StartsWith("-----BEGIN PGP MESSAGE-----", File.ReadAllText(Path.Combine(dir, "plain.txt.asc")));
+            using (Stream armored = PgpUtilities.GetDecoderStream(File.OpenRead(Path.Combine(dir, "plain.txt.asc"))))
+            {
+                Assert.True(((PgpEncryptedDataList)new PgpObjectFactory(armored).NextPgpObject())[0].IsIntegrityProtected());
+            }
 
             Assert.Equal("some text", pgp.DecryptString(pgp.EncryptString("some text", publicKey), secretKey, "secret"));
             MemoryStream encrypted = pgp.EncryptStream(new MemoryStream(Encoding.UTF8.GetBytes("stream data")), new MemoryStream(File.ReadAllBytes(publicKey)));
@@ -53,6 +58,7 @@ namespace LordeVan.XStream.Tests
             File.WriteAllBytes(Path.Combine(dir, "sig.bmp"), images.SVGtoBMP(BatchExportTests.Signature));
 
             Assert.Equal("Success", images.ConvertImage("bmp", "png", dir, "sig"));
+            Assert.Equal("Error in the Conversion Process", images.ConvertImage("bmp", "png", dir, "missing"));
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(Path.Combine(dir, "sig.png")).Take(4));
 
             byte[] mono = images.SVGtoBMP1bpp(BatchExportTests.Signature);
@@ -137,6 +143,8 @@ namespace LordeVan.XStream.Tests
 
             Assert.Same(plugin, Assembly.Load("TestPlugin.plugin, Version=" + version));
             Assert.Same(plugin, Assembly.Load("TestPlugin.plugin, Version=0.0.0.1"));
+            // The satellite of a loaded assembly with no resources type is left to the runtime.
+            Assert.Null(AssemblyResolveUtils.currentDomain_AssemblyResolve(null, new ResolveEventArgs("Tests.resources")));
         }
 
         [PluginExportType("TESTWS")]

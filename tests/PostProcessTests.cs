@@ -31,18 +31,23 @@ namespace LordeVan.XStream.Tests
         public void QuickBooks_changes_are_queued_only_when_enabled()
         {
             decimal order = NewId(), customer = NewId(), worker = NewId(), off = NewId();
-            EngineTests.Sql("INSERT INTO tblCustomer (PKID, LocalName, UpdatedBy) VALUES (@p0, 'Old Co', 'clerk'); INSERT INTO tblOrder (OrderID, Status) VALUES (@p1, 6)", customer, order);
+            EngineTests.Sql("INSERT INTO tblCustomer (PKID, LocalName, UpdatedBy) VALUES (@p0, 'Old \"Co\"', 'clerk'); INSERT INTO tblOrder (OrderID, Status) VALUES (@p1, 6)", customer, order);
+            EngineTests.Sql("INSERT INTO tblWorker (PKID, FirstName, LastName) VALUES (@p0, 'Sam\\', 'Lee')", worker);
             new PostProcessProvider(2, QboOff).Process(Parameters);
             EngineTests.Sql("UPDATE tblCustomer SET LocalName = 'New Co' WHERE PKID = @p0; UPDATE tblOrder SET Status = 3 WHERE OrderID = @p1", customer, order);
-            EngineTests.Sql("INSERT INTO tblWorker (PKID, FirstName, LastName) VALUES (@p0, 'Sam', 'Lee')", worker);
+            EngineTests.Sql("UPDATE tblWorker SET LastName = 'Li' WHERE PKID = @p0", worker);
 
             new PostProcessProvider(2, QboOn).Process(Parameters);
 
-            Assert.Equal("Customer", (string)JObject.Parse((string)Queued("QuickBooksOut", customer).Rows.Cast<DataRow>().Single()["Data"])["type"]);
+            JObject customerData = JObject.Parse((string)Queued("QuickBooksOut", customer).Rows.Cast<DataRow>().Single()["Data"]);
+            Assert.Equal("Customer", (string)customerData["type"]);
+            Assert.Equal("Old \"Co\" " + customer, (string)customerData["previousDisplayName"]);
             Assert.Equal(24, Queued("QuickBooksOut", customer).Rows[0]["ActionType"]);
             JObject payment = JObject.Parse((string)Queued("QuickBooksOut", order).Rows[0]["Data"]);
             Assert.Equal("OrderPayment", (string)payment["type"]);
-            Assert.Equal("HumanResource", (string)JObject.Parse((string)Queued("QuickBooksOut", worker).Rows[0]["Data"])["type"]);
+            JObject workerData = JObject.Parse((string)Queued("QuickBooksOut", worker).Rows.Cast<DataRow>().Single()["Data"]);
+            Assert.Equal("HumanResource", (string)workerData["type"]);
+            Assert.Equal("Sam\\ Lee - HR" + worker, (string)workerData["previousDisplayName"]);
             Assert.Equal(0L, EngineTests.Scalar("SELECT count(*) FROM tblPostProcessQueue WHERE ProcessedTime IS NULL"));
 
             EngineTests.Sql("INSERT INTO tblWorker (PKID, FirstName, LastName) VALUES (@p0, 'Al', 'Ng')", off);

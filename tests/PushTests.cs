@@ -71,6 +71,13 @@ namespace LordeVan.XStream.Tests
                 Assert.Contains("lastUpdated=", listener.Requests[2].Path);
                 Assert.Equal(new string('B', 1500), File.ReadAllText(nsm2));
                 Assert.Equal(File.ReadAllBytes(nsm3), Cache.Certs[nsm3].CertFileData);
+
+                // A failure after the new file is written (no cache to update) puts the old one back.
+                AppDomain.CurrentDomain.SetData("PushNoficationsCerts", "null");
+                listener.Respond = r => Tuple.Create(200, new string('D', 1500));
+                new ApplePushNotificationCertificationProvider().Process(Parameters);
+                Assert.Equal(new string('B', 1500), File.ReadAllText(nsm2));
+                Cache = new PushNoficationsCerts();
             }
         }
 
