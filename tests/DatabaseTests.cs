@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using LordeVan.XStream.Library;
+using Microsoft.Win32;
 using Xunit;
 
 namespace LordeVan.XStream.Tests
@@ -24,6 +25,49 @@ namespace LordeVan.XStream.Tests
             Assert.Equal(string.Empty, CxtbllAccess.getConnectionString("NOSUCH"));
             Assert.Equal(Instance, CxtbllAccess.cxtids[Instance]);
             Assert.Equal(Instance, new CxtbllAccess(Instance).FetchSP("spXS_GetProfile").Tables[0].Rows[0]["CXTID"]);
+        }
+
+        [Fact]
+        public void Finds_the_instance_from_the_32_bit_registry_key_when_the_native_key_is_missing()
+        {
+            const string native = @"SOFTWARE\Alrora Technology", redirected = @"SOFTWARE\Wow6432Node\Alrora Technology";
+            var values = new Dictionary<string, object>();
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(native))
+            {
+                foreach (string name in key.GetValueNames()) values[name] = key.GetValue(name);
+            }
+            Registry.LocalMachine.DeleteSubKeyTree(native);
+            try
+            {
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(redirected))
+                {
+                    foreach (var value in values) key.SetValue(value.Key, value.Value);
+                }
+                // A new domain starts with no settings loaded.
+                AppDomain domain = AppDomain.CreateDomain("registry32", null, AppDomain.CurrentDomain.SetupInformation);
+                try
+                {
+                    domain.DoCallBack(LoadInstances);
+                    Assert.Contains(Instance, (string)domain.GetData("instances"));
+                }
+                finally
+                {
+                    AppDomain.Unload(domain);
+                }
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(redirected, false);
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(native))
+                {
+                    foreach (var value in values) key.SetValue(value.Key, value.Value);
+                }
+            }
+        }
+
+        private static void LoadInstances()
+        {
+            AppDomain.CurrentDomain.SetData("instances", string.Join(",", CxtbllAccess.SQLServerInstances ?? new List<string>()));
         }
 
         [Fact]
