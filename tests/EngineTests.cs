@@ -310,9 +310,11 @@ namespace LordeVan.XStream.Tests
             string plugin = TestPlugins.Build(Path.Combine(engine, "Plugins"), out string version);
             string outFile = Path.Combine(dir, "out.txt");
             var output = new System.Text.StringBuilder();
+            // The engine's output is still being appended while the test reads it.
+            string Output() { lock (output) return output.ToString(); }
             var process = StartEngine(engine, output);
 
-            Assert.True(WaitFor(() => !File.Exists(plugin)), output.ToString());
+            Assert.True(WaitFor(() => !File.Exists(plugin)), Output());
             int pkid = Convert.ToInt32(Scalar("SELECT PKID FROM tblXSPlugins WHERE PluginID = 'TESTQUEUE' AND AssemblyVersion = @p0", version));
             string configType = "E" + Guid.NewGuid().ToString("N").Substring(0, 8);
             string ops = configType + "@example.test";
@@ -323,29 +325,29 @@ namespace LordeVan.XStream.Tests
             Sql("INSERT INTO tblOrder (OrderID, Status) VALUES (@p0, 1); UPDATE tblOrder SET Status = 2 WHERE OrderID = @p0", order);
             string worker = Scalar("INSERT INTO tblWorker (FirstName) VALUES ('Sam') RETURNING PKID").ToString();
 
-            Assert.True(WaitFor(() => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = @p0", entry)), output.ToString());
+            Assert.True(WaitFor(() => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = @p0", entry)), Output());
             Assert.StartsWith("queue " + entry + " " + version, File.ReadAllLines(outFile).Single());
             Assert.Equal("queue " + entry + " failed", Scalar("SELECT Body FROM tblMailOutbox WHERE ToEmail = @p0", ops));
             File.Move(TestPlugins.Build(Path.Combine(dir, "v2"), out string v2), plugin);
-            Assert.True(WaitFor(() => !File.Exists(plugin)), output.ToString());
+            Assert.True(WaitFor(() => !File.Exists(plugin)), Output());
             int next = AddQueueEntry(configType);
-            Assert.True(WaitFor(() => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = @p0", next)), output.ToString());
+            Assert.True(WaitFor(() => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = @p0", next)), Output());
             string[] lines = File.ReadAllLines(outFile);
             Assert.StartsWith("queue " + next + " " + v2, lines[1]);
             Assert.NotEqual(lines[0].Split(' ').Last(), lines[1].Split(' ').Last());
-            Assert.True(WaitFor(() => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = @p0", post)), output.ToString());
+            Assert.True(WaitFor(() => (bool)Scalar("SELECT CompletedTime IS NOT NULL FROM tblQueue WHERE QueueID = @p0", post)), Output());
             Assert.Equal("<a>posted</a>", receiver.Requests.Single().Body);
-            Assert.True(WaitFor(() => (long)Scalar("SELECT count(*) FROM tblAuditTrail WHERE OrderID = @p0 AND FieldName = 'Status' AND OldValue = '1' AND NewValue = '2'", order) == 1), output.ToString());
-            Assert.True(WaitFor(() => File.Exists(Path.Combine(certs, "ApplePushNSM3.p12"))), output.ToString());
-            Assert.True(WaitFor(() => (bool)Scalar("SELECT bool_and(ProcessedTime IS NOT NULL) FROM tblPostProcessQueue WHERE TableName = 'tblWorker' AND TablePKID = @p0", worker)), output.ToString());
+            Assert.True(WaitFor(() => (long)Scalar("SELECT count(*) FROM tblAuditTrail WHERE OrderID = @p0 AND FieldName = 'Status' AND OldValue = '1' AND NewValue = '2'", order) == 1), Output());
+            Assert.True(WaitFor(() => File.Exists(Path.Combine(certs, "ApplePushNSM3.p12"))), Output());
+            Assert.True(WaitFor(() => (bool)Scalar("SELECT bool_and(ProcessedTime IS NOT NULL) FROM tblPostProcessQueue WHERE TableName = 'tblWorker' AND TablePKID = @p0", worker)), Output());
             licensing.Dispose();
             receiver.Dispose();
             string usageLog = Path.Combine(engine, "logs", "AppDomainUtils.log");
-            Assert.True(WaitFor(() => File.Exists(usageLog) && File.ReadAllText(usageLog).Contains("LogData - start")), output.ToString());
+            Assert.True(WaitFor(() => File.Exists(usageLog) && File.ReadAllText(usageLog).Contains("LogData - start")), Output());
             StopEngine(process);
 
-            Assert.Contains("XStream starting, instances: " + Instance, output.ToString());
-            Assert.Contains("XStream stopping.", output.ToString());
+            Assert.Contains("XStream starting, instances: " + Instance, Output());
+            Assert.Contains("XStream stopping.", Output());
         }
     }
 }
