@@ -52,11 +52,11 @@ namespace LordeVan.XStream.Library
             if (batch.Configuration.Settings.ContainsKey("SqlQueryTimeout"))
             {
                 int queryTimeout;
-                // A present but unparsable SqlQueryTimeout falls back to 600; an absent key leaves
+                // A present but unparsable SqlQueryTimeout falls back to the default; an absent key leaves
                 // the current override unchanged.
                 if (!int.TryParse(batch.Configuration.Settings["SqlQueryTimeout"], out queryTimeout))
                 {
-                    queryTimeout = 600;
+                    queryTimeout = CxtbllAccess.DEFAULT_TIMEOUT;
                 }
                 // This is a static override, so it affects every later CxtbllAccess query in the
                 // process, not only this batch.

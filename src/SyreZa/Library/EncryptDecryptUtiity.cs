@@ -44,9 +44,9 @@ namespace LordeVan.XStream.Library
         /// <param name="DecFN">Decrypted File Name</param>
         public void Decrypt(string EncFN, string PrivateKeyFN, string Passphrase, string DecFN)
         {
-            using (PgpUtility program = new PgpUtility())
+            using (PgpUtility pgp = new PgpUtility())
             {
-                program.Decrypt(EncFN, PrivateKeyFN, Passphrase, DecFN);
+                pgp.Decrypt(EncFN, PrivateKeyFN, Passphrase, DecFN);
             }
         }
         /// <summary>
@@ -61,9 +61,9 @@ namespace LordeVan.XStream.Library
             // If the decryption call throws, the exception propagates and this initial value is
             // not returned.
             string strPlainText = encText;
-            using (PgpUtility program = new PgpUtility())
+            using (PgpUtility pgp = new PgpUtility())
             {
-                strPlainText = program.DecryptString(encText, PrivateKeyFN, Passphrase);
+                strPlainText = pgp.DecryptString(encText, PrivateKeyFN, Passphrase);
             }
 
             return strPlainText;
@@ -79,11 +79,11 @@ namespace LordeVan.XStream.Library
         /// <returns></returns>
         public MemoryStream DecryptStream(MemoryStream inStream, MemoryStream keyStream, string passphrase)
         {
-            using (PgpUtility program = new PgpUtility())
+            using (PgpUtility pgp = new PgpUtility())
             {
                 // The PgpUtility is disposed after the stream is returned, so the returned stream
                 // must not depend on it staying open.
-                return program.DecryptStream(inStream, keyStream, passphrase);
+                return pgp.DecryptStream(inStream, keyStream, passphrase);
             }
         }
 
@@ -95,9 +95,9 @@ namespace LordeVan.XStream.Library
         /// <returns>A memory stream leaving the current stream intact.</returns>
         public MemoryStream EncryptStream(MemoryStream inStream, MemoryStream keyStream)
         {
-            using (PgpUtility program = new PgpUtility())
+            using (PgpUtility pgp = new PgpUtility())
             {
-                return program.EncryptStream(inStream, keyStream);
+                return pgp.EncryptStream(inStream, keyStream);
             }
         }
 
@@ -109,12 +109,12 @@ namespace LordeVan.XStream.Library
         /// <param name="EncFN">Encrypted File Name</param>
         public void Encrypt(string inputFN, string PublicKeyFN, string EncFN)
         {
-            using (PgpUtility program = new PgpUtility())
+            using (PgpUtility pgp = new PgpUtility())
             {
                 // Output is ASCII armored and written with an integrity check packet.
                 bool armor = true;
                 bool withIntegrityCheck = true;
-                program.Encrypt(inputFN, PublicKeyFN, EncFN, armor, withIntegrityCheck);
+                pgp.Encrypt(inputFN, PublicKeyFN, EncFN, armor, withIntegrityCheck);
             }
         }
 
@@ -130,9 +130,9 @@ namespace LordeVan.XStream.Library
             // fiKey is created but not used; the file name is passed straight to EncryptString.
             FileInfo fiKey = new FileInfo(strEncryptKeyFileName);
 
-            using (PgpUtility program = new PgpUtility())
+            using (PgpUtility pgp = new PgpUtility())
             {
-                strEncryptedString = program.EncryptString(strToEncrypt, strEncryptKeyFileName);
+                strEncryptedString = pgp.EncryptString(strToEncrypt, strEncryptKeyFileName);
             }
 
             return strEncryptedString;
@@ -145,10 +145,10 @@ namespace LordeVan.XStream.Library
         /// <param name="outputFileName">Name of the output file.</param>
         public void EncryptFile(string dataFileName, string outputFileName)
         {
-            using (PgpUtility program = new PgpUtility())
+            using (PgpUtility pgp = new PgpUtility())
             {
                 // Uses the key file set through EncryptKeyFileName; it is empty if never set.
-                program.EncryptFile(dataFileName, outputFileName, strEncryptKeyFileName);
+                pgp.EncryptFile(dataFileName, outputFileName, strEncryptKeyFileName);
             }
         }
     }

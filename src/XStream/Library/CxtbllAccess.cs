@@ -276,7 +276,7 @@ namespace LordeVan.XStream.Library
 			}
 		}
         /// <summary>
-        /// Constructor for the SyradexBLllAccess class.
+        /// Constructor for the CxtbllAccess class.
         /// </summary>
         /// <param name="strInstance">The instance name.</param>
         public CxtbllAccess(string strInstance) : this()
@@ -1182,7 +1182,7 @@ namespace LordeVan.XStream.Library
 
         private void LogSQLError(string method, string sql, List<Parameter> parameters, Exception e)
         {
-            List<string> lParamters = new List<string>();
+            List<string> lParameters = new List<string>();
             if (parameters != null)
             {
                 foreach (Parameter p in parameters)
@@ -1193,37 +1193,37 @@ namespace LordeVan.XStream.Library
                     {
                         // Parameter values, including any sensitive ones, are written to the error
                         // log in full.
-                        lParamters.Add(string.Format("{0}='{1}'", p.parameterName, p.value));
+                        lParameters.Add(string.Format("{0}='{1}'", p.parameterName, p.value));
                     }
                     else
                     {
-                        lParamters.Add(string.Format("{0}={1}", p.parameterName, p.value));
+                        lParameters.Add(string.Format("{0}={1}", p.parameterName, p.value));
                     }
                 }
             }
 
-            Log.Error("Method: " + method + Environment.NewLine + "SQL: " + sql + " " + string.Join(", ", lParamters.ToArray()), e);
+            Log.Error("Method: " + method + Environment.NewLine + "SQL: " + sql + " " + string.Join(", ", lParameters.ToArray()), e);
         }
 
         private void LogSQLError(string method, string sql, List<SqlParameter> parameters, Exception e)
         {
-            List<string> lParamters = new List<string>();
+            List<string> lParameters = new List<string>();
             if (parameters != null)
             {
                 foreach (SqlParameter p in parameters)
                 {
                     if (p.SqlDbType == SqlDbType.VarChar)
                     {
-                        lParamters.Add(string.Format("{0}='{1}'", p.ParameterName, p.Value));
+                        lParameters.Add(string.Format("{0}='{1}'", p.ParameterName, p.Value));
                     }
                     else
                     {
-                        lParamters.Add(string.Format("{0}={1}", p.ParameterName, p.Value));
+                        lParameters.Add(string.Format("{0}={1}", p.ParameterName, p.Value));
                     }
                 }
             }
 
-            Log.Error("Method: " + method + Environment.NewLine + "SQL: " + sql + " " + string.Join(", ", lParamters.ToArray()), e);
+            Log.Error("Method: " + method + Environment.NewLine + "SQL: " + sql + " " + string.Join(", ", lParameters.ToArray()), e);
         }
         #endregion
 
@@ -1288,7 +1288,7 @@ namespace LordeVan.XStream.Library
 			{
 				List<string> cLstSQLServerInstances = new List<string>();
 				Dictionary<string, string> cDConnectionStrings = new Dictionary<string, string>();
-				Dictionary<string, string> cddcxtids = new Dictionary<string, string>();
+				Dictionary<string, string> cDCxtids = new Dictionary<string, string>();
 
 				Log.Info("LoadInstances, thread: " + threadName, null);
 				// Registry settings must load first because they set Hosted, Server, Catalog and
@@ -1416,9 +1416,9 @@ namespace LordeVan.XStream.Library
 				{
 					foreach (string item in lstSQLServerInstances)
 					{
-						cddcxtids.Add(item, Tool.getCXTIDLoggly(null, item));
+						cDCxtids.Add(item, Tool.getCXTIDLoggly(null, item));
 					}
-					cxtids = new Dictionary<string, string>(cddcxtids);
+					cxtids = new Dictionary<string, string>(cDCxtids);
 				}
 				catch
 				{ }

@@ -19,7 +19,7 @@ namespace LordeVan.XStream.Library
         /// not read from configuration.
         /// </summary>
         public static RetryPolicyFactorySetting.retryPolicySQLSetting Settings = RetryPolicyFactorySetting.getRetryPolicySQLSetting();
-        private static RetryPolicy Exponential(ITransientErrorDetectionStrategy stgy,  int retryCount, double maxBackoffDelayInSeconds, double delta)
+        private static RetryPolicy Exponential(ITransientErrorDetectionStrategy strategy,  int retryCount, double maxBackoffDelayInSeconds, double delta)
         {
             var maxBackoff = TimeSpan.FromSeconds(maxBackoffDelayInSeconds);
             var stepDeltaBackoff = TimeSpan.FromSeconds(delta);
@@ -27,7 +27,7 @@ namespace LordeVan.XStream.Library
             // With a zero minimum backoff and firstFastRetry, the first retry runs at once. Later
             // delays grow by delta and are capped at maxBackoff.
             var exponentialBackoff = new ExponentialBackoff("exponentialBackoff", retryCount, immediateFirstRetry, maxBackoff, stepDeltaBackoff, firstFastRetry: true);
-            return new RetryPolicy(stgy, exponentialBackoff);
+            return new RetryPolicy(strategy, exponentialBackoff);
         }
         public static RetryPolicy MakeSQLRetryPolicy()
         {
@@ -42,13 +42,12 @@ namespace LordeVan.XStream.Library
     {
         public static retryPolicySQLSetting getRetryPolicySQLSetting()
         {
-            var configDB = new retryPolicySQLSetting()
+            return new retryPolicySQLSetting()
             {
                 SQLRetryPolicyCount = 5,
                 SQLPolicyMaxDelayInSec = 5,
                 SQLRetryPolicyDelta = 300
             };
-            return configDB;
         }
 
         public class retryPolicySQLSetting

@@ -54,22 +54,16 @@ namespace LordeVan.XStream.Library.Logging
             {
                 lock (_activityListLockObj)
                 {
-                    try
+                    ActivityLoggerEntry activity = _activityEntries.FirstOrDefault(entry => entry.ActivityId.Equals(activityId));
+                    if (activity == null)
                     {
-                        ActivityLoggerEntry activity = _activityEntries.FirstOrDefault(entry => entry.ActivityId.Equals(activityId));
-                        if (activity == null)
-                        {
-                            activity = new ActivityLoggerEntry(activityId) { LastStartTime = startedAt, TimesStarted = 1 };
-                            _activityEntries.Add(activity);
-                        }
-                        else
-                        {
-                            activity.LastStartTime = startedAt;
-                            activity.TimesStarted++;
-                        }
+                        activity = new ActivityLoggerEntry(activityId) { LastStartTime = startedAt, TimesStarted = 1 };
+                        _activityEntries.Add(activity);
                     }
-                    finally
+                    else
                     {
+                        activity.LastStartTime = startedAt;
+                        activity.TimesStarted++;
                     }
                 }
             });
@@ -83,95 +77,89 @@ namespace LordeVan.XStream.Library.Logging
             {
                 lock (_activityListLockObj)
                 {
-                    try
+                    ActivityLoggerEntry activity = _activityEntries.FirstOrDefault(entry => entry.ActivityId.Equals(activityId));
+                    if (activity != null)
                     {
-                        ActivityLoggerEntry activity = _activityEntries.FirstOrDefault(entry => entry.ActivityId.Equals(activityId));
-                        if (activity != null)
+                        // Measured from the most recent start of this id, so overlapping runs
+                        // of the same id share one start time.
+                        int durationInMs = (int)(endedAt.Subtract(activity.LastStartTime)).TotalMilliseconds;
+                        int workingMemory = DiagnosticUtility.GetTrueMemoryForProcess(Process.GetCurrentProcess());
+                        bool isHealthy = true;
+
+                        // A threshold of zero or less switches that check off. Memory is
+                        // compared in the same unit shown as MB in the reports.
+                        if (_ramUnhealthyThreshold > 0 && workingMemory > _ramUnhealthyThreshold)
                         {
-                            // Measured from the most recent start of this id, so overlapping runs
-                            // of the same id share one start time.
-                            int durationInMs = (int)(endedAt.Subtract(activity.LastStartTime)).TotalMilliseconds;
-                            int workingMemory = DiagnosticUtility.GetTrueMemoryForProcess(Process.GetCurrentProcess());
-                            bool isHealthy = true;
-
-                            // A threshold of zero or less switches that check off. Memory is
-                            // compared in the same unit shown as MB in the reports.
-                            if (_ramUnhealthyThreshold > 0 && workingMemory > _ramUnhealthyThreshold)
+                            isHealthy = false;
+                            //Record RAM condition
+                            ActivityLoggerEntry ramActivity = _activityEntries.FirstOrDefault(entry => entry.ActivityId.Equals(activityId + _keywordUnhealthy_RAM));
+                            if (ramActivity == null)
                             {
-                                isHealthy = false;
-                                //Record RAM condition
-                                ActivityLoggerEntry ramActivity = _activityEntries.FirstOrDefault(entry => entry.ActivityId.Equals(activityId + _keywordUnhealthy_RAM));
-                                if (ramActivity == null)
-                                {
-                                    // The first unhealthy run sets every statistic directly to
-                                    // this run's values, so the update methods are never called
-                                    // with TimesCompleted at 0.
-                                    ramActivity = new ActivityLoggerEntry(activityId + _keywordUnhealthy_RAM) { LastStartTime = DateTime.Now, TimesStarted = 1, TimesCompleted = 1, AverageDuration = durationInMs, ShortestDuration = durationInMs, LongestDuration = durationInMs, AverageWorkingMemoryUponCompletion = workingMemory, LargestWorkingMemoryUponCompletion = workingMemory, SmallestWorkingMemoryUponCompletion = workingMemory };
-                                    _activityEntries.Add(ramActivity);
-                                }
-                                else
-                                {
-                                    // TimesCompleted is raised before the updates because their
-                                    // averages divide by it.
-                                    ramActivity.TimesStarted++;
-                                    ramActivity.TimesCompleted++;
-                                    ramActivity.UpdateMemoryData(workingMemory);
-                                    ramActivity.UpdateDurationData(durationInMs);
-                                }
-                            }
-                            if (_executionTimeUnhealthyThreshold > 0 && durationInMs > _executionTimeUnhealthyThreshold)
-                            {
-                                isHealthy = false;
-                                //Record Execution Time Condition
-                                ActivityLoggerEntry executionTimeActivity = _activityEntries.FirstOrDefault(entry => entry.ActivityId.Equals(activityId + _keywordUnhealthy_Execution));
-                                if (executionTimeActivity == null)
-                                {
-                                    executionTimeActivity = new ActivityLoggerEntry(activityId + _keywordUnhealthy_Execution) { LastStartTime = DateTime.Now, TimesStarted = 1, TimesCompleted = 1, AverageDuration = durationInMs, ShortestDuration = durationInMs, LongestDuration = durationInMs, AverageWorkingMemoryUponCompletion = workingMemory, LargestWorkingMemoryUponCompletion = workingMemory, SmallestWorkingMemoryUponCompletion = workingMemory };
-                                    _activityEntries.Add(executionTimeActivity);
-                                }
-                                else
-                                {
-                                    executionTimeActivity.TimesStarted++;
-                                    executionTimeActivity.TimesCompleted++;
-                                    executionTimeActivity.UpdateMemoryData(workingMemory);
-                                    executionTimeActivity.UpdateDurationData(durationInMs);
-                                }
-                            }
-
-                            // A run that breaches either threshold is left out of the normal
-                            // entry's statistics; if it breaches both it is counted under both
-                            // suffixed entries.
-                            if (isHealthy)
-                            {
-                                activity.TimesCompleted++;
-                                activity.UpdateMemoryData(workingMemory);
-                                activity.UpdateDurationData(durationInMs);
+                                // The first unhealthy run sets every statistic directly to
+                                // this run's values, so the update methods are never called
+                                // with TimesCompleted at 0.
+                                ramActivity = new ActivityLoggerEntry(activityId + _keywordUnhealthy_RAM) { LastStartTime = DateTime.Now, TimesStarted = 1, TimesCompleted = 1, AverageDuration = durationInMs, ShortestDuration = durationInMs, LongestDuration = durationInMs, AverageWorkingMemoryUponCompletion = workingMemory, LargestWorkingMemoryUponCompletion = workingMemory, SmallestWorkingMemoryUponCompletion = workingMemory };
+                                _activityEntries.Add(ramActivity);
                             }
                             else
                             {
-                                // An unhealthy run is counted only under its suffixed entry, so
-                                // the start recorded against the plain id is taken back; an entry
-                                // whose only start was unhealthy is dropped entirely.
-                                activity.TimesStarted--;
-                                if (activity.TimesStarted <= 0)
-                                {
-                                    _activityEntries.Remove(activity);
-                                }
-
-                                // Runs while the lock is still held, so the entry list it walks
-                                // cannot change underneath it.
-                                ReportUnhealthyStatus(activityId, workingMemory, durationInMs);
+                                // TimesCompleted is raised before the updates because their
+                                // averages divide by it.
+                                ramActivity.TimesStarted++;
+                                ramActivity.TimesCompleted++;
+                                ramActivity.UpdateMemoryData(workingMemory);
+                                ramActivity.UpdateDurationData(durationInMs);
                             }
+                        }
+                        if (_executionTimeUnhealthyThreshold > 0 && durationInMs > _executionTimeUnhealthyThreshold)
+                        {
+                            isHealthy = false;
+                            //Record Execution Time Condition
+                            ActivityLoggerEntry executionTimeActivity = _activityEntries.FirstOrDefault(entry => entry.ActivityId.Equals(activityId + _keywordUnhealthy_Execution));
+                            if (executionTimeActivity == null)
+                            {
+                                executionTimeActivity = new ActivityLoggerEntry(activityId + _keywordUnhealthy_Execution) { LastStartTime = DateTime.Now, TimesStarted = 1, TimesCompleted = 1, AverageDuration = durationInMs, ShortestDuration = durationInMs, LongestDuration = durationInMs, AverageWorkingMemoryUponCompletion = workingMemory, LargestWorkingMemoryUponCompletion = workingMemory, SmallestWorkingMemoryUponCompletion = workingMemory };
+                                _activityEntries.Add(executionTimeActivity);
+                            }
+                            else
+                            {
+                                executionTimeActivity.TimesStarted++;
+                                executionTimeActivity.TimesCompleted++;
+                                executionTimeActivity.UpdateMemoryData(workingMemory);
+                                executionTimeActivity.UpdateDurationData(durationInMs);
+                            }
+                        }
+
+                        // A run that breaches either threshold is left out of the normal
+                        // entry's statistics; if it breaches both it is counted under both
+                        // suffixed entries.
+                        if (isHealthy)
+                        {
+                            activity.TimesCompleted++;
+                            activity.UpdateMemoryData(workingMemory);
+                            activity.UpdateDurationData(durationInMs);
                         }
                         else
                         {
-                            // An end with no matching start is logged and otherwise ignored; no
-                            // entry is created.
-                            _logger?.Error(string.Format("RecordActivityEnd was called for {0} but it had no entry in the starting record", activityId));
+                            // An unhealthy run is counted only under its suffixed entry, so
+                            // the start recorded against the plain id is taken back; an entry
+                            // whose only start was unhealthy is dropped entirely.
+                            activity.TimesStarted--;
+                            if (activity.TimesStarted <= 0)
+                            {
+                                _activityEntries.Remove(activity);
+                            }
+
+                            // Runs while the lock is still held, so the entry list it walks
+                            // cannot change underneath it.
+                            ReportUnhealthyStatus(activityId, workingMemory, durationInMs);
                         }
                     }
-                    finally
+                    else
                     {
+                        // An end with no matching start is logged and otherwise ignored; no
+                        // entry is created.
+                        _logger?.Error(string.Format("RecordActivityEnd was called for {0} but it had no entry in the starting record", activityId));
                     }
                 }
             });
@@ -187,19 +175,13 @@ namespace LordeVan.XStream.Library.Logging
             {
                 if (_activityEntries != null && _activityEntries.Any())
                 {
-                    try
-                    {
-                        StringBuilder sb = new StringBuilder();
-                        sb.AppendLine(string.Format("Logging started @{0}", _loggingStartedAt));
-                        // Sorting by id puts each suffixed unhealthy entry right after its plain
-                        // entry.
-                        _activityEntries.OrderBy(x => x.ActivityId).ToList().ForEach(x => sb.AppendLine(x.ToString()));
-                        sb.AppendLine(string.Format("Logging ended @{0}", DateTime.Now));
-                        returnValue = sb.ToString();
-                    }
-                    finally
-                    {
-                    }
+                    StringBuilder sb = new StringBuilder();
+                    sb.AppendLine(string.Format("Logging started @{0}", _loggingStartedAt));
+                    // Sorting by id puts each suffixed unhealthy entry right after its plain
+                    // entry.
+                    _activityEntries.OrderBy(x => x.ActivityId).ToList().ForEach(x => sb.AppendLine(x.ToString()));
+                    sb.AppendLine(string.Format("Logging ended @{0}", DateTime.Now));
+                    returnValue = sb.ToString();
                 }
             }
             return returnValue;
