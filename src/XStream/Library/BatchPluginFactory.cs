@@ -14,16 +14,12 @@ namespace LordeVan.XStream.Library
 		{
 			// Both methods build a fresh instance of ExportPlugin on every call; a type that does
 			// not implement the requested interface yields null rather than an exception.
-			var obj = Activator.CreateInstance(ExportPlugin);
-
-			return obj as IXExportAllPlugin;
+			return Activator.CreateInstance(ExportPlugin) as IXExportAllPlugin;
 		}
 
 		public IXStreamBatchPlugin GetNewBatchPlugin()
 		{
-			var obj = Activator.CreateInstance(ExportPlugin);
-
-			return obj as IXStreamBatchPlugin;
+			return Activator.CreateInstance(ExportPlugin) as IXStreamBatchPlugin;
 		}
 	}
 }

@@ -1,7 +1,6 @@
 using LordeVan.XStream.Interfaces;
 using System;
 using System.Collections.Generic;
-using System.Security.Cryptography.X509Certificates;
 
 namespace LordeVan.XStream.Library
 {
@@ -28,12 +27,12 @@ namespace LordeVan.XStream.Library
             plugin.UpdateSettings(dicSettings);
 
             // The timeout override is static, so it applies beyond this plugin; a non-numeric
-            // value sets 600.
+            // value sets the default timeout.
             if (dicSettings.ContainsKey("SqlQueryTimeout"))
             {
                 int timeout;
                 if (!int.TryParse(dicSettings["SqlQueryTimeout"], out timeout))
-                { timeout = 600; }
+                { timeout = CxtbllAccess.DEFAULT_TIMEOUT; }
                 CxtbllAccess.OverrideQueryTimeout = timeout;
             }
             return plugin;
@@ -46,13 +45,13 @@ namespace LordeVan.XStream.Library
             configuration.LoadSettings(xmlConfiguration);
             plugin.UpdateSettings(configuration);
 
-            // Same rule as above: a present but non-numeric SqlQueryTimeout sets 600, and a
+            // Same rule as above: a present but non-numeric SqlQueryTimeout sets the default, and a
             // missing one leaves the current override.
             if (configuration.ContainsKey("SqlQueryTimeout"))
             {
                 int timeout;
                 if (!int.TryParse(configuration.GetSetting("SqlQueryTimeout"), out timeout))
-                { timeout = 600; }
+                { timeout = CxtbllAccess.DEFAULT_TIMEOUT; }
                 CxtbllAccess.OverrideQueryTimeout = timeout;
             }
             return plugin;

@@ -255,24 +255,24 @@ namespace LordeVan.XStream.Library
                                 // display name of the reference. The match can miss when the full
                                 // name is longer, and Assembly.Load then loads the referenced
                                 // version.
-                                Assembly xtreamLib = domain.GetAssemblies().FirstOrDefault(r => r.GetName().Name.IndexOf(refAssembly.FullName, StringComparison.OrdinalIgnoreCase) != -1);
+                                Assembly xstreamLib = domain.GetAssemblies().FirstOrDefault(r => r.GetName().Name.IndexOf(refAssembly.FullName, StringComparison.OrdinalIgnoreCase) != -1);
 
-                                this.Log.Debug(String.Format("AFter trying refAssembly FullName load, xtreamLib != null: {0}, refAssembly.FullName: {1}", xtreamLib != null, refAssembly.FullName), null);
+                                this.Log.Debug(String.Format("AFter trying refAssembly FullName load, xstreamLib != null: {0}, refAssembly.FullName: {1}", xstreamLib != null, refAssembly.FullName), null);
 
 
-                                if (xtreamLib == null)
+                                if (xstreamLib == null)
                                 {
-                                    xtreamLib = Assembly.Load(refAssembly.FullName);
+                                    xstreamLib = Assembly.Load(refAssembly.FullName);
                                 }
 
 
-                                this.Log.Debug(String.Format("AFter trying Assembly Name load, xtreamLib != null: {0}", xtreamLib != null), null);
+                                this.Log.Debug(String.Format("AFter trying Assembly Name load, xstreamLib != null: {0}", xstreamLib != null), null);
 
 
                                 // Builds CxtbllAccess from the exact library version the plugin
                                 // references, so its database setup is applied in that copy of the
                                 // library. The type lookup throws if the type is missing.
-                                var typeXstream = xtreamLib.GetType("LordeVan.XStream.Library.CxtbllAccess", throwOnError: true, ignoreCase: true);
+                                var typeXstream = xstreamLib.GetType("LordeVan.XStream.Library.CxtbllAccess", throwOnError: true, ignoreCase: true);
 
                                 var argTypes = new[] { typeof(string), typeof(string) };
                                 typeXstream.GetConstructor(argTypes).Invoke(new object[] { connectionString, instance });
@@ -432,23 +432,23 @@ namespace LordeVan.XStream.Library
                 {
                     case "AuditTrailProvider":
                         {
-                            var maxParalellism = 4;
+                            var maxParallelism = 4;
                             // The default of 4 stays when the setting is missing or not a number.
-                            if (int.TryParse(domain.GetData("MaxParallelism_AuditTrail")?.ToString(), out int auditTrailSetting)) maxParalellism = auditTrailSetting;
+                            if (int.TryParse(domain.GetData("MaxParallelism_AuditTrail")?.ToString(), out int auditTrailSetting)) maxParallelism = auditTrailSetting;
 
-                            AuditTrailProvider t1 = new AuditTrailProvider(maxParalellism);
+                            AuditTrailProvider auditTrailProvider = new AuditTrailProvider(maxParallelism);
 
-                            t1.Process(json);
+                            auditTrailProvider.Process(json);
                             break;
                         }
                     case "PostProcessProvider":
                         {
-                            var maxParalellism = 4;
-                            if (int.TryParse(domain.GetData("MaxParallelism_PostProcess")?.ToString(), out int postProcessSetting)) maxParalellism = postProcessSetting;
+                            var maxParallelism = 4;
+                            if (int.TryParse(domain.GetData("MaxParallelism_PostProcess")?.ToString(), out int postProcessSetting)) maxParallelism = postProcessSetting;
 
-                            PostProcessProvider t2 = new PostProcessProvider(maxParalellism, profileSettings);
+                            PostProcessProvider postProcessProvider = new PostProcessProvider(maxParallelism, profileSettings);
 
-                            t2.Process(json);
+                            postProcessProvider.Process(json);
                             break;
                         }
                     case "StatusAlertProvider":
@@ -485,9 +485,9 @@ namespace LordeVan.XStream.Library
                         }
                     case "WebPushNotificationsProvider":
                         {
-                            var pushNotificationsProvider = new WebPushNotificationsProvider();
+                            var webPushNotificationsProvider = new WebPushNotificationsProvider();
 
-                            pushNotificationsProvider.Process(json);
+                            webPushNotificationsProvider.Process(json);
 
                             break;
                         }
@@ -503,10 +503,10 @@ namespace LordeVan.XStream.Library
 
                     case "ReoptimizationProvider":
                         {
-                            var maxParalellism = 4;
-                            if (int.TryParse(domain.GetData("MaxParallelism_ReOptimization")?.ToString(), out int reOptimizationSetting)) maxParalellism = reOptimizationSetting;
+                            var maxParallelism = 4;
+                            if (int.TryParse(domain.GetData("MaxParallelism_ReOptimization")?.ToString(), out int reOptimizationSetting)) maxParallelism = reOptimizationSetting;
 
-                            var reOptimizationProvider = new ReoptimizationProvider(maxParalellism, profileSettings);
+                            var reOptimizationProvider = new ReoptimizationProvider(maxParallelism, profileSettings);
 
                             reOptimizationProvider.Process(json);
 

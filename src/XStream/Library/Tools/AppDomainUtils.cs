@@ -258,7 +258,7 @@ namespace LordeVan.XStream.Library.Tools
                         // Samples are grouped per domain. Memory uses the peak and the mean across
                         // samples; processor time is cumulative per domain, so the maximum is the
                         // most recent total, not a sum.
-                        var out1 = from d in appDomainUtilsLoggingClone
+                        var domainUsage = from d in appDomainUtilsLoggingClone
                                    group d by d.DomainName
                                        into grp
                                    select new
@@ -270,13 +270,13 @@ namespace LordeVan.XStream.Library.Tools
                                        AssembliesCount = grp.Max(t => t.AssembliesCount)
                                    };
 
-                        out1 = out1.OrderBy(p => p.DomainName);
+                        domainUsage = domainUsage.OrderBy(p => p.DomainName);
 
                         // Width for padding domain names so report columns line up; safe to call
                         // First here because the clone was checked non-empty.
                         var domainNameLongest = appDomainUtilsLoggingClone.OrderByDescending(s => s.DomainName.Length).First().DomainName.Length;
 
-                        foreach (var group in out1)
+                        foreach (var group in domainUsage)
                         {
                             try
                             {
@@ -435,7 +435,7 @@ namespace LordeVan.XStream.Library.Tools
                             }
                         }
 
-                        totalAppDomainsCount = out1.Count();
+                        totalAppDomainsCount = domainUsage.Count();
 
                         messages.Add(string.Format("\r\n Total # of AppDomains: {0}", totalAppDomainsCount));
                         messages.Add(string.Format("\r\n Total CPU ms: {0}", totalCPUtime));
@@ -603,9 +603,9 @@ namespace LordeVan.XStream.Library.Tools
 
                     // Materialises a snapshot of the dictionary so domains added or removed during
                     // sampling do not affect this pass.
-                    var takeThatPlsDoThis = (from kv in pluginDomains where kv.Value != null select new { name = kv.Key, plugin = kv.Value }).ToDictionary(kv => kv.name, kv => kv.plugin).Values;
+                    var pluginDomainsSnapshot = (from kv in pluginDomains where kv.Value != null select new { name = kv.Key, plugin = kv.Value }).ToDictionary(kv => kv.name, kv => kv.plugin).Values;
 
-                    foreach (AppDomainUtilsPluginDomain plugin in takeThatPlsDoThis)
+                    foreach (AppDomainUtilsPluginDomain plugin in pluginDomainsSnapshot)
                     {
                         if ((plugin != null) && (plugin.Domain != null))
                         {
