@@ -173,15 +173,15 @@ namespace LordeVan.XStream.Library
                                     break;
 
                                 case GeneralUtility.ActionTypes.RRDonnelly_POA_Update:
-                                    string posstatus = "P";
+                                    string poaStatus = "P";
 
-                                    RRDonnellyUpdate(posstatus, row_dtEventCompleted, row);
+                                    RRDonnellyUpdate(poaStatus, row_dtEventCompleted, row);
                                     break;
 
                                 case GeneralUtility.ActionTypes.RRDonnelly_Delivery_POD_Update:
-                                    string polstatus = "D";
+                                    string podStatus = "D";
 
-                                    RRDonnellyUpdate(polstatus, row_dtEventCompleted, row);
+                                    RRDonnellyUpdate(podStatus, row_dtEventCompleted, row);
                                     break;
 
                                 case GeneralUtility.ActionTypes.EDIUpdate:
@@ -219,7 +219,6 @@ namespace LordeVan.XStream.Library
             {
                 _log.Info($"{Thread.CurrentThread.Name} {nameof(PluginExportQueue)} - Enter");
 
-                var testExportConfigFactories = PluginHostProvider.QueuePluginFactories;
                 // Without loaded plugin factories the entry is completed with an error message
                 // instead of being left pending.
                 if (PluginHostProvider.QueuePluginFactories == null)

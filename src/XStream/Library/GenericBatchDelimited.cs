@@ -111,22 +111,22 @@ namespace LordeVan.XStream.Library
                             {
                                 foreach (DataRow row in dt.Rows)
                                 {
-                                    SqlDbType exequery;
+                                    SqlDbType dataType;
                                     // If DATA_TYPE does not parse, TryParse leaves the default
                                     // SqlDbType value, and the parameter is built with that type.
-                                    Enum.TryParse(row["DATA_TYPE"].ToString().Trim(), true, out exequery);
+                                    Enum.TryParse(row["DATA_TYPE"].ToString().Trim(), true, out dataType);
 
-                                    if (exequery == SqlDbType.VarChar)
+                                    if (dataType == SqlDbType.VarChar)
                                     {
                                         // Only varchar columns carry a size; the length column
                                         // must hold an integer here or int.Parse throws and this
                                         // parameter is dropped by the catch below.
-                                        Parameter list_param = new Parameter(item.Key, exequery, item.Value, int.Parse(row["CHARACTER_MAXIMUM_LENGTH"].ToString()));
+                                        Parameter list_param = new Parameter(item.Key, dataType, item.Value, int.Parse(row["CHARACTER_MAXIMUM_LENGTH"].ToString()));
                                         list_sp_params.Add(list_param);
                                     }
                                     else
                                     {
-                                        Parameter list_param = new Parameter(item.Key, exequery, item.Value);
+                                        Parameter list_param = new Parameter(item.Key, dataType, item.Value);
                                         list_sp_params.Add(list_param);
                                     }
                                 }

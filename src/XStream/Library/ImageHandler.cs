@@ -53,9 +53,9 @@ namespace LordeVan.XStream.Library
             // returned instead of throwing.
             if (!System.IO.File.Exists(sImageConvertPath + System.IO.Path.DirectorySeparatorChar + "convert.exe"))
             {
-                string msg1 = "ImageMagik Not found at " + sImageConvertPath;
-                _log.Error(msg1);
-                return msg1;
+                string message = "ImageMagik Not found at " + sImageConvertPath;
+                _log.Error(message);
+                return message;
             }
             try
             {
@@ -83,9 +83,9 @@ namespace LordeVan.XStream.Library
             }
             catch (Exception ex)
             {
-                string msg2 = "Error in the Conversion Process";
-                _log.Error(msg2, ex);
-                return msg2;
+                string message = "Error in the Conversion Process";
+                _log.Error(message, ex);
+                return message;
             }
             return "Success";
         }

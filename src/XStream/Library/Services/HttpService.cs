@@ -18,7 +18,7 @@ namespace LordeVan.XStream.Library.Services
         private static string AUTHORIZATION_FORMAT = "Token {0}";
         private static string URI_FORMAT = "{0}://{1}";
 
-        private static string CALL_FAIURE_LOG_FORMAT = "Failure while calling {0} {1}: {2}, {3}";
+        private static string CALL_FAILURE_LOG_FORMAT = "Failure while calling {0} {1}: {2}, {3}";
         private static string CALL_ERROR_LOG_FORMAT = "Exception while calling DELETE for [protocol, uri] = [{0}, {1}]";
         private static string NOT_FOUND_RESPONSE = "(404) Not Found";
 
@@ -64,7 +64,7 @@ namespace LordeVan.XStream.Library.Services
                             using (StreamReader sr = new StreamReader(stream))
                             {
                                 string receiveStream = sr.ReadToEnd();
-                                Log.Error(String.Format(CALL_FAIURE_LOG_FORMAT, request.Method, URI, response.StatusCode, receiveStream), null);
+                                Log.Error(String.Format(CALL_FAILURE_LOG_FORMAT, request.Method, URI, response.StatusCode, receiveStream), null);
                             }
                         }
                     }

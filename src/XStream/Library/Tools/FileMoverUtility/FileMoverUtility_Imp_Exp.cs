@@ -149,8 +149,8 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
                                                         && f.Length <= fileSizeBytesMax);
             // The list is fixed before any file is read, so files deleted during import do not
             // change the set being walked.
-            var fitleredAndOrderedFiles = filteredFiles.ToList();
-            foreach (FileInfo curfile in fitleredAndOrderedFiles)
+            var filteredAndOrderedFiles = filteredFiles.ToList();
+            foreach (FileInfo curfile in filteredAndOrderedFiles)
             {
                 FileMoverImporterStream filedata = new FileMoverImporterStream();
                 filedata.data = ImportFile(curfile.FullName);
@@ -225,8 +225,8 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
             DirectoryInfo d = new DirectoryInfo(directory);
             var orderedFiles = d.GetFiles(searchExpression).OrderBy(f => f.LastWriteTimeUtc);
             var filteredFiles = orderedFiles.Where(f => f.LastWriteTimeUtc <= modificationDateTime && f.Length >= fileSizeBytesMin && f.Length <= fileSizeBytesMax);
-            var fitleredAndOrderedFiles = filteredFiles.ToList();
-            foreach (FileInfo curfile in fitleredAndOrderedFiles)
+            var filteredAndOrderedFiles = filteredFiles.ToList();
+            foreach (FileInfo curfile in filteredAndOrderedFiles)
             {
                 FileMoverImporterStream filedata = new FileMoverImporterStream();
                 try

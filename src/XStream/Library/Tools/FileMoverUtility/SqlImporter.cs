@@ -28,7 +28,7 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
         private const string KEY_INCLUDETABLENAMEINOUTPUT = "IncludeTableNameInOutput";
         private const string KEY_EXPORTTYPE = "ExportType";
         private const string KEY_FILENAMEPATTERN = "FileNamePattern";
-        private const string KEY_FILEEXTENSTION = "FileExtension";
+        private const string KEY_FILEEXTENSION = "FileExtension";
         private const string KEY_CSVINCLUDEHEADER = "CSVIncludeHeader";
         private const string KEY_CSVTRIMHEADERS = "CSVTrimHeaders";
         private const string KEY_CSVTRIMFIELDS = "CSVTrimFields";
@@ -307,7 +307,7 @@ namespace LordeVan.XStream.Library.Tools.FileMoverUtility
                 _fileNamePattern = DEF_FILENAMEPATTERN;
             }
             
-            _fileExtension = configSettings.ContainsKey(KEY_FILEEXTENSTION) ? configSettings[KEY_FILEEXTENSTION] : DEF_FILEEXTENSION;
+            _fileExtension = configSettings.ContainsKey(KEY_FILEEXTENSION) ? configSettings[KEY_FILEEXTENSION] : DEF_FILEEXTENSION;
             Boolean.TryParse(configSettings.ContainsKey(KEY_CSVINCLUDEHEADER) ? configSettings[KEY_CSVINCLUDEHEADER] : DEF_CSVINCLUDEHEADER, out _csvIncludeHeader);
             Boolean.TryParse(configSettings.ContainsKey(KEY_CSVTRIMHEADERS) ? configSettings[KEY_CSVTRIMHEADERS] : DEF_CSVTRIMHEADERS, out _csvTrimHeaders);
             Boolean.TryParse(configSettings.ContainsKey(KEY_CSVTRIMFIELDS) ? configSettings[KEY_CSVTRIMFIELDS] : DEF_CSVTRIMFIELDS, out _csvTrimFields);
