@@ -31,7 +31,7 @@ namespace LordeVan.XStream.Library.Internal
         public void OrderRate(string OrderId, string data, string endpoint, string RateType, string username = null, string password = null)
         {
             PostingAnswer PostingAnswer;
-            string myPlayload;
+            string payload;
             string uri;
 
             try
@@ -40,13 +40,13 @@ namespace LordeVan.XStream.Library.Internal
                 //Requering the connectionString and instanceName in case the Thread has change subOrder manager
                 connectionString = CxtbllAccess.getConnectionString();
                 instanceName = CxtbllAccess.Instance;
-                myPlayload = string.Empty;                
+                payload = string.Empty;                
 
                 // Only "ReccuringRate" builds a payload; any other RateType posts an empty JSON
                 // body.
                 if (RateType == "ReccuringRate")
                 {
-                    myPlayload = GetReccuringRateObject(data, OrderId);                    
+                    payload = GetReccuringRateObject(data, OrderId);                    
                 }                
 
                 //Creating uri
@@ -67,13 +67,13 @@ namespace LordeVan.XStream.Library.Internal
                 PostingAnswer = new PostingAnswer();
                 // The async Posting runs on a pool thread and its Result is awaited there, while
                 // this caller blocks on Wait until the task finishes.
-                var t1 = new Task(() =>
+                var postingTask = new Task(() =>
                 {
-                    PostingAnswer = Posting(myPlayload, endpoint, uri, username, password).Result;
+                    PostingAnswer = Posting(payload, endpoint, uri, username, password).Result;
                 });
 
-                t1.Start();
-                t1.Wait();
+                postingTask.Start();
+                postingTask.Wait();
 
                 // Posting never throws; transport and serialization failures come back in
                 // PostingAnswer.exception and are rethrown here with the endpoint name.
@@ -108,19 +108,19 @@ namespace LordeVan.XStream.Library.Internal
         }       
 
         /// <summary>
-        /// Post Playload to the uri with a HTTPClient
+        /// Post payload to the uri with a HTTPClient
         /// </summary>
-        /// <param name="Playload"></param>
+        /// <param name="payload"></param>
         /// <param name="uri"></param>
         /// <param name="username"></param>
         /// <param name="password"></param>
-        public async Task<PostingAnswer> Posting(string Playload, string endpoint, string uri, string username, string password)
+        public async Task<PostingAnswer> Posting(string payload, string endpoint, string uri, string username, string password)
         {
             PostingAnswer PostingAnswer = new PostingAnswer();
 
             try
             {
-                HttpContent ContentBody = new StringContent(Playload, System.Text.Encoding.UTF8, "application/json");
+                HttpContent ContentBody = new StringContent(payload, System.Text.Encoding.UTF8, "application/json");
                 HttpClient client = new HttpClient();               
                 ContentBody.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse("application/json");
                 
@@ -212,7 +212,7 @@ namespace LordeVan.XStream.Library.Internal
         }
 
         /// <summary>
-        /// Build up the Playload in JSON format for reccuring rate
+        /// Build up the payload in JSON format for reccuring rate
         /// </summary>
         /// <param name="data"></param>
         /// <param name="OrderId"></param>
@@ -220,42 +220,42 @@ namespace LordeVan.XStream.Library.Internal
         private string GetReccuringRateObject(string data, string OrderId)
         {
             //Result
-            JObject playload = null;
+            JObject payload = null;
 
             try
             {
                 ReccuringRerateSetting reccuringRerateSetting = JsonConvert.DeserializeObject<ReccuringRerateSetting>(data);
 
                 //RateOrderFlags
-                ReccuringReratePayloadFlags playloadFlags = new ReccuringReratePayloadFlags();
+                ReccuringReratePayloadFlags payloadFlags = new ReccuringReratePayloadFlags();
                 //orderIds
                 JArray orderIds = new JArray();
 
-                //Build playload
+                //Build payload
                 orderIds.Add(Decimal.Parse(OrderId)); //Order_id in JSON have to be decimal for thr LOGIX Web Service server
-                playloadFlags.isRecurringOrder = false;
-                playloadFlags.rateDistance = false;
-                playloadFlags.effectiveDate = 0;
+                payloadFlags.isRecurringOrder = false;
+                payloadFlags.rateDistance = false;
+                payloadFlags.effectiveDate = 0;
                 // The four order flags are set only when OrderActive is exactly "1"; otherwise
                 // they stay false.
                 if (reccuringRerateSetting.OrderActive == "1")
                 {
                     // Each setting is expected to be "0" or "1" text; any non-zero number becomes
                     // true, while null becomes false, and non-numeric text throws.
-                    playloadFlags.recalculateBase = Convert.ToBoolean(Convert.ToInt16(reccuringRerateSetting.OrderBaseRate));
-                    playloadFlags.recalculateItems = Convert.ToBoolean(Convert.ToInt16(reccuringRerateSetting.OrderItems));
-                    playloadFlags.recalculateSurcharges = Convert.ToBoolean(Convert.ToInt16(reccuringRerateSetting.OrderSurcharges));
-                    playloadFlags.allowReratingLocked = Convert.ToBoolean(Convert.ToInt16(reccuringRerateSetting.OrderAllowCharge));
+                    payloadFlags.recalculateBase = Convert.ToBoolean(Convert.ToInt16(reccuringRerateSetting.OrderBaseRate));
+                    payloadFlags.recalculateItems = Convert.ToBoolean(Convert.ToInt16(reccuringRerateSetting.OrderItems));
+                    payloadFlags.recalculateSurcharges = Convert.ToBoolean(Convert.ToInt16(reccuringRerateSetting.OrderSurcharges));
+                    payloadFlags.allowReratingLocked = Convert.ToBoolean(Convert.ToInt16(reccuringRerateSetting.OrderAllowCharge));
                 }
 
                 // Driver pay flags are set whether or not the order is active.
-                playloadFlags.rateDriverPay = Convert.ToBoolean(Convert.ToInt16(reccuringRerateSetting.DriverActive));
-                playloadFlags.rateDriverPayWithOverrides = Convert.ToBoolean(Convert.ToInt16(reccuringRerateSetting.DriverAllow2));
+                payloadFlags.rateDriverPay = Convert.ToBoolean(Convert.ToInt16(reccuringRerateSetting.DriverActive));
+                payloadFlags.rateDriverPayWithOverrides = Convert.ToBoolean(Convert.ToInt16(reccuringRerateSetting.DriverAllow2));
 
                 //Build
-                playload = new JObject(
+                payload = new JObject(
                             new JProperty("orderIds", new JArray(orderIds)),
-                            new JProperty("rateOrderFlags", JObject.FromObject(playloadFlags))
+                            new JProperty("rateOrderFlags", JObject.FromObject(payloadFlags))
                             );
             }
             catch (Exception exception)
@@ -264,11 +264,11 @@ namespace LordeVan.XStream.Library.Internal
             }
 
             //Done
-            return playload.ToString();
+            return payload.ToString();
         }
 
         /// <summary>
-        /// data of the playLoad in JSON format for reccuring rate
+        /// data of the payload in JSON format for reccuring rate
         /// </summary>
         public class ReccuringRerateSetting
         {

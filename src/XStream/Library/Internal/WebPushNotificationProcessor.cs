@@ -200,15 +200,15 @@ namespace LordeVan.XStream.Library.Internal
                     {
                         foreach (DataRow row in table.Rows)
                         {
-                            WebPushNotificationCredentials infor = new WebPushNotificationCredentials();
+                            WebPushNotificationCredentials credential = new WebPushNotificationCredentials();
 
-                            infor.Auth = row["Auth"].ToString();
-                            infor.Endpoint = row["Endpoint"].ToString();
-                            infor.InterId = row["UserID"].ToString();
-                            infor.p256dh = row["p256dh"].ToString();
-                            infor.PKID = row["PKID"].ToString();
+                            credential.Auth = row["Auth"].ToString();
+                            credential.Endpoint = row["Endpoint"].ToString();
+                            credential.InterId = row["UserID"].ToString();
+                            credential.p256dh = row["p256dh"].ToString();
+                            credential.PKID = row["PKID"].ToString();
 
-                            information.Add(infor);
+                            information.Add(credential);
                         }
                     }
                 }
