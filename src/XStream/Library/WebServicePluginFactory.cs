@@ -44,8 +44,8 @@ namespace LordeVan.XStream.Library
                 if(!int.TryParse(configuration.GetSetting("SqlQueryTimeout"), out sqlQueryTimeout))
                 {
                     // An unparsable value such as "abc" or an empty string still overrides the
-                    // timeout, with 600 rather than being ignored.
-                    sqlQueryTimeout = 600;
+                    // timeout, with the default rather than being ignored.
+                    sqlQueryTimeout = CxtbllAccess.DEFAULT_TIMEOUT;
                 }
                 //Override the default query timeout
                 CxtbllAccess.OverrideQueryTimeout = sqlQueryTimeout; 
