@@ -35,13 +35,13 @@ namespace LordeVan.XStream.Library
         /// </summary>
         /// <param name="parameters">Array of the parameters listed in the remarks.</param>
         /// <remarks>Accepts an array of the following parameters:
-        /// PLUGINTYPE plugins
+        /// PLUGINTYPE pluginType
         /// DataRow spGetExportValues
         /// string instance
         /// string ConfigType
         /// PluginErrorEmailController em
-        /// string strConnectionString
-        /// string strInstance
+        /// string domainName
+        /// string connectionString
         /// string strSyradexID
         /// string strServiceDBs
         /// bool isHosted
@@ -56,18 +56,18 @@ namespace LordeVan.XStream.Library
                     // otherwise used here, and a wrong element type throws InvalidCastException,
                     // which the outer catch logs.
                     object[] @params = (object[])parameters;
-                    PLUGINTYPE plugins = (PLUGINTYPE)@params[0];
+                    PLUGINTYPE pluginType = (PLUGINTYPE)@params[0];
                     DataRow spGetExportValues = (DataRow)@params[1];
                     string instance = (string)@params[2];
                     string ConfigType = (string)@params[3];
                     PluginErrorEmailController em = (PluginErrorEmailController)@params[4];
-                    string strConnectionString = (string)@params[5];
-                    string strInstance = (string)@params[6];
+                    string domainName = (string)@params[5];
+                    string connectionString = (string)@params[6];
                     string strSyradexID = (string)@params[7];
                     string strServiceDBs = (string)@params[8];
                     bool isHosted = (bool)@params[9];
 
-                    _log.Debug($"ExportData instance={instance}, configTypeName: {ConfigType}, domainName={strConnectionString}, serviceDBs: {strServiceDBs}, isHosted: {isHosted}");
+                    _log.Debug($"ExportData instance={instance}, configTypeName: {ConfigType}, domainName={domainName}, serviceDBs: {strServiceDBs}, isHosted: {isHosted}");
 
                     // Instance and Hosted are static, so they are set before the call and apply to
                     // every CxtbllAccess user in the process, not just this thread.
@@ -79,7 +79,7 @@ namespace LordeVan.XStream.Library
                         // every log line from this export carries it; the finally pop keeps the
                         // stack balanced even when the export throws.
                         log4net.NDC.Push(CxtbllAccess.Instance);
-                        ExportData(ConfigType, strInstance, instance, strSyradexID, strServiceDBs, isHosted, em);
+                        ExportData(ConfigType, connectionString, instance, strSyradexID, strServiceDBs, isHosted, em);
                     }
                     finally
                     {
@@ -249,24 +249,24 @@ namespace LordeVan.XStream.Library
                             targetConfigPKID = objExportTypes.Rows[0]["PluginExportPKID"].ToString();
 
 
-                            using (QueuePluginFactory plugin = PluginHostProvider.FindQueuePluginFactory(targetPluginId, targetConfigPKID, connectionString, instance, syradexID, serviceDBs, isHosted))
+                            using (QueuePluginFactory factory = PluginHostProvider.FindQueuePluginFactory(targetPluginId, targetConfigPKID, connectionString, instance, syradexID, serviceDBs, isHosted))
                             {
                                 // error out if plugin was not found
-                                if (plugin == null) throw new Exception("Plugin Type Not Found: " + targetPluginId);
+                                if (factory == null) throw new Exception("Plugin Type Not Found: " + targetPluginId);
 
                                 // Track the Attempt sequence
                                 this.MarkOriginalAttempt(row);
 
                                 // Process row via appropriately typed plugin interface
-                                if (plugin != null)
+                                if (factory != null)
                                 {
 
-                                    if (plugin.Interface == typeof(IXStreamQueuePlugin))
+                                    if (factory.Interface == typeof(IXStreamQueuePlugin))
                                     {
 
                                         _log.Info($"{Thread.CurrentThread.Name} {nameof(PluginExportQueue)} - IXStreamQueuePlugin");
                                         // export new style.
-                                        IXStreamQueuePlugin pluginInstance = plugin.GetNewQueuePlugin(strXMLConfig);
+                                        IXStreamQueuePlugin pluginInstance = factory.GetNewQueuePlugin(strXMLConfig);
 
                                         if ((pluginInstance is IManagedErrorEmailPlugin mailPlug) && em != null)
                                         {
@@ -303,7 +303,7 @@ namespace LordeVan.XStream.Library
 
                                         // export old style.
                                         _log.Info($"{Thread.CurrentThread.Name} {nameof(PluginExportQueue)} - IXExportQueuePlugin");
-                                        IXExportQueuePlugin pluginInstance = plugin.GetNewPlugin(strXMLConfig);
+                                        IXExportQueuePlugin pluginInstance = factory.GetNewPlugin(strXMLConfig);
 
                                         if ((pluginInstance is IManagedErrorEmailPlugin mplug) && (em != null))
                                         {
@@ -328,7 +328,7 @@ namespace LordeVan.XStream.Library
                                     this.CompleteQueueEntryProcessing(row, "Plugin not found: " + targetPluginId);
                                 }
 
-                            } // using plugin.
+                            } // using factory.
                         }
                     }
                 }
