@@ -224,7 +224,7 @@ namespace LordeVan.XStream.Library.Internal
         public List<PushNotificationResults> PushWeb(DataTable queue)
         {
             List<PushNotificationResults> results = new List<PushNotificationResults>();
-            List<WebPushNotification> webpushs = new List<WebPushNotification>();
+            List<WebPushNotification> webPushes = new List<WebPushNotification>();
             List<WebPushNotificationCredentials> credentials = new List<WebPushNotificationCredentials>();
 
             credentials = GetCredentials();
@@ -275,7 +275,7 @@ namespace LordeVan.XStream.Library.Internal
                     }
                     else  
                     {
-                        webpushs.Add(web);
+                        webPushes.Add(web);
                     }
 
                 }
@@ -289,7 +289,7 @@ namespace LordeVan.XStream.Library.Internal
 
             // Sends happen only after every row is parsed, so one bad row cannot stop the others
             // from being sent.
-            foreach (WebPushNotification webpush in webpushs)
+            foreach (WebPushNotification webpush in webPushes)
             {
                results.Add(SendWebPush(webpush));
             }
@@ -496,11 +496,11 @@ namespace LordeVan.XStream.Library.Internal
                         webPushNotification.image = string.Format("{0}v2/Files/{1}/Stream/{2}", Domain, data.VPOD, DateTimeUtility.ToUnixTime(DateTime.UtcNow));
                         // The signature covers only the path and query, without the scheme or
                         // host, prefixed with the method "GET".
-                        string webPushNotificationver = QueryStringUtility.GetUrlWithoutProtocolAndDomain(webPushNotification.image);
-                        webPushNotificationver = Crypto.GetHMAC("GET" + webPushNotificationver, "HMAC_KEY_PLACEHOLDER");
+                        string signature = QueryStringUtility.GetUrlWithoutProtocolAndDomain(webPushNotification.image);
+                        signature = Crypto.GetHMAC("GET" + signature, "HMAC_KEY_PLACEHOLDER");
                         // The HMAC is appended as one more path segment after the timestamp, e.g.
                         // ".../Stream/1700000000/<hmac>".
-                        webPushNotification.image = webPushNotification.image + "/" + webPushNotificationver;
+                        webPushNotification.image = webPushNotification.image + "/" + signature;
                     }
                     webPushNotification.data = data;
 
