@@ -52,8 +52,8 @@ namespace LordeVan.XStream.Library
             if (batch.Configuration.Settings.ContainsKey("SqlQueryTimeout"))
             {
                 int queryTimeout;
-                // A present but unparsable SqlQueryTimeout falls back to the default; an absent key leaves
-                // the current override unchanged.
+                // A present but unparsable SqlQueryTimeout falls back to the default; an absent key
+                // leaves the current override unchanged.
                 if (!int.TryParse(batch.Configuration.Settings["SqlQueryTimeout"], out queryTimeout))
                 {
                     queryTimeout = CxtbllAccess.DEFAULT_TIMEOUT;

@@ -397,9 +397,9 @@ namespace LordeVan.XStream.Library.Internal {
 
                 List<Parameter> paraList = new List<Parameter>();
                 paraList.Add(new Parameter("@OrderRouteStopsPKID", System.Data.SqlDbType.Decimal, id));
-                // The action type is fixed at PluginExport (12) and the config type at "AD" for every entry this
-                // class queues. The table name goes into the SoapAction column (50 characters) and
-                // the action name into URL.
+                // The action type is fixed at PluginExport (12) and the config type at "AD" for
+                // every entry this class queues. The table name goes into the SoapAction column
+                // (50 characters) and the action name into URL.
                 paraList.Add(new Parameter("@ActionType", System.Data.SqlDbType.Int, (int)GeneralUtility.ActionTypes.PluginExport));
                 paraList.Add(new Parameter("@ContentType", System.Data.SqlDbType.VarChar, ContentType, 100));
                 paraList.Add(new Parameter("@Data", System.Data.SqlDbType.Text, data));
